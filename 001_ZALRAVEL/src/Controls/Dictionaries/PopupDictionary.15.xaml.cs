@@ -1,0 +1,10 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ZALRAVEL.Controls.Dictionaries
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PopupDictionary : ResourceDictionary
+    {
+    }
+}

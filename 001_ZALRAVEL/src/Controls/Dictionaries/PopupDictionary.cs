@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ZALRAVEL.Controls.Dictionaries
+{
+    [XamlFilePath("Controls\\Dictionaries\\PopupDictionary.xaml")]
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class PopupDictionary : ResourceDictionary
+    {
+    }
+}

@@ -1,0 +1,28 @@
+using ZALRAVEL.Functions;
+using ZALRAVEL.Functions.DI;
+using ZALRAVEL.Resources;
+using ZALRAVEL.Themes;
+using ApiService.DataModels;
+using ApiService.Models;
+using Syncfusion.XForms.Buttons;
+using Xamarin.Forms;
+using static ApiService.Enums;
+
+namespace ZALRAVEL.DataModels
+{
+    public class AddDeviceIot : DeviceIot
+    {
+
+        /// <summary>
+        /// An empty gateway and device with no group, subgroup or name and zero counters; only the
+        /// time preferences are read.
+        /// </summary>
+        public AddDeviceIot() : base(new Gateway(), new ApiGateway(), null,
+            null, null, 0,
+            null, false,
+            TimeUtility.TimeHourFormatPref(), TimeUtility.FirstDayOfWeekPref(), 0, 0, 0)
+        {
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+using ZALRAVEL.Services;
+
+namespace ZALRAVEL.Interfaces
+{
+    public interface IAppLifecycle
+    {
+        void Init(ISessionService session);
+    }
+}

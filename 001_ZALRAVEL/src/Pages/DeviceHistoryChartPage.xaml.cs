@@ -1,0 +1,19 @@
+using ZALRAVEL.Controls.Pages;
+using ZALRAVEL.ViewModels;
+using MvvmCross.Forms.Presenters.Attributes;
+using Syncfusion.ListView.XForms;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ZALRAVEL.Pages
+{
+    [MvxMasterDetailPagePresentation(MasterDetailPosition.Detail)]
+    public partial class DeviceHistoryChartPage : BaseContentPage
+    {
+        public DeviceHistoryChartPage()
+        {
+            // Builds the XAML layout; x:Name fields like PickerSource stay null until this runs.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using ZALRAVEL.Controls.Pages;
+using MvvmCross.Forms.Presenters.Attributes;
+
+namespace ZALRAVEL.Pages
+{
+    [MvxMasterDetailPagePresentation(MasterDetailPosition.Detail, NoHistory = true)]
+    public partial class MainDetailPage : BaseContentPage
+    {
+    }
+}

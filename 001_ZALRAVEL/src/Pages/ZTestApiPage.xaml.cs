@@ -1,0 +1,21 @@
+using ZALRAVEL.Controls.Pages;
+
+using MvvmCross.Forms.Presenters.Attributes;
+
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+
+namespace ZALRAVEL.Pages
+{
+    [MvxMasterDetailPagePresentation(MasterDetailPosition = MasterDetailPosition.Detail)]
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ZTestApiPage : BaseContentPage
+    {
+        public ZTestApiPage()
+        {
+            // Builds the XAML form; every button and field acts only through its bindings.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALRAVEL.Services
+{
+    public interface INotificationService
+    {
+        void Init();
+        void RefreshBadgeNumber(int badge);
+    }
+}
