@@ -24,6 +24,9 @@ namespace MITEVEX.Lang.Core
         Čeština = 18,
         Hrvatski = 19,
         Slovenský = 20,
+        Hebrew = 21,
+        Hungarian = 22,
+        Greek = 23,
 
     }
 
@@ -92,18 +95,50 @@ namespace MITEVEX.Lang.Core
 
 
         // Translations
-        public string this[int code, bool split = false]
+        public string this[int id, bool split = false]
         {
             get
             {
                 // The code is padded to four digits, e.g. 7 becomes "0007", which appears as such
                 // in the not-found text. With split, each literal backslash-n becomes a real line
                 // break.
-                if (!split) return this.GetTranslation(code.ToString().PadLeft(4, '0'));
-                else return this.GetTranslation(code.ToString().PadLeft(4, '0')).Replace("\\n", Environment.NewLine);
+                if (!split) return this.GetTranslation(id.ToString().PadLeft(4, '0'));
+                else return this.GetTranslation(id.ToString().PadLeft(4, '0')).Replace("\\n", Environment.NewLine);
             }
         }
         
+        // Named texts of the device settings pages.
+        public string gen_ok => this[4217];
+        public string gen_warning => this[4228];
+        public string gen_cancel => this[4252];
+        public string gen_apiIntError => this[4004];
+        public string gen_typeCorrectMail => this[4002];
+        public string gen_errShareDevWithYou => this[4152];
+        public string gen_wantToShareDev => this[4145];
+        public string gen_thisDevice => this[4283];
+        public string gen_userNotRegistered => this[4148];
+        public string gen_devAlrSharedWith => this[4151];
+        public string gen_devSharedWithUser => this[4149];
+        public string gen_shareVia => this[4142];
+        public string gen_shareMail => this[4144];
+        public string gen_shareEmail => this[4143];
+        public string gen_devMac => this[4127];
+        public string gen_deviceSettings => this[4211];
+        public string gen_resetConf => this[4176];
+        public string gen_remove => this[4087];
+        public string gen_timezoneTitle => this[4071];
+        public string gen_functioning => this[4275];
+        public string gen_selectMode => this[4276];
+        public string gen_temperatureUnit => this[4277];
+        public string gen_timeFormat => this[4278];
+        public string gen_firstDayOfWeek => this[4279];
+        public string gen_language => this[4280];
+        public string gen_cpuRev => this[4281];
+        public string gen_wiFiRev => this[4282];
+        public string dev_alertFactoryReset => this[4177];
+        public string dev_alertRemoved => this[4137];
+        public string dev_wantToDissociateDev => this[4089];
+
         /// <summary>
         /// This and the other format properties need a current language or English in the list
         /// passed to Init; with neither, they throw.

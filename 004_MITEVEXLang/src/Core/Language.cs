@@ -131,6 +131,15 @@ namespace MITEVEX.Lang.Core
                 case e_Languages.Slovenský:
                     Init("lang_SVN", e_Languages.Slovenský, "Slovenský", "SVN.png", "sl-SI");
                     break;
+                case e_Languages.Hebrew:
+                    Init("lang_HEB", e_Languages.Hebrew, "עברית", "HEB.png", "he-IL");
+                    break;
+                case e_Languages.Hungarian:
+                    Init("lang_HUN", e_Languages.Hungarian, "Magyar", "HUN.png", "hu-HU");
+                    break;
+                case e_Languages.Greek:
+                    Init("lang_GRE", e_Languages.Greek, "Ελληνικά", "GRE.png", "el-GR");
+                    break;
                 default:
                     // Each e_Languages member needs a case here; any other value throws.
                     throw new NotImplementedException("Missing language "+lang.ToString());

@@ -1,0 +1,7 @@
+namespace MITEVEX.Utility.Core
+{
+  public interface ILog
+  {
+    void Write(object message);
+  }
+}
