@@ -14,6 +14,8 @@ namespace ApiService.Models
         ApiDeviceDelete = 13,
         ApiDeviceEdit = 14,
         DeviceMeasures = 20,
-        DeviceParameters = 21
+        DeviceParameters = 21,
+        /// <summary>A control frame from the app to the device.</summary>
+        Control = 22
     }
 }

@@ -1,16 +1,15 @@
 using MITEVEX.Lang.Core;
-using MITEVEX.Utility.Extra;
 using System;
 using System.Collections.Generic;
 
 namespace ApiService.Utility
 {
-	public class ApiTimeUtility
+	public static class ApiTimeUtility
 	{
 		public static readonly int TIME_SLOT_NUM = 96;
 		public static readonly int TIME_SLOT_SPAN = 15;
 
-		public static e_DayOfWeek CurrentDay(DateTime now) 
+		public static e_DayOfWeek CurrentDay(this DateTime now) 
 		{
             return ApiDayFromSystem(now.DayOfWeek);
 		}
@@ -20,7 +19,7 @@ namespace ApiService.Utility
             return now.Minute / TIME_SLOT_SPAN;
 		}
 
-		public static int CurrentSlot(DateTime now)
+		public static int CurrentSlot(this DateTime now)
 		{
             // Four 15-minute slots per hour gives 0..95 for a day, e.g. 13:40 -> 13*4 + 2 = 54.
             return now.Hour * 4 + CurrentTimeSlot(now);

@@ -1,4 +1,3 @@
-using ApiService.Container;
 using ApiService.Customers;
 using ApiService.Models;
 using System;
@@ -9,12 +8,12 @@ using MITEVEX.Utility;
 using MITEVEX.Utility.Core;
 using MITEVEX.Lang.Core;
 using System.Text;
-using static ApiService.Models.DataStructs;
+using ApiService.Models.DataStructs;
 using System.Threading.Tasks;
 
 namespace ApiService.Utility
 {
-    public class ApiUtility
+    public static class ApiUtility
     {
         public static List<Language> GetLanguagesZALRAVEL
         {
@@ -23,12 +22,12 @@ namespace ApiService.Utility
                 return new List<Language>
                 {
                     new Language(e_Languages.English),
-                    new Language(e_Languages.Spanish),
-                    new Language(e_Languages.French),
-                    new Language(e_Languages.Italian),
-                    new Language(e_Languages.Portuguese),
-                    new Language(e_Languages.Russian),
-                    new Language(e_Languages.German),
+                    new Language(e_Languages.Español),
+                    new Language(e_Languages.Français),
+                    new Language(e_Languages.Italiano),
+                    new Language(e_Languages.Brasileiro),
+                    new Language(e_Languages.Русский),
+                    new Language(e_Languages.Deutsch),
                     new Language(e_Languages.Hebrew),
                     new Language(e_Languages.Hungarian),
                     new Language(e_Languages.Greek)
@@ -592,6 +591,9 @@ namespace ApiService.Utility
         }
 
 
+        public static byte[] ToControl(byte devId, byte devNum, Dictionary<byte, byte[]> parameters, ref string base64ControlForImotion) =>
+            ToControl(devId, devNum, parameters, out base64ControlForImotion);
+
         public static byte[] ToControl(byte devId, byte devNum, Dictionary<byte, byte[]> parameters, out string base64ControlForImotion, uint? sntpSeconds = null, Action<string> log = null, Action<string> err = null)
         {
             if (parameters == null || parameters.Count == 0)
@@ -747,7 +749,7 @@ namespace ApiService.Utility
             return !string.IsNullOrEmpty(group) && group != GetHomeIncompleteName();
         }
 
-        public static double ValueToDouble(short value)
+        public static double ValueToDouble(this short value)
         {
             // Values are stored in tenths. Example: 215 becomes 21.5.
             return Convert.ToDouble((value)) / 10.0d;

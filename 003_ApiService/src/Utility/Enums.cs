@@ -70,6 +70,14 @@ namespace ApiService.Utility
         BleSendPw4 = 11,
         Completed = 12
     }
+    /// <summary>
+    /// Result codes of the BLE pairing client's operations.
+    /// </summary>
+    public enum e_PairDeviceError
+    {
+        Success = 0,
+        NetworkingFail = 1
+    }
     public enum e_PairReadApsStep : byte
     {
         ApsNumber = 0,
@@ -151,6 +159,10 @@ namespace ApiService.Utility
         French = 3, 
         Czech = 4, 
         German = 5,
+        Latvian = 6,
+        Danish = 7,
+        /// <summary>The device's frame carries no language.</summary>
+        NotRead = 255
     }
     /// <summary>
     /// Max is one past the last level, so it gives the count of levels rather than a real level.

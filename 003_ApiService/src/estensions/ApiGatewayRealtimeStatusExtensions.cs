@@ -650,23 +650,23 @@ namespace ApiService.estensions
         }
 
         /// <summary>
-        /// Builds parameters for BEAGLE_BASIC units, including two 6-byte remote MAC addresses.
+        /// Builds parameters for GDMBX1R units, including two 6-byte remote MAC addresses.
         /// </summary>
         public static Dictionary<byte, BeagleParameters> ToBeagleParameters(this ApiGatewayRealTimeStatus agrts)
         {
             var _retval = new Dictionary<byte, BeagleParameters>();
 
-            if ((agrts?.parameters?.ContainsKey(e_DevId.BEAGLE_BASIC)) == true)
+            if ((agrts?.parameters?.ContainsKey(e_DevId.GDMBX1R)) == true)
             {
-                var lst = agrts.parameters[e_DevId.BEAGLE_BASIC].Keys;
+                var lst = agrts.parameters[e_DevId.GDMBX1R].Keys;
                 foreach (var l in lst)
                 {
-                    if (agrts.parameters[e_DevId.BEAGLE_BASIC].TryGetValue(l, out Dictionary<e_ControlId, string> dtRetVal))
+                    if (agrts.parameters[e_DevId.GDMBX1R].TryGetValue(l, out Dictionary<e_ControlId, string> dtRetVal))
                     {
                         if (dtRetVal.Count > 0)
                         {
                             var _actTparam = new BeagleParameters();
-                            _actTparam.DeviceID = (byte)e_DevId.BEAGLE_BASIC;
+                            _actTparam.DeviceID = (byte)e_DevId.GDMBX1R;
                             _actTparam.DeviceNumber = l;
                             var lst2 = dtRetVal.Keys;
                             foreach (var l2 in lst2)
@@ -774,7 +774,7 @@ namespace ApiService.estensions
                     case e_DevId.GG0315_CONTROLLER:
                     // These types are listed explicitly to show they are unsupported. The throw is
                     // caught below and only logged.
-                    case e_DevId.BEAGLE_BASIC:
+                    case e_DevId.GDMBX1R:
                     default:
                         throw new System.Exception("google.Force status not supported for devId=" + devId.ToString() + " on " + onoff.ToString());
                 }
@@ -808,7 +808,7 @@ namespace ApiService.estensions
                     case e_DevId.GS001M_SWITCH:
                     case e_DevId.GS001M_RELE:
                     case e_DevId.GG0315_CONTROLLER:
-                    case e_DevId.BEAGLE_BASIC:
+                    case e_DevId.GDMBX1R:
                     default:
                         throw new System.Exception("google.Force status not supported for devId=" + devId.ToString() + " on " + sumWint.ToString());
                 }
@@ -842,7 +842,7 @@ namespace ApiService.estensions
                     case e_DevId.GS001M_SWITCH:
                     case e_DevId.GS001M_RELE:
                     case e_DevId.GG0315_CONTROLLER:
-                    case e_DevId.BEAGLE_BASIC:
+                    case e_DevId.GDMBX1R:
                     default:
                         throw new System.Exception("google.Force status not supported for devId=" + devId.ToString() + " on funct=" + funct.ToString());
                 }
@@ -874,7 +874,7 @@ namespace ApiService.estensions
                     case e_DevId.GS001M_SWITCH:
                     case e_DevId.GS001M_RELE:
                     case e_DevId.GG0315_CONTROLLER:
-                    case e_DevId.BEAGLE_BASIC:
+                    case e_DevId.GDMBX1R:
                     default:
                         throw new System.Exception("google.Force status not supported for devId=" + devId.ToString() + " on sp=" + sp.ToString());
                 }
