@@ -8,7 +8,6 @@ using MvvmCross;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using Serilog;
-using MITEVEX.Utility.Core.Proxy;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Syncfusion.Licensing;
@@ -17,6 +16,12 @@ namespace ZALRAVEL
 {
     public partial class App : Xamarin.Forms.Application, IAppLifecycle
     {
+        /// <summary>
+        /// The page frame that App.xaml hands out as SetupControlTemplate: LoadDataTemplate builds
+        /// it each time a page applies the template, reading the current application's resources.
+        /// </summary>
+        public static ControlTemplate SetupControlTemplate => new ControlTemplate(() => ((App)Current).LoadDataTemplate());
+
         /// <summary>
         /// Both resource keys must exist in the app's resources before this runs.
         /// </summary>

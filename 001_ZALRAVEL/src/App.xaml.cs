@@ -92,6 +92,19 @@ namespace ZALRAVEL
             }
         }
 
+        /// <summary>
+        /// Reads that a paint thread shares with the main thread run here one at a time.
+        /// </summary>
+        public static class ThisAssembly
+        {
+            private static readonly object _Lock = new object();
+
+            public static void RunSynchronized<T>(Func<T> read, ref T result)
+            {
+                lock (_Lock) result = read();
+            }
+        }
+
         private void APP_W(string message, [CallerMemberName] string caller = "APP_W")
         {
             Logger.W(caller + ": " + message);

@@ -42,12 +42,12 @@ namespace MITEVEX.Log.Droid
                         LogEventLevel.Verbose)
             
                 .WriteTo.Logger(
-                    lc => lc.WriteTo.File(Logger.FullPath, LogEventLevel.Verbose, Logger.OutputTemplate, rollingInterval: Logger.RollingInterval, retainedFileCountLimit: FileCountLimit, fileSizeLimitBytes: FileSizeLimit)
+                    lc => lc.WriteTo.File(Logger.FullPath, LogEventLevel.Verbose, Logger.OutputTemplate, rollingInterval: (RollingInterval) Logger.RollingInterval, retainedFileCountLimit: FileCountLimit, fileSizeLimitBytes: FileSizeLimit)
                             .MinimumLevel.ControlledBy(Logger.LogLevel)
                             .Filter.ByExcluding(e => e.Properties.ContainsKey("COM")),
                     LogEventLevel.Verbose)
                 .WriteTo.Logger(
-                    lc => lc.WriteTo.File(Logger.FullPathCom, LogEventLevel.Verbose, Logger.OutputTemplate, rollingInterval: Logger.RollingInterval, retainedFileCountLimit: FileCountLimit, fileSizeLimitBytes: FileSizeLimit)
+                    lc => lc.WriteTo.File(Logger.FullPathCom, LogEventLevel.Verbose, Logger.OutputTemplate, rollingInterval: (RollingInterval) Logger.RollingInterval, retainedFileCountLimit: FileCountLimit, fileSizeLimitBytes: FileSizeLimit)
                             .MinimumLevel.ControlledBy(Logger.LogLevelCom)
                             .Filter.ByIncludingOnly(e => e.Properties.ContainsKey("COM")),
                     LogEventLevel.Verbose)

@@ -1,12 +1,9 @@
 using ZALRAVEL.Functions;
-using ZALRAVEL.Functions.DI;
 using ZALRAVEL.Resources;
-using ZALRAVEL.Themes;
-using ApiService.DataModels;
 using ApiService.Models;
 using Syncfusion.XForms.Buttons;
 using Xamarin.Forms;
-using static ApiService.Enums;
+using ApiService.Utility;
 
 namespace ZALRAVEL.DataModels
 {

@@ -1,13 +1,11 @@
 using ZALRAVEL.Functions;
-using ZALRAVEL.Functions.DI;
 using ZALRAVEL.Resources;
-using ApiService.Interfaces;
 using ApiService.Models;
 using ApiService.Models.DataStructs;
 using MITEVEX.Utility.Core;
 using System;
 using Xamarin.Forms;
-using static ApiService.Enums;
+using ApiService.Utility;
 
 namespace ZALRAVEL.DataModels
 {

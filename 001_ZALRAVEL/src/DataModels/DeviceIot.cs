@@ -549,7 +549,7 @@ namespace ZALRAVEL.DataModels
         /// <summary>
         /// Get GMAC on Demand in Cloud format
         /// </summary>
-        public string GMACCloud => ApiUtility.GetCloudGMAC(DMAC, Galrelia ? e_UserServer.Galrelia : e_UserServer.Zallevia);
+        public string GMACCloud => ApiUtility.GetCloudGMAC(DMAC, Galrelia ? e_UserServer.GalreliaIot : e_UserServer.MelnonexIot);
 
         /// <summary>
         /// Is Gateway GALRELIA branded
@@ -877,13 +877,13 @@ namespace ZALRAVEL.DataModels
             if (GatewayTimezoneSet(tz))
             {
                 //Executers - To propagate ONLY if edited inside one of Gateway's ID-Num - in o rder to prevent cascading triggerings
-                if (DevId == e_DevId.bboxMiniAutoremoto)
+                if (DevId == e_DevId.GS001M_RELE)
                 {
                     // For this type only the first other DevNum is updated. For
                     // th1WifiCronotermostato every other DevNum is updated.
                     var fd = GatewayDevices?.FirstOrDefault(d => d.DevId == DevId && d.DevNum != DevNum);
                     fd?.GatewayTimezoneSet(tz, true);//AddForceTrigger Pill
-                } else if (DevId == e_DevId.th1WifiCronotermostato)
+                } else if (DevId == e_DevId.DTD_THERMO)
                 {
                     var dw = GatewayDevices?.Where(d => d.DevId == DevId && d.DevNum != DevNum);
                     if(dw != null && dw.Count() > 0)
@@ -919,7 +919,7 @@ namespace ZALRAVEL.DataModels
             if (GatewayNameSet(name))
             {
                 //Executers - To propagate ONLY if edited inside one of Gatway's devices' Num-s (device represents one IoT) in order to prevent cascading triggerings
-                if (DevId == e_DevId.bboxMiniAutoremoto)
+                if (DevId == e_DevId.GS001M_RELE)
                 {
                     var fd = GatewayDevices?.FirstOrDefault(d => d.DevId == DevId && d.DevNum != DevNum);
                     fd?.GatewayNameSet(name, true);//Add a force trigger to warn UI with prop changed, since in set method it is a pill not to warn twice (automatically only once confined

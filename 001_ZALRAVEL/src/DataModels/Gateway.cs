@@ -500,7 +500,7 @@ namespace ZALRAVEL.DataModels
                                             {
                                                 //Wakeup melnonex gateway
                                                 //Wakeup galrelia gateway
-                                                if ((DevId == e_DevId.WiFiHeater || DevId == e_DevId.WiTime2Plus))
+                                                if ((DevId == e_DevId.GS001M_SWITCH || DevId == e_DevId.GIW01MR_CHRONO))
                                                 {
                                                     var awMsg = IotUtility.ToWakeupApiGatewayParameters(DevId, DevNum);
                                                     var params1 = IotMessage.FactoryMac(e_IotMessageType.Control, Mac, awMsg);
@@ -1028,7 +1028,7 @@ namespace ZALRAVEL.DataModels
         {
             try
             {
-                if (!Galrelia && DevId == e_DevId.WiTime2Plus && _SessionService.IsLoggedToMelnonex)
+                if (!Galrelia && DevId == e_DevId.GIW01MR_CHRONO && _SessionService.IsLoggedToMelnonex)
                 {
                     GW_D("Sending first start wake-up command to melnonex Wi-Time", caller: nameof(InitGateway));
                     var message = IotUtility.ToWakeupApiGatewayParameters(DevId, DevNum);

@@ -72,7 +72,7 @@ namespace ZALRAVEL.DataModels
                 // returns null. Fields assigned before the throw keep their values.
                 _SummerWinterMode = e_SummerWinterMode.Winter;
                 _FunctioningScheduled = false;
-                _ManualMode = e_ThermostatManualMode.ForAHour;
+                _ManualMode = e_ThermostatManualMode.ManualTemporary;
                 _DefrostIsOn = false;
                 _WeeklyProg = new ProgWeek[] { new ProgWeek(this, new byte[168], true, 0, 0, 0),
                                                 new ProgWeek(this, new byte[168], false, 0, 0, 0)};
@@ -372,8 +372,8 @@ namespace ZALRAVEL.DataModels
             // The names are crossed here: "Comfort" holds the REDUX slot and "Economy" the COMFORT
             // slot. Both are passed to the compare exactly as named, so swapping them changes what
             // counts as a change.
-            short setpointComfortOld = (progWeek.SummerMode ? _SetpointsParams[(byte)e_SetpointLevel.COOLING_REDUX] : _SetpointsParams[(byte)e_SetpointLevel.WARMING_REDUX]);
-            short setpointEconomyOld = (progWeek.SummerMode ? _SetpointsParams[(byte)e_SetpointLevel.COOLING_COMFORT] : _SetpointsParams[(byte)e_SetpointLevel.WARMING_COMFORT]);
+            short setpointComfortOld = (progWeek.SummerMode ? _SetpointsParams[(byte)e_SetpointLevel.CoolEconomy] : _SetpointsParams[(byte)e_SetpointLevel.WarmEconomy]);
+            short setpointEconomyOld = (progWeek.SummerMode ? _SetpointsParams[(byte)e_SetpointLevel.CoolComfort] : _SetpointsParams[(byte)e_SetpointLevel.WarmComfort]);
             // Stored week for the same season as the incoming one, used as the baseline for the
             // compare.
             var week = progWeek.SummerMode ? WeeklyProgParam(e_SummerWinterMode.Summer) : WeeklyProgParam(e_SummerWinterMode.Winter);
@@ -386,14 +386,14 @@ namespace ZALRAVEL.DataModels
                     // The setpoints are taken from the incoming week's volatile values, so an
                     // accepted schedule update also rewrites the stored redux and comfort
                     // setpoints for its season.
-                    _SetpointsParams[(byte)e_SetpointLevel.COOLING_REDUX] = progWeek.EconomySetpointVolatile;
-                    _SetpointsParams[(byte)e_SetpointLevel.COOLING_COMFORT] = progWeek.ComfortSetpointVolatile;
+                    _SetpointsParams[(byte)e_SetpointLevel.CoolEconomy] = progWeek.EconomySetpointVolatile;
+                    _SetpointsParams[(byte)e_SetpointLevel.CoolComfort] = progWeek.ComfortSetpointVolatile;
                 }
                 else
                 {
                     _WeeklyProg[(byte)e_SummerWinterMode.Winter] = progWeek;
-                    _SetpointsParams[(byte)e_SetpointLevel.WARMING_REDUX] = progWeek.EconomySetpointVolatile;
-                    _SetpointsParams[(byte)e_SetpointLevel.WARMING_COMFORT] = progWeek.ComfortSetpointVolatile;
+                    _SetpointsParams[(byte)e_SetpointLevel.WarmEconomy] = progWeek.EconomySetpointVolatile;
+                    _SetpointsParams[(byte)e_SetpointLevel.WarmComfort] = progWeek.ComfortSetpointVolatile;
                 }
                 // Bound views only refresh when the updated week belongs to the active season; the
                 // other season's week is stored without notifying.
@@ -421,7 +421,7 @@ namespace ZALRAVEL.DataModels
         internal bool UserRaiseManualSetpoint(bool fastMode)
         {
             TPROG_D("setpoint=" + CurrentSetpoint() +" funct=" +FunctioningScheduled + " manual=" + ManualMode+ "", nameof(UserRaiseManualSetpoint));
-            var setpointLevel = SummerModeIsOn ? e_SetpointLevel.SUMMER_MANUAL : e_SetpointLevel.WINTER_MANUAL;
+            var setpointLevel = SummerModeIsOn ? e_SetpointLevel.CoolManual : e_SetpointLevel.WarmManual;
             bool needToSend = false;
             // Manual setpoints are clamped to the range 50..400 in device units. A value below 50
             // is first lifted to 50, and that alone counts as a change worth sending.
@@ -462,7 +462,7 @@ namespace ZALRAVEL.DataModels
         internal bool UserDecreaseManualSetpoint(bool fastMode)
         {
             TPROG_D("setpoint=" + CurrentSetpoint() + " funct=" + FunctioningScheduled + " manual=" + ManualMode + "", nameof(UserDecreaseManualSetpoint));
-            var setpointLevel = SummerModeIsOn ? e_SetpointLevel.SUMMER_MANUAL : e_SetpointLevel.WINTER_MANUAL;
+            var setpointLevel = SummerModeIsOn ? e_SetpointLevel.CoolManual : e_SetpointLevel.WarmManual;
             bool needToSend = false;
             if (_SetpointsParams[(byte)setpointLevel] < 50)
             {
@@ -521,7 +521,7 @@ namespace ZALRAVEL.DataModels
         internal bool UserChangeManualMode(bool permanent)
         {
             TPROG_D("funct=" + FunctioningScheduled +" manual=" + ManualMode, nameof(UserChangeManualMode));
-            var newValue = permanent ? e_ThermostatManualMode.Permanent : e_ThermostatManualMode.ForAHour;
+            var newValue = permanent ? e_ThermostatManualMode.ManualPermanent : e_ThermostatManualMode.ManualTemporary;
             if (ManualModeSet(newValue) == true)
             {
                 IsChangedForApiSet(e_CommandType.ChangeManualMode);
@@ -640,7 +640,7 @@ namespace ZALRAVEL.DataModels
         /// that leaves out defrost, language or unit resets them to off, Italian and Celsius.
         /// </summary>
         public void RefreshThermoData(bool scheduled, e_ThermostatManualMode manualMode, e_SummerWinterMode mode,
-            ushort boostCountdown, bool defrost = false, e_DeviceLanguage language = e_DeviceLanguage.ITALIAN, e_TempUnit tempUnit = e_TempUnit.CELSIUS)
+            ushort boostCountdown, bool defrost = false, e_DeviceLanguage language = e_DeviceLanguage.Italian, e_TempUnit tempUnit = e_TempUnit.Celsius)
         {
             FunctioningScheduledSet(scheduled);
             ManualModeSet(manualMode);
@@ -687,9 +687,9 @@ namespace ZALRAVEL.DataModels
 
                 if (!FunctioningScheduled)
                 {
-                    if (ManualMode == e_ThermostatManualMode.Permanent)
+                    if (ManualMode == e_ThermostatManualMode.ManualPermanent)
                         return AppDictionary.TryGetResource<string>("ManualIcon");
-                    else if (ManualMode == e_ThermostatManualMode.ForAHour)
+                    else if (ManualMode == e_ThermostatManualMode.ManualTemporary)
                         return AppDictionary.TryGetResource<string>("ManualTempIcon");
                     else
                     {
@@ -764,7 +764,7 @@ namespace ZALRAVEL.DataModels
             }
 
         }
-        public bool IsDtdThermostat => DevId == e_DevId.THERMOSTAT_DIGITAL;
+        public bool IsDtdThermostat => DevId == e_DevId.DTD_THERMO;
 
         /// <summary>
         /// Manual functioning uses the season's manual setpoint. Scheduled functioning uses the
@@ -775,7 +775,7 @@ namespace ZALRAVEL.DataModels
         {
             if (!FunctioningScheduled)
             {
-                var setpointIdx = SummerModeIsOn ? e_SetpointLevel.SUMMER_MANUAL : e_SetpointLevel.WINTER_MANUAL;
+                var setpointIdx = SummerModeIsOn ? e_SetpointLevel.CoolManual : e_SetpointLevel.WarmManual;
                 return SetPointParam(setpointIdx);
             }
             else
@@ -800,7 +800,7 @@ namespace ZALRAVEL.DataModels
                   parameters.SetpointWarmDefrost, parameters.SetpointWarmRedux, 0, parameters.SetpointWarmComfort, parameters.SetpointCoolRedux,
                   0, parameters.SetpointCoolComfort, parameters.SetpointWarmManual, parameters.SetpointCoolManual, parameters.BoostCountdownMinutes, parameters.SummerWinterMode,
                   parameters.ScheduleIsOn, parameters.ManualMode, parameters.DefrostIsOn, parameters.ScheduleWeekSummer, parameters.ScheduleWeekWinter,
-                  e_DeviceLanguage.ITALIAN, parameters.TemperatureUnit, false, false, false, false)
+                  e_DeviceLanguage.Italian, parameters.TemperatureUnit, false, false, false, false)
         {
         }
     }

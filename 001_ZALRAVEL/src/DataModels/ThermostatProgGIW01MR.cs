@@ -1,7 +1,6 @@
 using ApiService.Models;
 using ApiService.Models.DataStructs;
 using ApiService.Utility;
-using ZALRAVEL.ViewModels.Services;
 using MITEVEX.Lang;
 using MITEVEX.Utility;
 

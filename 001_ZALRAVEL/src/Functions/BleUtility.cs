@@ -1,4 +1,3 @@
-using ApiService.API_Calls;
 using ApiService.Utility;
 using System;
 using System.Collections.Generic;

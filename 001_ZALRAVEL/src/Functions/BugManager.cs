@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using MITEVEX.Lang.Core;
 using System.IO;
-using ApiService.API_Calls;
 using ApiService.Customers;
 using MITEVEX.Utility.Core;
 

@@ -18,7 +18,7 @@ using ZALRAVEL.Models;
 
 namespace ZALRAVEL.Functions
 {
-    public class IotUtility
+    public static class IotUtility
     {
         private static readonly IUIDialog _UIDialog = MvvmCross.Mvx.IoCProvider.Resolve<IUIDialog>();
         private static readonly Services.IPrefService _Prefs = MvvmCross.Mvx.IoCProvider.Resolve<Services.IPrefService>();
@@ -56,7 +56,7 @@ namespace ZALRAVEL.Functions
                 // device type not listed gives an empty list.
                 switch (apiGateway.DevId)
                 {
-                    case e_DevId.GIW01MR:
+                    case e_DevId.GIW01MR_CHRONO:
                         ThermostatProgGIW01MR thermost = null;
                         try
                         {
@@ -69,7 +69,7 @@ namespace ZALRAVEL.Functions
                                 thermost = new ThermostatProgGIW01MR(gw, apiGateway, measures[apiGateway.DevNum], parameters[apiGateway.DevNum]);
                             }
                             else
-                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, method: "ToDeviceIotList");
+                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, caller: "ToDeviceIotList");
                         }
                         catch (Exception e)
                         {
@@ -82,7 +82,7 @@ namespace ZALRAVEL.Functions
                         }
                         res.Add(thermost);
                         break;
-                    case e_DevId.GSM002MR:
+                    case e_DevId.GS001M_SWITCH:
                         Dictionary<byte, SwitchMainParameters> gsMainParameters = null;
                         Dictionary<byte, SwitchReleParameters> gsReleParameterss = null;
                         try
@@ -93,7 +93,7 @@ namespace ZALRAVEL.Functions
                                 gsReleParameterss = realTimeStatus.ToGSReleParameters();
                             }
                             else
-                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, method: "ToDeviceIotList");
+                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, caller: "ToDeviceIotList");
                         }
                         catch (Exception e)
                         {
@@ -125,7 +125,7 @@ namespace ZALRAVEL.Functions
                             res.Add(switchProg);
                         }
                         break;
-                    case e_DevId.GGA001MR:
+                    case e_DevId.GG0315_CONTROLLER:
                         Dictionary<byte, GGGatewayParameters> ggWwidthParameters = null;
                         Dictionary<byte, GGDTDMeasures> ggMeasure = null;
                         Dictionary<byte, GGDTDParameters> ggParameters = null;
@@ -138,7 +138,7 @@ namespace ZALRAVEL.Functions
                                 ggParameters = realTimeStatus.ToDTDParameters();
                             }
                             else
-                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, method: "ToDeviceIotList");
+                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, caller: "ToDeviceIotList");
                         }
                         catch (Exception e)
                         {
@@ -171,7 +171,7 @@ namespace ZALRAVEL.Functions
                             res.Add(thermostProg);
                         }
                         break;
-                    case e_DevId.GGBX01MR:
+                    case e_DevId.GDMBX1R:
                         BeagleGDMBX1R beagle = null;
                         try
                         {
@@ -181,7 +181,7 @@ namespace ZALRAVEL.Functions
                                 beagle = new BeagleGDMBX1R(gw, apiGateway, parameters[apiGateway.DevNum]);
                             }
                             else
-                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, method: "ToDeviceIotList");
+                                Logger.E("APIGWRT: Gateway struct not valid for " + apiGateway?.GMAC, caller: "ToDeviceIotList");
                         }
                         catch (Exception e)
                         {
@@ -275,7 +275,7 @@ namespace ZALRAVEL.Functions
                     if ((changeFlags & e_CommandType.SwitchOnOffDevice) != 0)
                     {
                         ushort value = (ushort)(thermoGen.IsOn ? 1 : 0);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.OnOff)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.OnOff)), BitConverter.GetBytes(value));
                     }
                     // Functioning, manual mode, temperature unit and time format share one word,
                     // so a change to any of them resends all four. For example scheduled, constant
@@ -286,21 +286,21 @@ namespace ZALRAVEL.Functions
                         (changeFlags & e_CommandType.ChangeDeviceTimeFormat) != 0)
                     {
                         ushort functioning = (ushort)(thermoGen.FunctioningScheduled ? 1 : 0);
-                        ushort manualMode = (ushort)(thermoGen.ManualMode == e_ThermostatManualMode.ConstantTemperature ? 2 : 0);
+                        ushort manualMode = (ushort)(thermoGen.ManualMode == e_ThermostatManualMode.ManualPermanent ? 2 : 0);
                         ushort tempUnit = (ushort)(thermoGen.TemperatureUnit == e_TempUnit.Fahrenheit ? 128 : 0);
-                        ushort timeFormat = (ushort)(thermoGen.TimeFormat == e_TimeHourFormat.Time24 ? 256 : 0);
+                        ushort timeFormat = (ushort)(thermoGen.TimeFormat == e_TimeHourFormat.Format_24h ? 256 : 0);
                         ushort values = (ushort)(functioning | manualMode | tempUnit | timeFormat);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.Functioning)), BitConverter.GetBytes(values));
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.Functioning)), BitConverter.GetBytes(values));
                     }
                     if ((changeFlags & e_CommandType.ChangeSummerWinterMode) != 0)
                     {
                         ushort value = (ushort)thermoGen.SummerWinterMode;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.SummerWinter)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.SummerWinter)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.ApplyBoost) != 0)
                     {
                         ushort value = thermoGen.BoostCountdown;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.BoostCountdownMinutes)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.BoostCountdownMinutes)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.RaiseTemp) != 0 ||
                         (changeFlags & e_CommandType.ReduceTemp) != 0)
@@ -308,50 +308,50 @@ namespace ZALRAVEL.Functions
                         // Only the manual setpoint for the current season is sent.
                         short value;
                         if (thermoGen.SummerModeIsOn)
-                            value = thermoGen.SetPointParam(e_SetpointLevel.ConstantCool);
-                        else value = thermoGen.SetPointParam(e_SetpointLevel.ConstantWarm);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.SetpointManual)), BitConverter.GetBytes(value));
+                            value = thermoGen.SetPointParam(e_SetpointLevel.CoolManual);
+                        else value = thermoGen.SetPointParam(e_SetpointLevel.WarmManual);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.SetpointManual)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.UpdateWeeklyAndSetpoint) != 0)
                     {
                         var scheduleWinter = thermoGen.WeeklyProgParam(e_SummerWinterMode.Winter).ScheduleToArray(device.DevId);
                         var scheduleWinterStr = Convert.ToBase64String(scheduleWinter);
                         Logger.VS("WinterSchedule[" + scheduleWinterStr + "]", scheduleWinter);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.ScheduleWeekWinter)), scheduleWinter);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.ScheduleWeekWinter)), scheduleWinter);
 
                         var scheduleSummer = thermoGen.WeeklyProgParam(e_SummerWinterMode.Summer).ScheduleToArray(device.DevId);
                         var scheduleSummerStr = Convert.ToBase64String(scheduleSummer);
                         Logger.VS("SummerSchedule[" + scheduleSummerStr + "]", scheduleSummer);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.ScheduleWeekSummer)), scheduleSummer);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.ScheduleWeekSummer)), scheduleSummer);
 
-                        short ecoWinter = thermoGen.SetPointParam(e_SetpointLevel.WinterEco);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.SetpointWarmRedux)), BitConverter.GetBytes(ecoWinter));
+                        short ecoWinter = thermoGen.SetPointParam(e_SetpointLevel.WarmEconomy);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.SetpointWarmRedux)), BitConverter.GetBytes(ecoWinter));
 
-                        short comfWinter = thermoGen.SetPointParam(e_SetpointLevel.WinterComf);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.SetpointWarmComfort)), BitConverter.GetBytes(comfWinter));
+                        short comfWinter = thermoGen.SetPointParam(e_SetpointLevel.WarmComfort);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.SetpointWarmComfort)), BitConverter.GetBytes(comfWinter));
 
-                        short ecoSummer = thermoGen.SetPointParam(e_SetpointLevel.SummerEco);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.SetpointCoolRedux)), BitConverter.GetBytes(ecoSummer));
+                        short ecoSummer = thermoGen.SetPointParam(e_SetpointLevel.CoolEconomy);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.SetpointCoolRedux)), BitConverter.GetBytes(ecoSummer));
 
-                        short comfSummer = thermoGen.SetPointParam(e_SetpointLevel.SummerComf);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.SetpointCoolComfort)), BitConverter.GetBytes(comfSummer));
+                        short comfSummer = thermoGen.SetPointParam(e_SetpointLevel.CoolComfort);
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.SetpointCoolComfort)), BitConverter.GetBytes(comfSummer));
                     }
                     if ((changeFlags & e_CommandType.ChangeDeviceWeekFirstDay) != 0)
                     {
                         ushort Value = (ushort)thermoGen.WeekFirstDay;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.ViewParams)), BitConverter.GetBytes(Value));
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.ViewParams)), BitConverter.GetBytes(Value));
                     }
                     if ((changeFlags & e_CommandType.ChangeLanguage) != 0)
                     {
                         ushort value = (ushort)thermoGen.Language;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.Language)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(ThermoParameters.Language)), BitConverter.GetBytes(value));
                     }
 
                     // Every packet carries the next command id after the device's own fields, sent
                     // as two bytes.
                     byte lastCommandId = thermoGen.LastCommandIdGetNext();
                     var lastCommandIdByte = BitConverter.GetBytes((short)lastCommandId);
-                    controls.Add(devId.GetControlsId(nameof(ThermostatProgGIW01MR.LastCommandIdParam)), lastCommandIdByte);
+                    controls.Add(devId.GetControlsId(nameof(ThermoParameters.LastCommandIdParam)), lastCommandIdByte);
                     Logger.V("Sending LAST_COMMAND_ID={LastCommandId}. Byte[]={Bytes}", lastCommandId, Utility.Stringify(lastCommandIdByte, null, false));
                 }
                 else if (device is ThermostatProgDTD thermoDtd)
@@ -364,7 +364,7 @@ namespace ZALRAVEL.Functions
                     {
                         ushort value = (ushort)(thermoDtd.IsOn ? 1 : 0);
                         value |= (ushort)(thermoDtd.FunctioningScheduled ? 256 : 0);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.OnOff)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.OnOff)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.SwitchOnOffDevice) != 0 || (changeFlags & e_CommandType.ChangeFunctioning) != 0 || (changeFlags & e_CommandType.ChangeManualMode) != 0 || (changeFlags & e_CommandType.ApplyBoost) != 0)
                     {
@@ -373,21 +373,21 @@ namespace ZALRAVEL.Functions
                         if (thermoDtd.IsOn && !thermoDtd.FunctioningScheduled && !thermoDtd.BoostMode)
                         {
                             ushort functioning;
-                            if (thermoDtd.ManualMode == e_ThermostatManualMode.Off)
+                            if (thermoDtd.ManualMode == e_ThermostatManualMode.ManualTemporary)
                                 functioning = 7;
                             else functioning = 6;
-                            controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.Functioning)), BitConverter.GetBytes(functioning));
+                            controls.Add(devId.GetControlsId(nameof(GGDTDParameters.Functioning)), BitConverter.GetBytes(functioning));
                         }
                     }
                     if ((changeFlags & e_CommandType.ChangeSummerWinterMode) != 0)
                     {
                         ushort value = (ushort)thermoDtd.SummerWinterMode;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.SummerWinter)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.SummerWinter)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.ApplyBoost) != 0)
                     {
                         ushort value = thermoDtd.BoostCountdown;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.BoostCountdownMinutes)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.BoostCountdownMinutes)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.RaiseTemp) != 0 ||
                         (changeFlags & e_CommandType.ReduceTemp) != 0)
@@ -396,13 +396,13 @@ namespace ZALRAVEL.Functions
                         string controlKey;
                         if (thermoDtd.SummerModeIsOn)
                         {
-                            value = thermoDtd.SetPointParam(e_SetpointLevel.ConstantCool);
-                            controlKey = nameof(ThermostatProgDTD.SetpointCoolManual);
+                            value = thermoDtd.SetPointParam(e_SetpointLevel.CoolManual);
+                            controlKey = nameof(GGDTDParameters.SetpointCoolManual);
                         }
                         else
                         {
-                            value = thermoDtd.SetPointParam(e_SetpointLevel.ConstantWarm);
-                            controlKey = nameof(ThermostatProgDTD.SetpointWarmManual);
+                            value = thermoDtd.SetPointParam(e_SetpointLevel.WarmManual);
+                            controlKey = nameof(GGDTDParameters.SetpointWarmManual);
                         }
                         controls.Add(devId.GetControlsId(controlKey), BitConverter.GetBytes(value));
                     }
@@ -411,24 +411,24 @@ namespace ZALRAVEL.Functions
                         var scheduleWinter = thermoDtd.WeeklyProgParam(e_SummerWinterMode.Winter).ScheduleToArray(device.DevId);
                         var scheduleWinterStr = Convert.ToBase64String(scheduleWinter);
                         Logger.VS("WinterSchedule[" + scheduleWinterStr + "]", scheduleWinter);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.ScheduleWeekWinter)), scheduleWinter);
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.ScheduleWeekWinter)), scheduleWinter);
 
                         var scheduleSummer = thermoDtd.WeeklyProgParam(e_SummerWinterMode.Summer).ScheduleToArray(device.DevId);
                         var scheduleSummerStr = Convert.ToBase64String(scheduleSummer);
                         Logger.VS("SummerSchedule[" + scheduleSummerStr + "]", scheduleSummer);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.ScheduleWeekSummer)), scheduleSummer);
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.ScheduleWeekSummer)), scheduleSummer);
 
-                        short ecoWinter = thermoDtd.SetPointParam(e_SetpointLevel.WinterEco);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.SetpointWarmRedux)), BitConverter.GetBytes(ecoWinter));
+                        short ecoWinter = thermoDtd.SetPointParam(e_SetpointLevel.WarmEconomy);
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.SetpointWarmRedux)), BitConverter.GetBytes(ecoWinter));
 
-                        short comfWinter = thermoDtd.SetPointParam(e_SetpointLevel.WinterComf);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.SetpointWarmComfort)), BitConverter.GetBytes(comfWinter));
+                        short comfWinter = thermoDtd.SetPointParam(e_SetpointLevel.WarmComfort);
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.SetpointWarmComfort)), BitConverter.GetBytes(comfWinter));
 
-                        short ecoSummer = thermoDtd.SetPointParam(e_SetpointLevel.SummerEco);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.SetpointCoolRedux)), BitConverter.GetBytes(ecoSummer));
+                        short ecoSummer = thermoDtd.SetPointParam(e_SetpointLevel.CoolEconomy);
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.SetpointCoolRedux)), BitConverter.GetBytes(ecoSummer));
 
-                        short comfSummer = thermoDtd.SetPointParam(e_SetpointLevel.SummerComf);
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.SetpointCoolComfort)), BitConverter.GetBytes(comfSummer));
+                        short comfSummer = thermoDtd.SetPointParam(e_SetpointLevel.CoolComfort);
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.SetpointCoolComfort)), BitConverter.GetBytes(comfSummer));
                     }
                     if ((changeFlags & e_CommandType.ChangeDeviceWeekFirstDay) != 0 ||
                         (changeFlags & e_CommandType.ChangeThermostatTempUnit) != 0 ||
@@ -440,14 +440,14 @@ namespace ZALRAVEL.Functions
                         // bytes are sent.
                         uint value = (uint)thermoDtd.WeekFirstDay;
                         value |= (thermoDtd.TemperatureUnit == e_TempUnit.Celsius) ? (ushort)0 : (ushort)8;
-                        value |= (thermoDtd.TimeFormat == e_TimeHourFormat.Time12) ? (ushort)0 : (ushort)16;
-                        value |= (thermoDtd.ManualMode == e_ThermostatManualMode.Off) ? (ushort)0 : (ushort)32;
-                        controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.ThermostatParams)), BitConverter.GetBytes(value));
+                        value |= (thermoDtd.TimeFormat == e_TimeHourFormat.Format_12h) ? (ushort)0 : (ushort)16;
+                        value |= (thermoDtd.ManualMode == e_ThermostatManualMode.ManualTemporary) ? (ushort)0 : (ushort)32;
+                        controls.Add(devId.GetControlsId(nameof(GGDTDParameters.ThermostatParams)), BitConverter.GetBytes(value));
                     }
 
                     byte lastCommandId = thermoDtd.LastCommandIdGetNext();
                     var lastCommandIdByte = BitConverter.GetBytes((short)lastCommandId);
-                    controls.Add(devId.GetControlsId(nameof(ThermostatProgDTD.LastCommandIdParam)), lastCommandIdByte);
+                    controls.Add(devId.GetControlsId(nameof(GGDTDParameters.LastCommandIdParam)), lastCommandIdByte);
                     Logger.V("Sending LAST_COMMAND_ID={LastCommandId}. Byte[]={Bytes}", lastCommandId, Utility.Stringify(lastCommandIdByte, null, false));
                 }
                 else if (device is SwitchProgGS001M switchGen)
@@ -457,21 +457,21 @@ namespace ZALRAVEL.Functions
                     if ((changeFlags & e_CommandType.SwitchOnOffDevice) != 0 || (changeFlags & e_CommandType.ChangeFunctioning) != 0)
                     {
                         ushort value = switchGen.ReleStatus;
-                        controls.Add(devId.GetControlsId(nameof(SwitchProgGS001M.Status)), BitConverter.GetBytes(value));
+                        controls.Add(devId.GetControlsId(nameof(SwitchReleParameters.Status)), BitConverter.GetBytes(value));
                     }
                     if ((changeFlags & e_CommandType.UpdateWeeklyAndSetpoint) != 0)
                     {
                         var schedule = switchGen.ReleSchedule;
                         var scheduleStr = Convert.ToBase64String(schedule);
                         Logger.VS("SWSchedule[" + scheduleStr + "]", schedule);
-                        controls.Add(devId.GetControlsId(nameof(SwitchProgGS001M.ScheduleRaw)), schedule);
+                        controls.Add(devId.GetControlsId(nameof(SwitchReleParameters.Schedule)), schedule);
                     }
                     if ((changeFlags & e_CommandType.ChangeDeviceTimeFormat) != 0 || (changeFlags & e_CommandType.ChangeDeviceWeekFirstDay) != 0)
                     {
                         ushort value = (ushort)switchGen.WeekFirstDay;
                         // Week first day in the low bits, 128 set unless the format is 12h.
-                        value |= switchGen.TimeFormat == e_TimeHourFormat.Time12 ? (ushort)0 : (ushort)128;
-                        controls.Add(devId.GetControlsId(nameof(SwitchProgGS001M.Parameters)), BitConverter.GetBytes(value));
+                        value |= switchGen.TimeFormat == e_TimeHourFormat.Format_12h ? (ushort)0 : (ushort)128;
+                        controls.Add(devId.GetControlsId(nameof(SwitchReleParameters.Parameters)), BitConverter.GetBytes(value));
                     }
 
                     // This key comes from the gateway type, not the switch's own type, and is
@@ -493,7 +493,7 @@ namespace ZALRAVEL.Functions
                     // The Beagle packet carries only the command id.
                     byte lastCommandId = beagleGen.LastCommandIdGetNext();
                     var lastCommandIdByte = BitConverter.GetBytes((short)lastCommandId);
-                    controls.Add(devId.GetControlsId(nameof(BeagleGDMBX1R.LastCommandIdParam)), lastCommandIdByte);
+                    controls.Add(devId.GetControlsId(nameof(BeagleParameters.LastCommandIdParam)), lastCommandIdByte);
                     Logger.V("Sending LAST_COMMAND_ID={LastCommandId}. Byte[]={Bytes}", lastCommandId, Utility.Stringify(lastCommandIdByte, null, false));
                 }
                 var deviceRes = ApiUtility.ToControl((byte)device.DevId, device.DevNum, controls, ref controlError);
@@ -508,10 +508,10 @@ namespace ZALRAVEL.Functions
             Dictionary<byte, byte[]> controls = new Dictionary<byte, byte[]>();
             switch (devId)
             {
-                case e_DevId.GIW01MR:
-                case e_DevId.GGA001MR:
-                case e_DevId.GMD001MR:
-                case e_DevId.GSM002MR:
+                case e_DevId.GIW01MR_CHRONO:
+                case e_DevId.GG0315_CONTROLLER:
+                case e_DevId.DTD_THERMO:
+                case e_DevId.GS001M_SWITCH:
                     {
                         // A wake-up packet holds only a command id of zero; other device types
                         // send an empty control set.
@@ -535,26 +535,39 @@ namespace ZALRAVEL.Functions
 
         public static e_ControlId GetChartTemperatureControlId(e_DevId devId)
         {
-            if (devId == e_DevId.GMD001MR)
-                return e_ControlId.GG_MEASURE_TEMPERATURE;
-            return e_ControlId.GIW01MR_AIR_TEMPERATURE;
+            if (devId == e_DevId.DTD_THERMO)
+                return e_ControlId.GG_Temperature;
+            return e_ControlId.Temperature;
         }
 
         public static e_ControlId GetChartSetpointControlId(e_DevId devId)
         {
-            if (devId == e_DevId.GMD001MR)
-                return e_ControlId.GG_SETPOINT_ACTIVE;
-            return e_ControlId.GIW01MR_SETPOINT_ACTIVE;
+            if (devId == e_DevId.DTD_THERMO)
+                return e_ControlId.GG_SetPointCurrent;
+            return e_ControlId.SetPointCurrent;
         }
 
         public static e_ControlId GetChartFlagControlId(e_DevId devId)
         {
-            if (devId == e_DevId.GMD001MR)
-                return e_ControlId.GG_OUTPUT_1_STATUS;
-            return e_ControlId.GIW01MR_OUTPUT;
+            if (devId == e_DevId.DTD_THERMO)
+                return e_ControlId.GG_Flags;
+            return e_ControlId.Flags;
         }
 
-        public static List<ChartSerieItem> ValuesToChartTempList(IOrderedEnumerable<KeyValuePair<uint, short>> temperatures, DateTime fromDateUtc, DateTime toDateUtc, ThermostatProg thermo) //questo è un array ordinbato on compare lambda expression
+        /// <summary>
+        /// The type of the end device that a gateway type drives (controller → thermostat, switch → relay).
+        /// </summary>
+        public static e_DevId GetDevFinalType(e_DevId devId)
+        {
+            switch (devId)
+            {
+                case e_DevId.GG0315_CONTROLLER: return e_DevId.DTD_THERMO;
+                case e_DevId.GS001M_SWITCH: return e_DevId.GS001M_RELE;
+                default: return devId;
+            }
+        }
+
+        public static List<ChartSerieItem> ValuesToChartTempList(this IOrderedEnumerable<KeyValuePair<uint, short>> temperatures, DateTime fromDateUtc, DateTime toDateUtc, ThermostatProg thermo) //questo è un array ordinbato on compare lambda expression
         {
             try
             {
@@ -581,7 +594,7 @@ namespace ZALRAVEL.Functions
             return new List<ChartSerieItem>();
         }
 
-        public static List<ChartSerieItem> ValuesToChartSetpointList(IOrderedEnumerable<KeyValuePair<uint, short>> setpoints, DateTime fromDateUtc, DateTime toDateUtc, ThermostatProg thermo) //questo è un array ordinbato on compare lambda expression
+        public static List<ChartSerieItem> ValuesToChartSetpointList(this IOrderedEnumerable<KeyValuePair<uint, short>> setpoints, DateTime fromDateUtc, DateTime toDateUtc, ThermostatProg thermo) //questo è un array ordinbato on compare lambda expression
         {
             try
             {
@@ -654,7 +667,7 @@ namespace ZALRAVEL.Functions
             return new List<ChartSerieItem>();
         }
 
-        public static List<ChartPieItem> ValuesToChartPieList(List<ChartSerieItem> boilerHistory, DateTime fromDateUtc, DateTime toDateUtc)
+        public static List<ChartPieItem> ValuesToChartPieList(this List<ChartSerieItem> boilerHistory, DateTime fromDateUtc, DateTime toDateUtc)
         {
             try
             {
@@ -701,7 +714,7 @@ namespace ZALRAVEL.Functions
             };
         }
 
-        public static List<ChartColumnItem> ValuesToChartPercList(List<ChartSerieItem> boilerHistory, DateTime fromDateUtc, DateTime toDateUtc, DeviceIot device = null)
+        public static List<ChartColumnItem> ValuesToChartPercList(this List<ChartSerieItem> boilerHistory, DateTime fromDateUtc, DateTime toDateUtc, DeviceIot device = null)
         {
             try
             {
@@ -751,7 +764,7 @@ namespace ZALRAVEL.Functions
             return new List<ChartColumnItem>();
         }
 
-        public static List<ChartSerieItem> BuildBoilerHistory(IOrderedEnumerable<KeyValuePair<uint, short>> flags, List<ChartSerieItem> setpoints, DateTime fromDateUtc, DateTime toDateUtc, ThermostatProg thermo)
+        public static List<ChartSerieItem> BuildBoilerHistory(this IOrderedEnumerable<KeyValuePair<uint, short>> flags, List<ChartSerieItem> setpoints, DateTime fromDateUtc, DateTime toDateUtc, ThermostatProg thermo)
         {
             try
             {
@@ -783,7 +796,7 @@ namespace ZALRAVEL.Functions
                         //sp is disconnection
                         //find onoff previous
                         var previous = boilerHist.FindLast(m => m.Timestamp < sp.Timestamp);
-                        short luckyValue = previous != null ? previous.Value : -1;
+                        short luckyValue = previous != null ? previous.Value : (short)-1;
 
                         //find next sp
                         var nextSp = i + 1 < setpoints.Count ? setpoints[i + 1] : null;
@@ -869,7 +882,7 @@ namespace ZALRAVEL.Functions
 
         public static bool DeviceIsNotConnected(e_GatewayPhase phase)
         {
-            return phase == e_GatewayPhase.Unknown || DeviceIsDisconnected(phase);
+            return phase == e_GatewayPhase.Unpair || DeviceIsDisconnected(phase);
         }
 
         public static bool DeviceIsDisconnected(e_GatewayPhase phase)
@@ -931,14 +944,14 @@ namespace ZALRAVEL.Functions
             }
             catch (Exception e)
             {
-                Logger.E("generic error" + e, method: "ScheduleToAbstractList");
+                Logger.E("generic error" + e, caller: "ScheduleToAbstractList");
             }
             return false;
         }
 
         public static string ProgrammModeToStr(e_DevId devId, byte program)
         {
-            if (devId == e_DevId.GIW01MR || devId == e_DevId.GMD001MR)
+            if (devId == e_DevId.GIW01MR_CHRONO || devId == e_DevId.DTD_THERMO)
             {
                 if (ApiUtility.SetpointLevelIsEconomy((e_SetpointLevel)program))
                     return LanguageManager.Instance[4054, false];
@@ -950,14 +963,14 @@ namespace ZALRAVEL.Functions
 
         public static Color GetModeColor(e_DevId devId, byte program)
         {
-            if (devId == e_DevId.GIW01MR || devId == e_DevId.GMD001MR)
+            if (devId == e_DevId.GIW01MR_CHRONO || devId == e_DevId.DTD_THERMO)
             {
                 if (ApiUtility.SetpointLevelIsEconomy((e_SetpointLevel)program))
                     return AppDictionary.TryGetResource<Color>("ThermoStateEconomy");
                 if (ApiUtility.SetpointLevelIsComfort((e_SetpointLevel)program))
                     return AppDictionary.TryGetResource<Color>("ThermoStateComfort");
             }
-            else if (devId == e_DevId.GS001M)
+            else if (devId == e_DevId.GS001M_RELE)
             {
                 if (ApiUtility.ApiDeviceIsOn((e_DevicePower)program))
                     return AppDictionary.TryGetResource<Color>("SwitchStateOn");
@@ -967,7 +980,7 @@ namespace ZALRAVEL.Functions
 
         public static string GetModeIcon(e_DevId devId, byte program)
         {
-            if (devId == e_DevId.GIW01MR || devId == e_DevId.GMD001MR)
+            if (devId == e_DevId.GIW01MR_CHRONO || devId == e_DevId.DTD_THERMO)
             {
                 if (ApiUtility.SetpointLevelIsEconomy((e_SetpointLevel)program))
                     return "economy_icon_white";
@@ -979,7 +992,7 @@ namespace ZALRAVEL.Functions
 
         public static string GetModeWhiteIcon(e_DevId devId, byte program)
         {
-            if (devId == e_DevId.GIW01MR || devId == e_DevId.GMD001MR)
+            if (devId == e_DevId.GIW01MR_CHRONO || devId == e_DevId.DTD_THERMO)
             {
                 if (ApiUtility.SetpointLevelIsEconomy((e_SetpointLevel)program))
                     return "economy_icon_white";
@@ -991,17 +1004,17 @@ namespace ZALRAVEL.Functions
 
         public static string LanguageToStr(e_DeviceLanguage language)
         {
-            if (language == e_DeviceLanguage.EN_EN)
+            if (language == e_DeviceLanguage.English)
                 return LanguageManager.Instance[4122, false];
-            if (language == e_DeviceLanguage.IT_IT)
+            if (language == e_DeviceLanguage.Italian)
                 return LanguageManager.Instance[4123, false];
-            if (language == e_DeviceLanguage.ES_ES)
+            if (language == e_DeviceLanguage.Spanish)
                 return LanguageManager.Instance[4171, false];
-            if (language == e_DeviceLanguage.LV_LV)
+            if (language == e_DeviceLanguage.Latvian)
                 return LanguageManager.Instance[4088, false];
-            if (language == e_DeviceLanguage.DA_DK)
+            if (language == e_DeviceLanguage.Danish)
                 return LanguageManager.Instance[4234, false];
-            if (language == e_DeviceLanguage.CS_CZ)
+            if (language == e_DeviceLanguage.Czech)
                 return LanguageManager.Instance[4197, false];
             return "";
         }
@@ -1009,31 +1022,31 @@ namespace ZALRAVEL.Functions
         public static e_DeviceLanguage StrToLanguage(string language)
         {
             if (language == LanguageManager.Instance[4122, false])
-                return e_DeviceLanguage.EN_EN;
+                return e_DeviceLanguage.English;
             if (language == LanguageManager.Instance[4123, false])
-                return e_DeviceLanguage.IT_IT;
+                return e_DeviceLanguage.Italian;
             if (language == LanguageManager.Instance[4171, false])
-                return e_DeviceLanguage.ES_ES;
+                return e_DeviceLanguage.Spanish;
             if (language == LanguageManager.Instance[4088, false])
-                return e_DeviceLanguage.LV_LV;
+                return e_DeviceLanguage.Latvian;
             if (language == LanguageManager.Instance[4234, false])
-                return e_DeviceLanguage.DA_DK;
+                return e_DeviceLanguage.Danish;
             if (language == LanguageManager.Instance[4197, false])
-                return e_DeviceLanguage.CS_CZ;
+                return e_DeviceLanguage.Czech;
             // Unknown text falls back to English, unlike the summer/winter parse, which throws.
-            return e_DeviceLanguage.EN_EN;
+            return e_DeviceLanguage.English;
         }
 
         public static List<string> LanguageListStr
         {
             get => new List<string>
             {
-                LanguageToStr(e_DeviceLanguage.EN_EN),
-                LanguageToStr(e_DeviceLanguage.IT_IT),
-                LanguageToStr(e_DeviceLanguage.ES_ES),
-                LanguageToStr(e_DeviceLanguage.LV_LV),
-                LanguageToStr(e_DeviceLanguage.DA_DK),
-                LanguageToStr(e_DeviceLanguage.CS_CZ),
+                LanguageToStr(e_DeviceLanguage.English),
+                LanguageToStr(e_DeviceLanguage.Italian),
+                LanguageToStr(e_DeviceLanguage.Spanish),
+                LanguageToStr(e_DeviceLanguage.Latvian),
+                LanguageToStr(e_DeviceLanguage.Danish),
+                LanguageToStr(e_DeviceLanguage.Czech),
             };
         }
 
@@ -1066,9 +1079,9 @@ namespace ZALRAVEL.Functions
 
         public static string ManualModeToStr(e_ThermostatManualMode manualMode)
         {
-            if (manualMode == e_ThermostatManualMode.Off)
+            if (manualMode == e_ThermostatManualMode.ManualTemporary)
                 return LanguageManager.Instance[4043, false];
-            if (manualMode == e_ThermostatManualMode.ConstantTemperature)
+            if (manualMode == e_ThermostatManualMode.ManualPermanent)
                 return LanguageManager.Instance[4042, false];
             return "";
         }
@@ -1076,16 +1089,16 @@ namespace ZALRAVEL.Functions
         public static e_ThermostatManualMode StrToManualMode(string manualMode)
         {
             if (manualMode == LanguageManager.Instance[4043, false])
-                return e_ThermostatManualMode.Off;
-            return e_ThermostatManualMode.ConstantTemperature;
+                return e_ThermostatManualMode.ManualTemporary;
+            return e_ThermostatManualMode.ManualPermanent;
         }
 
         public static List<string> ManualModeListStr
         {
             get => new List<string>
             {
-                ManualModeToStr(e_ThermostatManualMode.Off),
-                ManualModeToStr(e_ThermostatManualMode.ConstantTemperature),
+                ManualModeToStr(e_ThermostatManualMode.ManualTemporary),
+                ManualModeToStr(e_ThermostatManualMode.ManualPermanent),
             };
         }
 

@@ -13,7 +13,11 @@ namespace ZALRAVEL.Interfaces
         Connecting,
         Signing,
         Completed,
-        Error
+        Error,
+        /// <summary>
+        /// Scan refused: Bluetooth/GPS off or location permission missing.
+        /// </summary>
+        ERROR_POSITION
     }
 
     public enum e_BLEErrors : byte

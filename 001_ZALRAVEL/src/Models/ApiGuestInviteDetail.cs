@@ -105,7 +105,7 @@ namespace ZALRAVEL.Models
             if (byte.TryParse(type, out value))
                 return ApiUtility.GetDeviceCategoryName((e_DevId)value) + ": ";
             else
-                return ApiUtility.GetDeviceCategoryName(e_DevId.IR) + ": ";
+                return ApiUtility.GetDeviceCategoryName(e_DevId.Tbd0) + ": ";
         }
 
         /// <summary>

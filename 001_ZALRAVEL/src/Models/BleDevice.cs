@@ -36,7 +36,7 @@ namespace ZALRAVEL.Models
             Rssi = signal;
             GalreliaCloud = galreliaCloud;
             // Stays DealerUndefined unless the name matches one of the prefixes below.
-            Dealer = e_BleDealer.DealerUndefined;
+            Dealer = e_BleDealer.None;
 
             // Both branches test the same prefix list; the flag only selects which dealer a match
             // records, and a warning is logged either way.
@@ -52,7 +52,7 @@ namespace ZALRAVEL.Models
                     bleName.ToUpperInvariant().StartsWith("SwitchON".ToUpperInvariant()))
                 {
                     Logger.W("BleDevice writing dealer jalnetro, blename=" + bleName);
-                    Dealer = e_BleDealer.DealerJalnetro;
+                    Dealer = e_BleDealer.Jalnetro;
                 }
                 else
                     Logger.W("BleDevice not writing dealer jalnetro, blename=" + bleName);
@@ -67,7 +67,7 @@ namespace ZALRAVEL.Models
                     bleName.ToUpperInvariant().StartsWith("SwitchON".ToUpperInvariant()))
                 {
                     Logger.W("BleDevice writing dealer galrelia, blename=" + bleName);
-                    Dealer = e_BleDealer.DealerGalreliaValtevan;
+                    Dealer = e_BleDealer.Galrelia;
                 }
                 else
                     Logger.W("BleDevice not writing dealer galrelia, blename=" + bleName);

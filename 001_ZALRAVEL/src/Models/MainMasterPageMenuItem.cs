@@ -28,7 +28,7 @@ namespace ZALRAVEL.Models
         /// <summary>
         /// Description is left empty for command-driven entries.
         /// </summary>
-        public MainMasterPageMenuItem(int id, string title, ICommand command, string icon) : this(id, title, "")
+        public MainMasterPageMenuItem(int id, string title, ICommand command, string icon = null) : this(id, title, "")
         {
             Icon = icon;
             Command = command;

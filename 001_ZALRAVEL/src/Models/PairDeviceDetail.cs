@@ -8,7 +8,7 @@ namespace ZALRAVEL.Models
         /// <summary>
         /// AddDevice always forces the ADD trigger, overriding any trigger passed in.
         /// </summary>
-        public PairDeviceDetail(e_PairOperation operation, string? home = null, string? mac = null, e_BleTrigger trigger = e_BleTrigger.GASW_BLE_PAIR_NO_TRIGG)
+        public PairDeviceDetail(e_PairOperation operation, string? home = null, string? mac = null, e_BleTrigger trigger = e_BleTrigger.None)
         {
             Operation = operation;
             Home = home;
@@ -18,7 +18,7 @@ namespace ZALRAVEL.Models
             // setter.
             Device = new PairDevice(0);
             if (Operation == e_PairOperation.AddDevice)
-                Trigger = e_BleTrigger.GASW_BLE_PAIR_ADD_TRIGG;
+                Trigger = e_BleTrigger.WifiStart;
         }
 
         public e_PairOperation Operation { get; }

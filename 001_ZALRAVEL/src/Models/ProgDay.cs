@@ -142,10 +142,10 @@ namespace ZALRAVEL.Models
         {
             byte hourProg;
 
-            byte q0 = GetThermostatProgToByte(hour, e_TimeSlot.Quarter0);
-            byte q1 = GetThermostatProgToByte(hour, e_TimeSlot.Quarter1);
-            byte q2 = GetThermostatProgToByte(hour, e_TimeSlot.Quarter2);
-            byte q3 = GetThermostatProgToByte(hour, e_TimeSlot.Quarter3);
+            byte q0 = GetThermostatProgToByte(hour, e_TimeSlot.HOUR_1stQUARTER);
+            byte q1 = GetThermostatProgToByte(hour, e_TimeSlot.HOUR_2ndQUARTER);
+            byte q2 = GetThermostatProgToByte(hour, e_TimeSlot.HOUR_3rdQUARTER);
+            byte q3 = GetThermostatProgToByte(hour, e_TimeSlot.HOUR_4thQUARTER);
 
             // Each quarter's value is expected in its own bit position, so OR merges them without
             // overlap.
@@ -158,15 +158,15 @@ namespace ZALRAVEL.Models
         {
             byte hourProg;
 
-            byte q0_0 = GetSwitchProgToByte(bihour, e_TimeSlot.Quarter0);
-            byte q0_1 = GetSwitchProgToByte(bihour, e_TimeSlot.Quarter1);
-            byte q0_2 = GetSwitchProgToByte(bihour, e_TimeSlot.Quarter2);
-            byte q0_3 = GetSwitchProgToByte(bihour, e_TimeSlot.Quarter3);
+            byte q0_0 = GetSwitchProgToByte(bihour, e_TimeSlot.HOUR_1stQUARTER);
+            byte q0_1 = GetSwitchProgToByte(bihour, e_TimeSlot.HOUR_2ndQUARTER);
+            byte q0_2 = GetSwitchProgToByte(bihour, e_TimeSlot.HOUR_3rdQUARTER);
+            byte q0_3 = GetSwitchProgToByte(bihour, e_TimeSlot.HOUR_4thQUARTER);
 
-            byte q1_0 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.Quarter0);
-            byte q1_1 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.Quarter1);
-            byte q1_2 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.Quarter2);
-            byte q1_3 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.Quarter3);
+            byte q1_0 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.HOUR_1stQUARTER);
+            byte q1_1 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.HOUR_2ndQUARTER);
+            byte q1_2 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.HOUR_3rdQUARTER);
+            byte q1_3 = GetSwitchProgToByte(bihour + 1, e_TimeSlot.HOUR_4thQUARTER);
 
             // Eight quarters share one byte, so each gets a single bit whose position depends on
             // hour parity and quarter.

@@ -94,7 +94,7 @@ namespace ZALRAVEL.Models
         /// Details show only when the block covers at least 8 slots, and never for a defrost level
         /// on a heat pump.
         /// </summary>
-        public bool DetailsVisibled { get => (IotUtility.GetDevFinalType(_DevId) != e_DevId.Dev_Hp || !ApiUtility.SetpointLevelIsDefrost((e_SetpointLevel)_Program)) && !(EndSlotIndex - StartSlotIndex + 1 < 8); }
+        public bool DetailsVisibled { get => (IotUtility.GetDevFinalType(_DevId) != e_DevId.Tbd0 || !ApiUtility.SetpointLevelIsDefrost((e_SetpointLevel)_Program)) && !(EndSlotIndex - StartSlotIndex + 1 < 8); }
 
         public string SlotDetails { get; set; }
     }

@@ -1,5 +1,4 @@
 using ApiService.Customers;
-using ApiService.Pages.Messages;
 using ApiService.Utility;
 using ZALRAVEL.DataModels;
 using Microsoft.AppCenter.Crashes;
@@ -66,9 +65,9 @@ namespace ZALRAVEL.Models
                 byte[] scheduling168 = thermo.WeeklyProg.ScheduleToArray(device.DevId);
                 // Each setpoint is read from the summer or winter parameter set, picked by the
                 // thermostat's current summer mode.
-                short economy = thermo.SummerModeIsOn ? thermo.SetPointParam(e_SetpointLevel.BoilerTempSummerEconomyIndex) : thermo.SetPointParam(e_SetpointLevel.BoilerTempWinterEconomyIndex);
-                short middle = thermo.SummerModeIsOn ? thermo.SetPointParam(e_SetpointLevel.BoilerTempSummerMiddleIndex) : thermo.SetPointParam(e_SetpointLevel.BoilerTempWinterMiddleIndex);
-                short comfort = thermo.SummerModeIsOn ? thermo.SetPointParam(e_SetpointLevel.BoilerTempSummerComfortIndex) : thermo.SetPointParam(e_SetpointLevel.BoilerTempWinterComfortIndex);
+                short economy = thermo.SummerModeIsOn ? thermo.SetPointParam(e_SetpointLevel.CoolEconomy) : thermo.SetPointParam(e_SetpointLevel.WarmEconomy);
+                short middle = thermo.SummerModeIsOn ? thermo.SetPointParam(e_SetpointLevel.CoolMiddle) : thermo.SetPointParam(e_SetpointLevel.WarmMiddle);
+                short comfort = thermo.SummerModeIsOn ? thermo.SetPointParam(e_SetpointLevel.CoolComfort) : thermo.SetPointParam(e_SetpointLevel.WarmComfort);
 
                 return new ProgWeek(device, scheduling168, thermo.SummerModeIsOn, economy, middle, comfort);
             }

@@ -1,5 +1,4 @@
 using ZALRAVEL.Controls.Pages;
-using ZALRAVEL.ViewModels.Main;
 using MvvmCross.Forms.Presenters.Attributes;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,7 +1,6 @@
 using ZALRAVEL.Controls.Pages;
 using ZALRAVEL.ViewModels;
 using MvvmCross.Forms.Presenters.Attributes;
-using Syncfusion.ListView.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -14,6 +13,7 @@ namespace ZALRAVEL.Pages
         {
             // Builds the XAML layout; x:Name fields like PickerSource stay null until this runs.
             InitializeComponent();
+            BindableLayout.SetItemTemplate(BoilerUseList, CreateValueItemTemplate());
         }
     }
 }

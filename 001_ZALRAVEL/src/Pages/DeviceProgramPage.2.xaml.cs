@@ -1,16 +1,6 @@
-using ZALRAVEL.Comparers;
-using ZALRAVEL.Components;
 using ZALRAVEL.Controls.Pages;
-using ZALRAVEL.Controls.Popups;
-using ZALRAVEL.Popup;
 using MvvmCross.Forms.Presenters.Attributes;
 using MvvmCross.ViewModels;
-using SW.Presentation.Components;
-using SW.Presentation.Models;
-using SW.Primitives.DeviceProgram.RequestModel;
-using Syncfusion.SfComboBox.XForms;
-using Syncfusion.SfListView.XForms;
-using Syncfusion.SfPopupLayout.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

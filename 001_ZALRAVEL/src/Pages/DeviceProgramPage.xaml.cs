@@ -1,6 +1,5 @@
 using System.Linq;
 using ZALRAVEL.Controls.Pages;
-using ZALRAVEL.DataServices;
 using ZALRAVEL.Functions.Behaviors;
 using ZALRAVEL.ViewModels;
 using MvvmCross.Forms.Presenters.Attributes;

@@ -3,12 +3,15 @@ using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using SKPaintSurfaceEventArgs = SkiaSharp.Views.Forms.SKPaintSurfaceEventArgs;
 using MvvmCross.Forms.Presenters.Attributes;
+using ZALRAVEL.ViewModels;
 
 namespace ZALRAVEL.Pages
 {
     [MvxMasterDetailPagePresentation(position: MasterDetailPosition.Detail)]
     public partial class DeviceScheduleWeekPage : BaseContentPage
     {
+        private ContentView ScheduleContentView;
+
         public DeviceScheduleWeekPage()
         {
             // The bar is hidden before the content is built, so it never appears over this detail

@@ -7,16 +7,7 @@ namespace ZALRAVEL.Pages
     [MvvmCross.Forms.Presenters.Attributes.MvxMasterDetailPagePresentation(MasterDetailPosition.Detail)]
     public partial class DeviceScheduleWeekPage : ZALRAVEL.Controls.Pages.BaseContentPage
     {
-        /// <summary>
-        /// Page resources take precedence; a key missing from both dictionaries throws from the
-        /// application lookup.
-        /// </summary>
-        private object FindStaticResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-                return value;
-            return Application.Current.Resources[key];
-        }
+        private object LoadDailyScheduleDataTemplate() => CreateDayScheduleCell();
 
         private ViewCell CreateDayScheduleCell()
         {

@@ -1,20 +1,14 @@
-using ZALRAVEL.Controls.Collection;
-using ZALRAVEL.Controls.Extensions;
 using ZALRAVEL.Controls.Pages;
-using ZALRAVEL.Selector;
-using ZALRAVEL.ViewModels.Masters;
 using MvvmCross.Forms.Presenters.Attributes;
-using SkiaSharp;
-using Syncfusion.SfPicker.XForms;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
-using Xamarin.Forms.Xaml;
 
 namespace ZALRAVEL.Pages
 {
     [MvxMasterDetailPagePresentation(Position = MasterDetailPosition.Detail)]
     public partial class DeviceScheduleWeekPage : BaseContentPage
     {
+        private object CreateScheduleAbstractItem() => CreateSlotTemplate().CreateContent();
+
         private static DataTemplate CreateSlotTemplate()
         {
             // The factory runs once per item, so each slot gets its own BoxView.

@@ -11,32 +11,6 @@ namespace ZALRAVEL.Pages
     [MvxMasterDetailPagePresentation(MasterDetailPosition.Detail)]
     public partial class DeviceScheduleWeekPage : BaseContentPage
     {
-        public DeviceScheduleWeekPage()
-        {
-            InitializeComponent();
-        }
-
-
-        void OnCanvasViewEllipseSurface(object sender, SKPaintSurfaceEventArgs args)
-        {
-            SKImageInfo info = args.Info;
-            SKSurface surface = args.Surface;
-            SKCanvas canvas = surface.Canvas;
-
-            canvas.Clear();
-
-            SKPaint ellipsePaint = new SKPaint
-            {
-                Style = SKPaintStyle.Fill,
-                Color = AppDictionary.TryGetResource<Xamarin.Forms.Color>("AppMain100Color").ToSKColor(),
-                IsAntialias = true
-            };
-
-            // Centre sits on the top edge, so only the lower half shows as a curve. A radius of
-            // 0.6 × width overhangs both sides: width 400 spans -40 to 440.
-            canvas.DrawOval(info.Width / 2, 0, info.Width * 0.6f, info.Height, ellipsePaint);
-        }
-
         void PopupOnCanvasViewEllipseSurface(object sender, SKPaintSurfaceEventArgs args)
         {
             SKImageInfo info = args.Info;

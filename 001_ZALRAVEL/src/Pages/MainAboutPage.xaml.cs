@@ -1,5 +1,4 @@
 using ZALRAVEL.Controls.Pages;
-using MvvmCross.Commands;
 using MvvmCross.Forms.Presenters.Attributes;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -9,6 +9,8 @@ namespace ZALRAVEL.Pages
     {
         private sealed partial class AddDeviceTemplate
         {
+            internal object[] parentValues;
+
             /// <summary>
             /// Builds the add-device tile: an outer grid with the shared square and name rows,
             /// holding an inner 4x3 star grid with the picture and caption.

@@ -5,6 +5,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using ZALRAVEL.Controls.Pages;
+using ZALRAVEL.DataModels;
 using ZALRAVEL.Resources;
 
 namespace ZALRAVEL.Pages
@@ -16,6 +17,22 @@ namespace ZALRAVEL.Pages
 		public MainDetailPage()
         {
 			InitializeComponent();
+			HomeDevicesView.ItemTemplate = new DeviceTileSelector
+			{
+				DeviceTile = new DataTemplate(LoadDataTemplate),
+				AddDeviceTile = new DataTemplate(new AddDeviceTemplate { parentValues = new object[] { this } }.LoadDataTemplate)
+			};
+		}
+
+		/// <summary>
+		/// The "+" item of a home gets the add-device tile, every device the dashboard tile.
+		/// </summary>
+		private sealed class DeviceTileSelector : DataTemplateSelector
+		{
+			internal DataTemplate DeviceTile;
+			internal DataTemplate AddDeviceTile;
+
+			protected override DataTemplate OnSelectTemplate(object item, BindableObject container) => item is AddDeviceIot ? AddDeviceTile : DeviceTile;
 		}
 
 		private void OnCanvasViewEllipseSurface(object sender, SKPaintSurfaceEventArgs args)

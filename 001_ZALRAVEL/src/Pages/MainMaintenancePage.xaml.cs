@@ -1,5 +1,4 @@
 using ZALRAVEL.Controls.Pages;
-using ZALRAVEL.ViewModels.Pages;
 using MvvmCross.Forms.Presenters.Attributes;
 using Xamarin.Forms.Xaml;
 

@@ -1,5 +1,4 @@
 using MvvmCross.Forms.Presenters.Attributes;
-using MvvmCross.Forms.Presenters.Collections;
 using ZALRAVEL.Controls.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -5,10 +5,8 @@ using Xamarin.Forms.Xaml;
 
 using ApiService;
 using MITEVEX.Lang;
-using MITEVEX.Utility.Extensions;
 
 using ZALRAVEL.Resources;
-using ZALRAVEL.Helpers;
 using MvvmCross.Forms.Presenters.Attributes;
 
 namespace ZALRAVEL.Pages

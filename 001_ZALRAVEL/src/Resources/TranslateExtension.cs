@@ -44,4 +44,12 @@ namespace ZALRAVEL.Resources
             return translation;
         }
     }
+
+    /// <summary>
+    /// Extension form of TranslateExtension.ToDealer, as in 4161.ToDealer(text).
+    /// </summary>
+    static class TranslateExtensions
+    {
+        public static string ToDealer(this int id, string translation) => TranslateExtension.ToDealer(id, translation);
+    }
 }

@@ -86,7 +86,7 @@ namespace ZALRAVEL.Services
                     if (byte.TryParse(message.Id, out byte idFCM))
                     {
                         e_NotificationId id = (e_NotificationId)idFCM;
-                        if (id == e_NotificationId.invite)
+                        if (id == e_NotificationId.SentInvite)
                         {
                             // Navigation happens only for a signed-in user with pending
                             // invitations; otherwise the notice is just logged.

@@ -562,7 +562,7 @@ namespace ZALRAVEL.Services
                                 termoCurrent.RefreshGatewayActiveDevices(termoFresh.GatewayActiveDevices);
                                 termoCurrent.RefreshThermoData(termoFresh.FunctioningScheduled, termoFresh.ManualMode, termoFresh.SummerWinterMode, termoFresh.BoostCountdown, termoFresh.DefrostIsOn, termoFresh.Language, termoFresh.TemperatureUnit);
                                 termoCurrent.RefreshWeeklyProg(termoFresh.WeeklyProg);
-                                termoCurrent.RefreshParamSetpoints(termoFresh.SetPointParam(e_SetpointLevel.SpDay), termoFresh.SetPointParam(e_SetpointLevel.SpEco), termoFresh.SetPointParam(e_SetpointLevel.SpStandby), termoFresh.SetPointParam(e_SetpointLevel.SpAntifrost), termoFresh.SetPointParam(e_SetpointLevel.ProgSet1), termoFresh.SetPointParam(e_SetpointLevel.ProgSet2), termoFresh.SetPointParam(e_SetpointLevel.ProgSet3), termoFresh.SetPointParam(e_SetpointLevel.ProgSet4), termoFresh.SetPointParam(e_SetpointLevel.SpInAdvanceOffset));
+                                termoCurrent.RefreshParamSetpoints(termoFresh.SetPointParam(e_SetpointLevel.WarmDefrost), termoFresh.SetPointParam(e_SetpointLevel.WarmEconomy), termoFresh.SetPointParam(e_SetpointLevel.WarmMiddle), termoFresh.SetPointParam(e_SetpointLevel.WarmComfort), termoFresh.SetPointParam(e_SetpointLevel.CoolEconomy), termoFresh.SetPointParam(e_SetpointLevel.CoolMiddle), termoFresh.SetPointParam(e_SetpointLevel.CoolComfort), termoFresh.SetPointParam(e_SetpointLevel.WarmManual), termoFresh.SetPointParam(e_SetpointLevel.CoolManual));
                                 SESS_D($"MSG Refreshed parameters from fresh device={termoCurrent.DMAC} into current device={termoCurrent}");
                             }
 

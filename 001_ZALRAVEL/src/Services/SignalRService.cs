@@ -288,7 +288,7 @@ namespace ZALRAVEL.Services
                     switch (type)
                     {
                         //--- guest -----------------------------------------------------------------------
-                        case e_IotMessageType.GuestShareInvite:
+                        case e_IotMessageType.ApiGuestInviteSent:
                             // an invitation was created
                             {
                                 ApiGuestInvite invite = MITEVEX.Utility.Core.Utility.BsonDeserialize<ApiGuestInvite>(data.Message);
@@ -313,7 +313,7 @@ namespace ZALRAVEL.Services
                                 invite = null;
                             }
                             break;
-                        case e_IotMessageType.GuestUnshareInvite:
+                        case e_IotMessageType.ApiGuestInviteAccepted:
                             // an invitation was accepted or refused, or deleted by den
                             {
                                 ApiGuestInvite invite = MITEVEX.Utility.Core.Utility.BsonDeserialize<ApiGuestInvite>(data.Message);
@@ -344,7 +344,7 @@ namespace ZALRAVEL.Services
                             }
                             break;
                         //--- associate and dissociate ------------------------------------------------
-                        case e_IotMessageType.AssociateGatewayOrDevice:
+                        case e_IotMessageType.ApiDeviceAssociate:
                             // an accessory has been associate to den
                             {
                                 ApiGateway apiDevice = MITEVEX.Utility.Core.Utility.BsonDeserialize<ApiGateway>(data.Message);
@@ -470,7 +470,7 @@ namespace ZALRAVEL.Services
                                 }
                             }
                             break;
-                        case e_IotMessageType.DissociateGatewayOrDevice:
+                        case e_IotMessageType.ApiDeviceDelete:
                             // an accessory has been dissociated from den
                             {
                                 ApiGateway apiDevice = MITEVEX.Utility.Core.Utility.BsonDeserialize<ApiGateway>(data.Message);
@@ -534,7 +534,7 @@ namespace ZALRAVEL.Services
                                 }
                             }
                             break;
-                        case e_IotMessageType.EditGatewayOrDevice:
+                        case e_IotMessageType.ApiDeviceEdit:
                             // an accessory has been edited from den
                             {
                                 ApiGateway apiDevice = MITEVEX.Utility.Core.Utility.BsonDeserialize<ApiGateway>(data.Message);
@@ -579,7 +579,7 @@ namespace ZALRAVEL.Services
                             }
                             break;
                         //--- measures and parameters -------------------------------------------------
-                        case e_IotMessageType.Measures:
+                        case e_IotMessageType.DeviceMeasures:
                             {
                                 ZALRAVEL.DataModels.Gateway gateway = sessionService.Gateways
                                     .Where(g => g.Mac == data.Mac && g.Devices != null && g.Devices.Count > 0)
@@ -596,7 +596,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // GIW01MR measures
                                         //
-                                        case e_DevId.GIW01MR:
+                                        case e_DevId.GIW01MR_CHRONO:
                                             // Only the first 12 bytes are parsed, so a longer
                                             // payload has its extra bytes ignored. A shorter one
                                             // is rejected with a warning.
@@ -609,7 +609,7 @@ namespace ZALRAVEL.Services
 
                                                 ZALRAVEL.DataModels.DeviceIot deviceThermo = gateway
                                                     .Devices
-                                                    .FirstOrDefault(d => d.DevId == message[0] && d.DevNum == message[1]);
+                                                    .FirstOrDefault(d => (byte)d.DevId == message[0] && d.DevNum == message[1]);
                                                 if (deviceThermo != null && deviceThermo is ZALRAVEL.DataModels.ThermostatProgGIW01MR thermo)
                                                 {
                                                     // Only strictly newer timestamps are applied, so a
@@ -640,7 +640,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // DTD measures
                                         //
-                                        case e_DevId.GGDTD:
+                                        case e_DevId.DTD_THERMO:
                                             {
                                                 List<byte[]> rawMeasuresList = new List<byte[]>();
                                                 int i = 0;
@@ -658,7 +658,7 @@ namespace ZALRAVEL.Services
                                                 foreach (byte[] rawMeasure in rawMeasuresList)
                                                 {
                                                     GGDTDMeasures receivedMeasures = MITEVEX.Utility.Core.Utility.FromRawByte<GGDTDMeasures>(rawMeasure);
-                                                    ZALRAVEL.DataModels.DeviceIot deviceThermo = gateway.Devices.FirstOrDefault(d => d.DevId == rawMeasure[0] && d.DevNum == rawMeasure[1]);
+                                                    ZALRAVEL.DataModels.DeviceIot deviceThermo = gateway.Devices.FirstOrDefault(d => (byte)d.DevId == rawMeasure[0] && d.DevNum == rawMeasure[1]);
                                                     if (deviceThermo != null && deviceThermo is ZALRAVEL.DataModels.ThermostatProgDTD thermo)
                                                     {
                                                         if (receivedMeasures.Timestamp > thermo.TimestampLastRefreshedMeasures)
@@ -688,7 +688,7 @@ namespace ZALRAVEL.Services
                                 }
                             }
                             break;
-                        case e_IotMessageType.Parameters:
+                        case e_IotMessageType.DeviceParameters:
                             {
                                 ZALRAVEL.DataModels.Gateway gateway = sessionService.Gateways
                                     .Where(g => g.Mac == data.Mac && g.Devices != null && g.Devices.Count > 0)
@@ -707,7 +707,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // GIW01MR parameters
                                         //
-                                        case e_DevId.GIW01MR:
+                                        case e_DevId.GIW01MR_CHRONO:
                                             if (data.Message.Length >= 400)
                                             {
                                                 // message length must be >= 400 of ThermoParameters, else do nothing
@@ -717,7 +717,7 @@ namespace ZALRAVEL.Services
 
                                                 ZALRAVEL.DataModels.DeviceIot deviceThermo = gateway
                                                     .Devices
-                                                    .FirstOrDefault(d => d.DevId == message[0] && d.DevNum == message[1]);
+                                                    .FirstOrDefault(d => (byte)d.DevId == message[0] && d.DevNum == message[1]);
                                                 if (deviceThermo != null && deviceThermo is ZALRAVEL.DataModels.ThermostatProgGIW01MR thermo)
                                                 {
                                                     if (receivedParams.Timestamp > thermo.TimestampLastRefreshedParameters)
@@ -756,7 +756,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // GS001M main+reles parameters
                                         //
-                                        case e_DevId.GS001M:
+                                        case e_DevId.GS001M_RELE:
                                             // The frame is an 18-byte main block followed by two
                                             // 94-byte relay blocks, so 18 + 94 + 94 = 206. Each
                                             // relay block starts with its own DevId and DevNum.
@@ -777,7 +777,7 @@ namespace ZALRAVEL.Services
                                                 foreach (byte[] rawReleParams in rawReleParamsList)
                                                 {
                                                     SwitchReleParameters switchReleParams = MITEVEX.Utility.Core.Utility.FromRawByte<SwitchReleParameters>(rawReleParams);
-                                                    ZALRAVEL.DataModels.DeviceIot deviceSwitch = gateway.Devices.FirstOrDefault(d => d.DevId == rawReleParams[0] && d.DevNum == rawReleParams[1]);
+                                                    ZALRAVEL.DataModels.DeviceIot deviceSwitch = gateway.Devices.FirstOrDefault(d => (byte)d.DevId == rawReleParams[0] && d.DevNum == rawReleParams[1]);
                                                     if (deviceSwitch != null && deviceSwitch is ZALRAVEL.DataModels.SwitchProgGS001M swtch)
                                                     {
                                                         bool parametersRefreshed = false;
@@ -825,7 +825,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // GG main parameters
                                         //
-                                        case e_DevId.GATEWAY:
+                                        case e_DevId.GG0315_CONTROLLER:
                                             if (data.Message.Length >= 30)
                                             {
                                                 // message length must be >= 30 of GGMainParameters, else do nothing
@@ -864,7 +864,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // DTD parameters
                                         //
-                                        case e_DevId.GGDTD:
+                                        case e_DevId.DTD_THERMO:
                                             if (data.Message.Length >= 374)
                                             {
                                                 // message length must be >= 374 of ConfigurationParameters_Format, else do nothing
@@ -873,7 +873,7 @@ namespace ZALRAVEL.Services
                                                 GGDTDParameters receivedParams = MITEVEX.Utility.Core.Utility.FromRawByte<GGDTDParameters>(dtd);
                                                 ZALRAVEL.DataModels.DeviceIot deviceThermo = gateway
                                                     .Devices
-                                                    .FirstOrDefault(d => d.DevId == dtd[0] && d.DevNum == dtd[1]);
+                                                    .FirstOrDefault(d => (byte)d.DevId == dtd[0] && d.DevNum == dtd[1]);
                                                 if (deviceThermo != null && deviceThermo is ZALRAVEL.DataModels.ThermostatProgDTD thermo)
                                                 {
                                                     if (receivedParams.Timestamp > thermo.TimestampLastRefreshedParameters)
@@ -883,7 +883,7 @@ namespace ZALRAVEL.Services
                                                         thermo.RefreshDeviceData(receivedParams.TimeFormat, receivedParams.WeekFirstDay, null, null, receivedParams.FwThermVersion);
                                                         // This profile has no language field, so NOT_READ is
                                                         // passed.
-                                                        thermo.RefreshThermoData(receivedParams.ScheduleIsOn, receivedParams.ManualModePreference, receivedParams.SummerWinterMode, receivedParams.BoostCountdownMinutes, receivedParams.DefrostIsOn, e_DeviceLanguage.NOT_READ, receivedParams.TemperatureUnit);
+                                                        thermo.RefreshThermoData(receivedParams.ScheduleIsOn, receivedParams.ManualModePreference, receivedParams.SummerWinterMode, receivedParams.BoostCountdownMinutes, receivedParams.DefrostIsOn, e_DeviceLanguage.NotRead, receivedParams.TemperatureUnit);
                                                         thermo.RefreshWeeklyProg(receivedParams.ScheduleWeekSummer, receivedParams.ScheduleWeekWinter,
                                                             receivedParams.SetpointCoolRedux, 0, receivedParams.SetpointCoolComfort,
                                                             receivedParams.SetpointWarmRedux, 0, receivedParams.SetpointWarmComfort);
@@ -910,7 +910,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // beagles parameters
                                         //
-                                        case e_DevId.BEAGLE_GD_MBX_1R:
+                                        case e_DevId.GDMBX1R:
                                             // Only the first 26 bytes are parsed.
                                             if (data.Message.Length >= 26)
                                             {
@@ -920,7 +920,7 @@ namespace ZALRAVEL.Services
                                                 BeagleParameters receivedParams = MITEVEX.Utility.Core.Utility.FromRawByte<BeagleParameters>(messagge);
                                                 ZALRAVEL.DataModels.DeviceIot deviceBeagle = gateway
                                                     .Devices
-                                                    .FirstOrDefault(d => d.DevId == messagge[0] && d.DevNum == messagge[1]);
+                                                    .FirstOrDefault(d => (byte)d.DevId == messagge[0] && d.DevNum == messagge[1]);
                                                 if (deviceBeagle != null && deviceBeagle is ZALRAVEL.DataModels.BeagleGDMBX1R beagle)
                                                 {
                                                     if (receivedParams.Timestamp > beagle.TimestampLastRefreshedParameters)

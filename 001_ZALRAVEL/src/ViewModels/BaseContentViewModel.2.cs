@@ -11,7 +11,6 @@ using ZALRAVEL.Interfaces;
 using ZALRAVEL.Models;
 using ZALRAVEL.Resources;
 using ZALRAVEL.Services;
-using ZALRAVEL.Services.Api;
 using MvvmCross;
 using MvvmCross.Logging;
 using MvvmCross.Navigation;

@@ -4,13 +4,10 @@ using ApiService.Utility;
 using ZALRAVEL.DataModels;
 using ZALRAVEL.Functions;
 using ZALRAVEL.Functions.Messages;
-using ZALRAVEL.Functions.Services;
 using ZALRAVEL.Models;
 using ZALRAVEL.Interfaces;
 using ZALRAVEL.Resources;
 using ZALRAVEL.Services;
-using ZALRAVEL.Widgets;
-using MvvmCross.Commands;
 using MvvmCross.Logging;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
@@ -293,11 +290,11 @@ namespace ZALRAVEL.ViewModels
 
                 // A null response counts as a system failure through the null-conditional call, so
                 // guest is non-null in the branches below it.
-                if (ApiUtility.GetCallResult(guest?.result) == e_Result.FAIL_SYSTEM)
+                if (ApiUtility.GetCallResult(guest?.result) == e_Result.Generic)
                 {
                     throw new Exception(LanguageManager.Instance[IDs.ID_4004_SHARED]);
                 }
-                else if (ApiUtility.GetCallResult(guest.result) == e_Result.FAIL_API_CALL)
+                else if (ApiUtility.GetCallResult(guest.result) == e_Result.Error)
                 {
                     // Known invitation errors get their own message and close the popup; any other
                     // API error is only logged, and the popup still closes below.

@@ -44,9 +44,9 @@ namespace ZALRAVEL.ViewModels
                 // Unknown device types return null, so the view shows no icon rather than failing.
                 switch (_PairDeviceDetail.Device.DevId)
                 {
-                    case e_DevId.BEAGLE: return "giw01mr_black_icon";
-                    case e_DevId.BEACON_GD: return "gs001m_icon";
-                    case e_DevId.CAMERA: return "gg0315_dtd31b_icon";
+                    case e_DevId.GIW01MR_CHRONO: return "giw01mr_black_icon";
+                    case e_DevId.GS001M_SWITCH: return "gs001m_icon";
+                    case e_DevId.GG0315_CONTROLLER: return "gg0315_dtd31b_icon";
                     default: return default;
                 }
             }
@@ -74,16 +74,16 @@ namespace ZALRAVEL.ViewModels
         /// Each step is enabled only for the three supported types; for any other type its text is
         /// null and it stays hidden.
         /// </summary>
-        public bool DeviceConfigOperation1Enabled => _PairDeviceDetail.Device.DevId == e_DevId.BEAGLE || _PairDeviceDetail.Device.DevId == e_DevId.BEACON_GD || _PairDeviceDetail.Device.DevId == e_DevId.CAMERA;
+        public bool DeviceConfigOperation1Enabled => _PairDeviceDetail.Device.DevId == e_DevId.GIW01MR_CHRONO || _PairDeviceDetail.Device.DevId == e_DevId.GS001M_SWITCH || _PairDeviceDetail.Device.DevId == e_DevId.GG0315_CONTROLLER;
         public string DeviceConfigOperation1
         {
             get
             {
                 switch (_PairDeviceDetail.Device.DevId)
                 {
-                    case e_DevId.BEAGLE: return LanguageManager.Instance[IDs.ID_4112_SHARED];
-                    case e_DevId.BEACON_GD: return LanguageManager.Instance[IDs.ID_4182_SHARED];
-                    case e_DevId.CAMERA: return LanguageManager.Instance[IDs.ID_4206_SHARED];
+                    case e_DevId.GIW01MR_CHRONO: return LanguageManager.Instance[IDs.ID_4112_SHARED];
+                    case e_DevId.GS001M_SWITCH: return LanguageManager.Instance[IDs.ID_4182_SHARED];
+                    case e_DevId.GG0315_CONTROLLER: return LanguageManager.Instance[IDs.ID_4206_SHARED];
                     default: return default;
                 }
             }
@@ -92,51 +92,51 @@ namespace ZALRAVEL.ViewModels
         /// Only the camera shows an icon on step one, and only the Beagle on step two; the switches
         /// below must match these flags.
         /// </summary>
-        public bool DeviceOp1IconVisible => _PairDeviceDetail.Device.DevId == e_DevId.CAMERA;
+        public bool DeviceOp1IconVisible => _PairDeviceDetail.Device.DevId == e_DevId.GG0315_CONTROLLER;
         public string DeviceOp1Icon
         {
             get
             {
                 switch (_PairDeviceDetail.Device.DevId)
                 {
-                    case e_DevId.BEAGLE: return default;
-                    case e_DevId.BEACON_GD: return default;
-                    case e_DevId.CAMERA: return "device_settings";
+                    case e_DevId.GIW01MR_CHRONO: return default;
+                    case e_DevId.GS001M_SWITCH: return default;
+                    case e_DevId.GG0315_CONTROLLER: return "device_settings";
                     default: return default;
                 }
             }
         }
 
-        public bool DeviceConfigOperation2Enabled => _PairDeviceDetail.Device.DevId == e_DevId.BEAGLE || _PairDeviceDetail.Device.DevId == e_DevId.BEACON_GD || _PairDeviceDetail.Device.DevId == e_DevId.CAMERA;
+        public bool DeviceConfigOperation2Enabled => _PairDeviceDetail.Device.DevId == e_DevId.GIW01MR_CHRONO || _PairDeviceDetail.Device.DevId == e_DevId.GS001M_SWITCH || _PairDeviceDetail.Device.DevId == e_DevId.GG0315_CONTROLLER;
         public string DeviceConfigOperation2
         {
             get
             {
                 switch (_PairDeviceDetail.Device.DevId)
                 {
-                    case e_DevId.BEAGLE: return LanguageManager.Instance[IDs.ID_4170_SHARED];
-                    case e_DevId.BEACON_GD: return LanguageManager.Instance[IDs.ID_4183_SHARED];
-                    case e_DevId.CAMERA: return LanguageManager.Instance[IDs.ID_4207_SHARED];
+                    case e_DevId.GIW01MR_CHRONO: return LanguageManager.Instance[IDs.ID_4170_SHARED];
+                    case e_DevId.GS001M_SWITCH: return LanguageManager.Instance[IDs.ID_4183_SHARED];
+                    case e_DevId.GG0315_CONTROLLER: return LanguageManager.Instance[IDs.ID_4207_SHARED];
                     default: return default;
                 }
             }
         }
-        public bool DeviceOp2IconVisible => _PairDeviceDetail.Device.DevId == e_DevId.BEAGLE;
+        public bool DeviceOp2IconVisible => _PairDeviceDetail.Device.DevId == e_DevId.GIW01MR_CHRONO;
         public string DeviceOp2Icon
         {
             get
             {
                 switch (_PairDeviceDetail.Device.DevId)
                 {
-                    case e_DevId.BEAGLE: return "device_settings";
-                    case e_DevId.BEACON_GD: return default;
-                    case e_DevId.CAMERA: return default;
+                    case e_DevId.GIW01MR_CHRONO: return "device_settings";
+                    case e_DevId.GS001M_SWITCH: return default;
+                    case e_DevId.GG0315_CONTROLLER: return default;
                     default: return default;
                 }
             }
         }
 
-        public bool DeviceConfigOperation3Enabled => _PairDeviceDetail.Device.DevId == e_DevId.BEAGLE || _PairDeviceDetail.Device.DevId == e_DevId.BEACON_GD || _PairDeviceDetail.Device.DevId == e_DevId.CAMERA;
+        public bool DeviceConfigOperation3Enabled => _PairDeviceDetail.Device.DevId == e_DevId.GIW01MR_CHRONO || _PairDeviceDetail.Device.DevId == e_DevId.GS001M_SWITCH || _PairDeviceDetail.Device.DevId == e_DevId.GG0315_CONTROLLER;
         public string DeviceConfigOperation3
         {
             get
@@ -144,9 +144,9 @@ namespace ZALRAVEL.ViewModels
                 switch (_PairDeviceDetail.Device.DevId)
                 {
                     // Step three uses the same text for every supported type.
-                    case e_DevId.BEAGLE: return LanguageManager.Instance[IDs.ID_4018_SHARED];
-                    case e_DevId.BEACON_GD: return LanguageManager.Instance[IDs.ID_4018_SHARED];
-                    case e_DevId.CAMERA: return LanguageManager.Instance[IDs.ID_4018_SHARED];
+                    case e_DevId.GIW01MR_CHRONO: return LanguageManager.Instance[IDs.ID_4018_SHARED];
+                    case e_DevId.GS001M_SWITCH: return LanguageManager.Instance[IDs.ID_4018_SHARED];
+                    case e_DevId.GG0315_CONTROLLER: return LanguageManager.Instance[IDs.ID_4018_SHARED];
                     default: return default;
                 }
             }

@@ -17,6 +17,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using Xamarin.Forms;
 
 namespace ZALRAVEL.ViewModels
 {
@@ -52,6 +54,11 @@ namespace ZALRAVEL.ViewModels
             _Device = device;
         }
 
+        /// <summary>
+        /// Fetches the history again and redraws the chart for the chosen dates.
+        /// </summary>
+        public ICommand ReloadCommand => new Command(ViewAppeared);
+
         public override async void ViewAppeared()
         {
             try
@@ -65,8 +72,8 @@ namespace ZALRAVEL.ViewModels
                 if (_Device.Galrelia)
                     _ThermoHistory = await Manager.Instance.GetHistoricalStatusGalrelia(_Device.GatewayMac, (byte)_Device.DevId, _Device.DevNum, _SessionService.GetIdToken(), _SessionService.GetRefreshToken());
 
-                else if (!_Device.Galrelia && _SessionService.IsLoggedToImotion)
-                    _ThermoHistory = await Manager.Instance.GetHistoricalStatus(_Device.GatewayMac, (byte)_Device.DevId, _Device.DevNum, _SessionService.ImotionToken);
+                else if (!_Device.Galrelia && _SessionService.IsLoggedToMelnonex)
+                    _ThermoHistory = await Manager.Instance.GetHistoricalStatus(_Device.GatewayMac, (byte)_Device.DevId, _Device.DevNum, _SessionService.MelnonexToken);
 
                 else
                     throw new Exception("user not logged to the correct device cloud, dmac=" + _Device.DMAC + ", galrelia=" + _Device.Galrelia);

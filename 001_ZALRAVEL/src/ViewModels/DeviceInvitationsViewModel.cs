@@ -99,11 +99,11 @@ namespace ZALRAVEL.ViewModels
                 ApiGuestInvite guest = await ApiService.Manager.Instance.RespondIotDeviceGuestAsyncGalrelia( _InvitationSelected.InviteInstance, _SessionService.GetIdToken(), _SessionService.GetRefreshToken() );
                 ProgressIsRunning = false;
 
-                if ( ApiUtility.GetCallResult( guest?.result ) == e_Result.EXCEPTION )
+                if ( ApiUtility.GetCallResult( guest?.result ) == e_Result.Generic )
                 {
                     throw new Exception( LanguageManager.Instance[ 4004 ] );
                 }
-                else if ( ApiUtility.GetCallResult( guest.result ) == e_Result.ERROR )
+                else if ( ApiUtility.GetCallResult( guest.result ) == e_Result.Error )
                 {
                     if ( guest.error.Contains( ApiConstants.ERR_ACCEPT_DEVICE_ALREADY_SHARED ) )
                     {
@@ -122,8 +122,8 @@ namespace ZALRAVEL.ViewModels
                     INVITE_E( "accept invitation ERR: " + guest.error );
                 }
 
-                if ( ApiUtility.GetCallResult( guest.result ) == e_Result.SUCCESS ||
-                    ApiUtility.GetCallResult( guest.result ) == e_Result.ERROR )
+                if ( ApiUtility.GetCallResult( guest.result ) == e_Result.Ok ||
+                    ApiUtility.GetCallResult( guest.result ) == e_Result.Error )
                 {
                     _SessionService.SetIdToken( guest.IdToken );
 
@@ -183,11 +183,11 @@ namespace ZALRAVEL.ViewModels
                 ApiGuestInvite guest = await ApiService.Manager.Instance.RespondIotDeviceGuestAsyncGalrelia( _InvitationSelected.InviteInstance, _SessionService.GetIdToken(), _SessionService.GetRefreshToken() );
                 ProgressIsRunning = false;
 
-                if ( ApiUtility.GetCallResult( guest?.result ) == e_Result.EXCEPTION )
+                if ( ApiUtility.GetCallResult( guest?.result ) == e_Result.Generic )
                 {
                     throw new Exception( LanguageManager.Instance[ 4004 ] );
                 }
-                else if ( ApiUtility.GetCallResult( guest.result ) == e_Result.ERROR )
+                else if ( ApiUtility.GetCallResult( guest.result ) == e_Result.Error )
                 {
                     if ( guest.error.Contains( ApiConstants.ERR_ACCEPT_DEVICE_ALREADY_SHARED ) )
                     {
@@ -199,8 +199,8 @@ namespace ZALRAVEL.ViewModels
                     INVITE_E( "delete guest invitation ERR=" + guest.error );
                 }
 
-                if( ApiUtility.GetCallResult( guest.result ) == e_Result.SUCCESS ||
-                    ApiUtility.GetCallResult( guest.result ) == e_Result.ERROR )
+                if( ApiUtility.GetCallResult( guest.result ) == e_Result.Ok ||
+                    ApiUtility.GetCallResult( guest.result ) == e_Result.Error )
                 {
                     _SessionService.SetIdToken( guest.IdToken );
 

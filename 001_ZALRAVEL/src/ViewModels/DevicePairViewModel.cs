@@ -206,7 +206,7 @@ namespace ZALRAVEL.ViewModels
 					else
 						throw new Exception("user not logged to the device cloud, mac=" + devMac + ", galrelia=" + _PairDeviceDetail.Device.GalreliaCloud);
 
-					if (ApiUtility.GetCallResult(gateway?.result) != e_Result.OK)
+					if (ApiUtility.GetCallResult(gateway?.result) != e_Result.Ok)
 					{
 						PAIR_E("Can't create thermo: " + ApiUtility.GetCallResult(gateway?.result));
 						ProgressIsRunning = false;
@@ -220,7 +220,7 @@ namespace ZALRAVEL.ViewModels
 
 					// update fields with device updated api data
 					gateway = await GetApiDevice();
-					if (ApiUtility.GetCallResult(gateway?.result) != e_Result.OK)
+					if (ApiUtility.GetCallResult(gateway?.result) != e_Result.Ok)
 					{
 						PAIR_E("Can't get device: " + ApiUtility.GetCallResult(gateway?.result));
 						ProgressIsRunning = false;
@@ -236,7 +236,7 @@ namespace ZALRAVEL.ViewModels
 					{
 						PAIR_I("Device editing, assigning name " + _PairDeviceDetail.Device.BleName);
 						gateway = await AssignDefaultName(gateway);
-						if (ApiUtility.GetCallResult(gateway?.result) != e_Result.OK)
+						if (ApiUtility.GetCallResult(gateway?.result) != e_Result.Ok)
 						{
 							PAIR_E("Can't edit device: " + ApiUtility.GetCallResult(gateway?.result));
 							ProgressIsRunning = false;
@@ -277,7 +277,7 @@ namespace ZALRAVEL.ViewModels
 				// record is read and its values fill the form, so the user can finish an
 				// interrupted pairing.
 				PAIR_E("API assoc error", apix);
-				if (apix.ApiExceptionType == ApiExceptionType.GatewayExisting)
+				if (apix.ApiExceptionType == e_ApiExceptionType.DeviceAlreadyLinked)
 				{
 					// create thermostat case - api thermo already exists ignoring error
 					ApiGateway gateway = null;
@@ -356,7 +356,7 @@ namespace ZALRAVEL.ViewModels
 		}
 		public bool PairNewOrNotCompleteSwitch
 		{
-			get => PairNewOrNotCompleteDevice && _PairDeviceDetail.Device.DevId == e_DevId.MYHOME_POWER_SW_WIFI;
+			get => PairNewOrNotCompleteDevice && _PairDeviceDetail.Device.DevId == e_DevId.GS001M_SWITCH;
 		}
 
 		public bool TriggerFirmareUpdate
@@ -598,7 +598,7 @@ namespace ZALRAVEL.ViewModels
 						gateway = await Api.Manager.Instance.EditGatewayAsync(gateway, _SessionService.MelnonexToken);
 					}
 
-					if (ApiUtility.GetCallResult(gateway?.result) != e_Result.OK)
+					if (ApiUtility.GetCallResult(gateway?.result) != e_Result.Ok)
 					{
 						PAIR_E("Can't edit thermo: " + ApiUtility.GetCallResult(gateway?.result));
 						ProgressIsRunning = false;
@@ -725,7 +725,7 @@ namespace ZALRAVEL.ViewModels
 			{
 				DeviceGroup = gateway.group;
 				DeviceName = gateway.name;
-				if (gateway.galrelia && gateway.DevId == e_DevId.MYHOME_POWER_SW_WIFI)
+				if (gateway.galrelia && gateway.DevId == e_DevId.GS001M_SWITCH)
 					UpdateDeviceInput(gateway);
 			}
 			else
@@ -736,12 +736,12 @@ namespace ZALRAVEL.ViewModels
 				// Reached also when gateway is null, and then the gateway.type access throws.
 				DeviceName = ApiUtility.GetDeviceDefaultName(CoreApp.Customer, gateway.type, gateway.DevNum, _PairDeviceDetail.Device.BleName);
 
-				if (gateway.DevId == e_DevId.MYHOME_POWER_SW_WIFI)
+				if (gateway.DevId == e_DevId.GS001M_SWITCH)
 				{
 					NewSwitchRele1Checked = true;
-					Rele1Name = ApiUtility.GetDeviceDefaultName(CoreApp.Customer, e_DevId.MYHOME_POWER_SW_WIFI, 1);
+					Rele1Name = ApiUtility.GetDeviceDefaultName(CoreApp.Customer, e_DevId.GS001M_SWITCH, 1);
 					NewSwitchRele2Checked = false;
-					Rele2Name = ApiUtility.GetDeviceDefaultName(CoreApp.Customer, e_DevId.MYHOME_POWER_SW_WIFI, 2);
+					Rele2Name = ApiUtility.GetDeviceDefaultName(CoreApp.Customer, e_DevId.GS001M_SWITCH, 2);
 				}
 			}
 			string timezone = gateway?.timezone ?? LanguageManager.Instance.TimezoneLocal;
@@ -760,13 +760,13 @@ namespace ZALRAVEL.ViewModels
 				string refToken = _SessionService.GetRefreshToken();
 				// Both relay records are requested at the same time; relay 1 is started first and
 				// awaited last.
-				Task<ApiGateway> rele1Task = Api.Manager.Instance.GetGatewayAsyncGalrelia(gateway.mac_address, (byte)e_DevId.EP_SWITCH_ASSOC, 1, idToken, refToken);
-				ApiGateway rele2 = await Api.Manager.Instance.GetGatewayAsyncGalrelia(gateway.mac_address, (byte)e_DevId.EP_SWITCH_ASSOC, 2, idToken, refToken);
+				Task<ApiGateway> rele1Task = Api.Manager.Instance.GetGatewayAsyncGalrelia(gateway.mac_address, (byte)e_DevId.GS001M_RELE, 1, idToken, refToken);
+				ApiGateway rele2 = await Api.Manager.Instance.GetGatewayAsyncGalrelia(gateway.mac_address, (byte)e_DevId.GS001M_RELE, 2, idToken, refToken);
 				ApiGateway rele1 = await rele1Task;
 
 				// Relay 1 counts as enabled when its record exists, or when relay 2 has none, so
 				// the form never shows both relays disabled.
-				if (ApiUtility.GetCallResult(rele1?.result) == e_Result.OK || ApiUtility.GetCallResult(rele2?.result) != e_Result.OK)
+				if (ApiUtility.GetCallResult(rele1?.result) == e_Result.Ok || ApiUtility.GetCallResult(rele2?.result) != e_Result.Ok)
 				{
 					NewSwitchRele1Checked = true;
 					Rele1Name = rele1.name;
@@ -774,7 +774,7 @@ namespace ZALRAVEL.ViewModels
 				else
 					NewSwitchRele1Checked = false;
 
-				if (ApiUtility.GetCallResult(rele2?.result) == e_Result.OK)
+				if (ApiUtility.GetCallResult(rele2?.result) == e_Result.Ok)
 				{
 					NewSwitchRele2Checked = true;
 					Rele2Name = rele2.name;
@@ -802,13 +802,13 @@ namespace ZALRAVEL.ViewModels
 			ApiGateway gateway = await Api.Manager.Instance.EditGatewayAsyncGalrelia(apiGateway, idToken, refToken);
 			_SessionService.SetIdToken(gateway.IdToken);
 
-			if (apiGateway.DevId == e_DevId.MYHOME_POWER_SW_WIFI)
+			if (apiGateway.DevId == e_DevId.GS001M_SWITCH)
 			{
 				// conf relè 1
 				ApiGateway rele1 = new ApiGateway
 				{
 					mac_address = apiGateway.mac_address,
-					type = e_DevId.EP_SWITCH_ASSOC,
+					type = e_DevId.GS001M_RELE,
 					number = 1,
 					name = Rele1Name
 				};
@@ -817,7 +817,7 @@ namespace ZALRAVEL.ViewModels
 				ApiGateway rele2 = new ApiGateway
 				{
 					mac_address = apiGateway.mac_address,
-					type = e_DevId.EP_SWITCH_ASSOC,
+					type = e_DevId.GS001M_RELE,
 					number = 2,
 					name = Rele2Name
 				};

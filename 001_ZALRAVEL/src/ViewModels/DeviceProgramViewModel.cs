@@ -144,8 +144,8 @@ namespace ZALRAVEL.ViewModels
                         // The setpoint limits and the stored schedule to compare are chosen by the
                         // SummerMode of the edited schedule.
                         bool summerMode = progWeekUpdated.SummerMode;
-                        short spWin = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.MinWin) : ThermostatProgItem.SetPointParam(e_SetpointLevel.MinSum);
-                        short spSum = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.MaxWin) : ThermostatProgItem.SetPointParam(e_SetpointLevel.MaxSum);
+                        short spWin = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmEconomy) : ThermostatProgItem.SetPointParam(e_SetpointLevel.CoolEconomy);
+                        short spSum = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmComfort) : ThermostatProgItem.SetPointParam(e_SetpointLevel.CoolComfort);
                         byte[] weeklyFromDict = (summerMode ? ThermostatProgItem.WeeklyProgParam(e_SummerWinterMode.Winter) : ThermostatProgItem.WeeklyProgParam(e_SummerWinterMode.Summer)).
                                 ScheduleToArray(_Device.DevId);
 

@@ -167,7 +167,7 @@ namespace ZALRAVEL.ViewModels
         }
         public bool RssiVisibled
         {
-            get => _Prefs.Get<Prefs.APP_LOGGING_MODE>();
+            get => _Prefs.Get<Prefs.APP_LOGGING_MODE>(false);
         }
         public ICommand ScanRefreshCommand
         {
@@ -280,7 +280,7 @@ namespace ZALRAVEL.ViewModels
                 {
 					// Devices outside the cloud are listed only for users logged in to the other
 					// service.
-					if (!_svi && !_SessionService.IsLoggedToImotion)
+					if (!_svi && !_SessionService.IsLoggedToMelnonex)
                     {
                         SCAN_W($"wrong device {name}: not in galrelia and user not logged in imotion");
                         return;

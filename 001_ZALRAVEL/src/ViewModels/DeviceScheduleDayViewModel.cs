@@ -1,4 +1,3 @@
-using ApiService.Application.Interface;
 using ApiService.Utility;
 using ZALRAVEL.DataModels;
 using ZALRAVEL.Functions;
@@ -10,7 +9,6 @@ using MvvmCross.Logging;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MITEVEX.Lang.Core;
-using Syncfusion.XForms.Pickers;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -792,9 +790,9 @@ namespace ZALRAVEL.ViewModels
                 // Summer and winter use separate program codes for the same economy and comfort
                 // levels, so the season of the edited week picks the enum.
                 if (_ProgWeekVolatile.SummerMode)
-                    program = (LeftButtonSelected) ? (byte)e_ProgSetPointSummer.ECONOMY : (byte)e_ProgSetPointSummer.COMFORT;
+                    program = (LeftButtonSelected) ? (byte)e_SetpointLevel.CoolEconomy : (byte)e_SetpointLevel.CoolComfort;
                 else
-                    program = (LeftButtonSelected) ? (byte)e_ProgSetPointWinter.ECONOMY : (byte)e_ProgSetPointWinter.COMFORT;
+                    program = (LeftButtonSelected) ? (byte)e_SetpointLevel.WarmEconomy : (byte)e_SetpointLevel.WarmComfort;
             }
             else if (DeviceIsSwitchProg)
                 program = (SwitchButtonIsOn) ? (byte)1 : (byte)0;
@@ -809,7 +807,7 @@ namespace ZALRAVEL.ViewModels
             // Deleting writes the OFF program over the range, since the day is a fixed array of
             // slots rather than a list.
             if (DeviceIsThermostatProg)
-                program = (_ProgWeekVolatile.SummerMode) ? (byte)e_ProgSetPointSummer.OFF : (byte)e_ProgSetPointWinter.OFF;
+                program = (_ProgWeekVolatile.SummerMode) ? (byte)e_SetpointLevel.CoolDefrost : (byte)e_SetpointLevel.WarmDefrost;
             else if (DeviceIsSwitchProg)
                 program = 0;
 

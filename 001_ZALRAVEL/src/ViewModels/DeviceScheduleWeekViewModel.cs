@@ -16,7 +16,6 @@ using MvvmCross.Plugin.Messenger;
 using MITEVEX.Lang.Core;
 using MITEVEX.Utility.Core;
 
-using ApiService.Api;
 using ApiService.Models;
 using ApiService.Utility;
 
@@ -27,6 +26,8 @@ using ZALRAVEL.Functions.Messages;
 using ZALRAVEL.DataModels;
 using ZALRAVEL.Models;
 using ZALRAVEL.Resources;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
 
 namespace ZALRAVEL.ViewModels
 {
@@ -313,6 +314,19 @@ namespace ZALRAVEL.ViewModels
 #endif
         return null;
       }
+    }
+
+    /// <summary>
+    /// Draws the page header's oval in the main colour: centred on the top edge, 0.6 × width wide on each side.
+    /// </summary>
+    public void PaintEllipse(SKPaintSurfaceEventArgs args, out double radiusInPixels)
+    {
+      SKImageInfo info = args.Info;
+      SKCanvas canvas = args.Surface.Canvas;
+      canvas.Clear();
+      radiusInPixels = info.Width * 0.6;
+      using (var ellipsePaint = new SKPaint { Style = SKPaintStyle.Fill, Color = AppDictionary.TryGetResource<Color>("AppMain100Color").ToSKColor(), IsAntialias = true })
+        canvas.DrawOval(info.Width / 2, 0, (float)radiusInPixels, info.Height, ellipsePaint);
     }
 
     public Color PopupTitleBackground

@@ -10,7 +10,6 @@ using MvvmCross.Plugin.Messenger;
 using MITEVEX.Lang.Core;
 using MITEVEX.Utility.Core;
 
-using ApiService.Api;
 using ApiService.Models;
 using ApiService.Utility;
 
@@ -18,7 +17,6 @@ using ZALRAVEL.Interfaces;
 using ZALRAVEL.Services;
 using ZALRAVEL.Functions;
 using ZALRAVEL.Models;
-using ZALRAVEL.Workers;
 
 namespace ZALRAVEL.ViewModels
 {
@@ -61,7 +59,7 @@ namespace ZALRAVEL.ViewModels
     public string SelectTitle
     {
       // Any operation other than Add shows the switch-selection title.
-      get { return _PairDeviceDetail.Operation == e_PairDeviceOption.Add ? LanguageManager.Instance[Lang_enUS.WiFi_Select_Product] : LanguageManager.Instance[Lang_enUS.Switch_Select_Product]; }
+      get { return _PairDeviceDetail.Operation == e_PairOperation.AddDevice ? LanguageManager.Instance[Lang_enUS.WiFi_Select_Product] : LanguageManager.Instance[Lang_enUS.Switch_Select_Product]; }
     }
 
     public List<string> DevicesList

@@ -12,7 +12,6 @@ using MvvmCross.Plugin.Messenger;
 using MITEVEX.Lang.Core;
 using MITEVEX.Utility.Core;
 
-using ApiService.Api;
 using ApiService.Models;
 using ApiService.Utility;
 
@@ -20,7 +19,6 @@ using ZALRAVEL.Interfaces;
 using ZALRAVEL.Services;
 using ZALRAVEL.Functions.Messages;
 using ZALRAVEL.Models;
-using ZALRAVEL.Workers;
 using System.Runtime.CompilerServices;
 using System.Collections.ObjectModel;
 

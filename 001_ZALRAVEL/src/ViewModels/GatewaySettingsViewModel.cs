@@ -15,7 +15,6 @@ using MvvmCross.Plugin.Messenger;
 using MITEVEX.Lang.Core;
 using MITEVEX.Utility.Core;
 
-using ApiService.Api;
 using ApiService.Models;
 using ApiService.Utility;
 
@@ -53,9 +52,9 @@ namespace ZALRAVEL.ViewModels
       _Device = device;
       // Only these two device ids get a subtitle; for any other the previous text is left in
       // place.
-      if (device.DevId == e_DevId.GatewayGC002M)
+      if (device.DevId == e_DevId.GG0315_CONTROLLER)
         NavigationBarSecondaryText = string.Format(LanguageManager.Instance[Lang_enUS.Gateway_Number_Of_Connected_Products], ApiUtility.GetIotProductName(CoreApp.Customer, _Device.DevId));
-      else if (device.DevId == e_DevId.Heater)
+      else if (device.DevId == e_DevId.GS001M_SWITCH)
         NavigationBarSecondaryText = string.Format(LanguageManager.Instance[Lang_enUS.Gateway_Number_Of_Connected_Products], LanguageManager.Instance[Lang_enUS.Heater_Product]);
       // The list is built once during Prepare and again only through the refresh command.
       GatewayDevicesRefresh();

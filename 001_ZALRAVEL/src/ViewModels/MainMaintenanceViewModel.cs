@@ -107,7 +107,7 @@ namespace ZALRAVEL.ViewModels
                 // Firmware update passes no home or device and fixes the Bluetooth trigger to the
                 // Apple value.
                 _NavigationService.Navigate<DeviceSelectTypeViewModel, PairDeviceDetail>(
-                    new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.Apple));
+                    new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.FwUpdate));
             }
             catch (Exception e)
             {

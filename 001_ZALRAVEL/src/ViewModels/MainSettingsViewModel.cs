@@ -14,7 +14,6 @@ using MvvmCross.Plugin.Messenger;
 
 using MITEVEX.Lang.Core;
 using MITEVEX.Utility.Core;
-using MITEVEX.Utility.Prefs;
 
 using Xamarin.Forms;
 

@@ -7,7 +7,6 @@ using ZALRAVEL.Interfaces;
 using ZALRAVEL.Services;
 using ApiService.Models;
 using ApiService.Utility;
-using MvvmCross.Commands;
 using MvvmCross.Logging;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
@@ -335,11 +334,11 @@ namespace ZALRAVEL.ViewModels
 
                 // A null reply counts as an exception result and becomes a generic error; only
                 // after that is guest.result read directly.
-                if (ApiUtility.GetCallResult(guest?.result) == e_Result.EXCEPTION)
+                if (ApiUtility.GetCallResult(guest?.result) == e_Result.Generic)
                 {
                     throw new Exception(LanguageManager.Instance[(int)L1.Error_Generic]);
                 }
-                else if (ApiUtility.GetCallResult(guest.result) == e_Result.FAIL)
+                else if (ApiUtility.GetCallResult(guest.result) == e_Result.Error)
                 {
                     // These two failures are expected outcomes: the user sees a message and the
                     // popup closes. Any other failure is only logged, and the popup then closes as
@@ -385,7 +384,7 @@ namespace ZALRAVEL.ViewModels
             {
                 // Firmware update goes through device search over the Subgiga trigger with no MAC,
                 // while Wi-Fi reconfiguration passes the gateway MAC and no trigger.
-                PairDeviceDetail detail = new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.Subgiga);
+                PairDeviceDetail detail = new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.FwUpdate);
                 detail.Device = new PairDevice(_Device.GatewayDevId);
                 _NavigationService.Navigate<DeviceFindViewModel, PairDeviceDetail>(detail);
             }

@@ -304,13 +304,13 @@ namespace ZALRAVEL.ViewModels
                 if (ThermostatProgItem.SummerWinterMode != IotUtility.StrToSummerWinterMode(FunctioningSelected)) {
                     // The command for the season takes a bool, not the enum: true means summer,
                     // and any other mode is sent as false.
-                    bool value = IotUtility.StrToSummerWinterMode(FunctioningSelected) == e_SummerWinterMode.SUMMER_MODE;
+                    bool value = IotUtility.StrToSummerWinterMode(FunctioningSelected) == e_SummerWinterMode.Summer;
                     _Device.Enqueue(new GatewayCommand(e_CommandType.ChangeSummerWinterMode, _Device, value));
                 }
                 if (ThermostatProgItem.ManualMode != IotUtility.StrToManualMode(ManualModeSelected)) {
                     // The manual-mode command also takes a bool: true means PROG_MODE, and every
                     // other mode is sent as false.
-                    bool value = IotUtility.StrToManualMode(ManualModeSelected) == e_ThermostatManualMode.PROG_MODE;
+                    bool value = IotUtility.StrToManualMode(ManualModeSelected) == e_ThermostatManualMode.ManualPermanent;
                     _Device.Enqueue(new GatewayCommand(e_CommandType.ChangeManualMode, _Device, value));
                 }
                 if (ThermostatProgItem.TimeFormat != TimeUtility.StrToTimeHourFormat(TimeFormatSelected)) {
@@ -393,9 +393,9 @@ namespace ZALRAVEL.ViewModels
                 ProgressIsRunning = false;
                 // An internal error is turned into a generic exception, so the general catch below
                 // shows it as an alert.
-                if (ApiUtility.GetCallResult(guest?.result) == e_Result.C_INTERR)
+                if (ApiUtility.GetCallResult(guest?.result) == e_Result.Generic)
                     throw new Exception(LanguageManager.Instance[(int)LanguageMapping.ALERT_GENERIC_ERROR2]);
-                if (ApiUtility.GetCallResult(guest.result) == e_Result.C_ERROR) {
+                if (ApiUtility.GetCallResult(guest.result) == e_Result.Error) {
                     if (guest.error.Contains(ApiConstants.ERR_INVITE_USER_NOT_VALID)) {
                         await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[(int)LanguageMapping.ALERT_ERROR_TITLE],
                                                                   string.Format(LanguageManager.Instance[(int)LanguageMapping.ALERT_INVITE_USER_NOT_VALID], mailToShare),
@@ -439,7 +439,7 @@ namespace ZALRAVEL.ViewModels
             try {
                 // Wi-Fi reconfiguration targets the gateway by its MAC with BLE disabled. A
                 // firmware update passes no MAC and enables BLE to find the device.
-                PairDeviceDetail param = new PairDeviceDetail(e_PairOperation.ReconfigureWiFi, null, _Device.GatewayMac, e_BleTrigger.DISABLED) { Device = new PairDevice(_Device.GatewayDevId) };
+                PairDeviceDetail param = new PairDeviceDetail(e_PairOperation.ReconfigureWiFi, null, _Device.GatewayMac, e_BleTrigger.None) { Device = new PairDevice(_Device.GatewayDevId) };
                 _NavigationService.Navigate<DeviceFindViewModel, PairDeviceDetail>(param);
             } catch (Exception ex) {
                 DEVICE_SET_E("reconfigure device connection error", ex);
@@ -449,7 +449,7 @@ namespace ZALRAVEL.ViewModels
         private void FwUpdate()
         {
             try {
-                PairDeviceDetail param = new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.ENABLED) { Device = new PairDevice(_Device.GatewayDevId) };
+                PairDeviceDetail param = new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.FwUpdate) { Device = new PairDevice(_Device.GatewayDevId) };
                 _NavigationService.Navigate<DeviceFindViewModel, PairDeviceDetail>(param);
             } catch (Exception ex) {
                 DEVICE_SET_E("firmare update error", ex);

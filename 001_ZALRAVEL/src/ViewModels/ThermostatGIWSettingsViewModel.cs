@@ -15,7 +15,6 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using MITEVEX.Lang.Core;
-using static ZALRAVEL.Functions.DevicesUtility;
 using static ZALRAVEL.Functions.IotUtility;
 using static ZALRAVEL.Functions.TimeUtility;
 using static ApiService.Utility.ApiConstants;
@@ -496,7 +495,7 @@ namespace ZALRAVEL.ViewModels {
 				}
 				if (ThermostatProgItem.ManualMode != StrToManualMode (ManualModeSelected)) {
 					// True means Persist. Any other manual mode is sent as false.
-					bool persistMode = StrToManualMode (ManualModeSelected) == e_ThermostatManualMode.Persist;
+					bool persistMode = StrToManualMode (ManualModeSelected) == e_ThermostatManualMode.ManualPermanent;
 					_Device.Enqueue (new GatewayCommand (e_CommandType.ChangeManualMode, _Device, persistMode));
 				}
 				if (ThermostatProgItem.TemperatureUnit != StrToTempUnit (TempUnitSelected)) {
@@ -574,9 +573,9 @@ namespace ZALRAVEL.ViewModels {
 
 				// A null result maps through GetCallResult. An internal error is turned into an
 				// exception so the generic handler shows the message.
-				if (GetCallResult (guest?.result) == e_Result.INTERROR)   //could be null
+				if (GetCallResult (guest?.result) == e_Result.Generic)   //could be null
 					throw new Exception (LanguageManager.Instance.gen_apiIntError);
-				if (GetCallResult (guest?.result) == e_Result.USERERR) {
+				if (GetCallResult (guest?.result) == e_Result.Error) {
 					// Known user errors get their own message and close the popup. Any other user
 					// error is only logged, and the popup is then closed below with no toast.
 					if (guest.error.Contains (ERR_INVITE_USER_NOT_VALID)) {
@@ -634,7 +633,7 @@ namespace ZALRAVEL.ViewModels {
 		private void FwUpdate ()
 		{
 			try {
-				PairDeviceDetail msg = new PairDeviceDetail (e_PairOperation.UpdateFw, null, null, e_BleTrigger.Update) {
+				PairDeviceDetail msg = new PairDeviceDetail (e_PairOperation.UpdateFw, null, null, e_BleTrigger.FwUpdate) {
 					Device = new PairDevice (_Device.GatewayDevId)
 				};
 				_NavigationService.Navigate<DeviceFindViewModel, PairDeviceDetail> (msg);

@@ -3,7 +3,6 @@ using ApiService.Utility;
 using ZALRAVEL.Functions;
 using ZALRAVEL.Functions.Messages;
 using ZALRAVEL.Models;
-using ZALRAVEL.Views.Devices;
 using ZALRAVEL.Interfaces;
 using ZALRAVEL.Services;
 using MvvmCross.Logging;
@@ -43,9 +42,9 @@ namespace ZALRAVEL.ViewModels
         public override void ViewAppearing()
         {
             base.ViewAppearing();
-            if (_Prefs.Get(Prefs.APP_TUTORIAL_LOGIN, true))
+            if (_Prefs.Get<Prefs.APP_TUTORIAL_LOGIN>(true))
                 ShowTutorialPopup(this);
-            UserEmail = _Prefs.Get(Prefs.API_LOGIN_EMAIL, "", true);
+            UserEmail = _Prefs.Get<Prefs.API_LOGIN_EMAIL>("", true);
             // Setting UserEmail only calls CheckUserInput when the value changes, so this call
             // covers the case where the stored email equals the current one.
             CheckUserInput();
@@ -127,7 +126,7 @@ namespace ZALRAVEL.ViewModels
                     ProgressIsRunning = true;
                     // The email is saved before the API call, so it is prefilled on the next visit
                     // even if login fails.
-                    _Prefs.Set(Prefs.API_LOGIN_EMAIL, UserEmail);
+                    _Prefs.Set<Prefs.API_LOGIN_EMAIL>(UserEmail);
                     // Perform login user                    
                     ApiAccount account = new ApiAccount { email = UserEmail, password = UserPassword };
                     var apiManager = ApiService.Manager.Instance;
@@ -147,11 +146,11 @@ namespace ZALRAVEL.ViewModels
                     _SessionService.SetRefreshToken((string.IsNullOrEmpty(fresh.refreshToken) ? "" : fresh.refreshToken));
                     // The third token is optional: an empty string is stored when the response has
                     // none, and the login still succeeds.
-                    _SessionService.ImotionToken = (string.IsNullOrEmpty(fresh.token) ? "" : fresh.token);
+                    _SessionService.MelnonexToken = (string.IsNullOrEmpty(fresh.token) ? "" : fresh.token);
 
                     var idToken = _SessionService.GetIdToken();
                     var refToken = _SessionService.GetRefreshToken();
-                    var token = _SessionService.ImotionToken;
+                    var token = _SessionService.MelnonexToken;
                     // Only the first 12 characters of each token reach the log. For example, a
                     // 40-character token is logged as its first 12 characters plus "...", and a
                     // token of 12 characters or fewer is logged whole.
@@ -230,7 +229,7 @@ namespace ZALRAVEL.ViewModels
                     ProgressIsRunning = true;
                     ApiAccount account = new ApiAccount { email = UserEmail };
                     // The email is stored before the request, the same way login does it.
-                    _Prefs.Set(Prefs.API_LOGIN_EMAIL, UserEmail);
+                    _Prefs.Set<Prefs.API_LOGIN_EMAIL>(UserEmail);
                     // Perform password recovery
                     ApiAccount fresh = await ApiService.Manager.Instance.PasswordRecoverAsyncGalrelia(CoreApp.Customer, account);
                     if (fresh is null)

@@ -58,9 +58,9 @@ namespace ZALRAVEL.ViewModels
                     EDIT_W($"loading account={fresh.email}");
                     UserEmail = fresh.email;
                     UserPrivacy1 = fresh.AcceptanceIsActive(e_Acceptance.Privacy);
-                    UserPrivacy2 = fresh.AcceptanceIsActive(e_Acceptance.Profiling);
-                    UserPrivacy3 = fresh.AcceptanceIsActive(e_Acceptance.ArtificialIntelligence);
-                    UserCommercial = fresh.AcceptanceIsActive(e_Acceptance.Commercial);
+                    UserPrivacy2 = fresh.AcceptanceIsActive(e_Acceptance.ThermoTermsAndConditions);
+                    UserPrivacy3 = fresh.AcceptanceIsActive(e_Acceptance.Thermo4568911);
+                    UserCommercial = fresh.AcceptanceIsActive(e_Acceptance.Marketing);
                     // The public IP is looked up again on every appearance because the network may
                     // have changed. Edit sends it as ip_address.
                     _PhoneIP = await ApiService.Utility.ApiUtility.GeneratePublicIp(); // faccio cmq perche' potrebbe essere cambiato il wifi
@@ -239,10 +239,10 @@ namespace ZALRAVEL.ViewModels
                     if (UserPrivacy1 && UserPrivacy2 && UserPrivacy3)
                     {
                         current.AcceptanceUp(e_Acceptance.Privacy);
-                        current.AcceptanceUp(e_Acceptance.Profiling);
-                        current.AcceptanceUp(e_Acceptance.ArtificialIntelligence);
+                        current.AcceptanceUp(e_Acceptance.ThermoTermsAndConditions);
+                        current.AcceptanceUp(e_Acceptance.Thermo4568911);
                     }
-                    if (UserCommercial) current.AcceptanceUp(e_Acceptance.Commercial);
+                    if (UserCommercial) current.AcceptanceUp(e_Acceptance.Marketing);
                     var apiManager = ApiService.Manager.Instance;
                     ApiAccount fresh = await apiManager.EditAccountAsyncGalrelia(current, _SessionService.GetIdToken(), _SessionService.GetRefreshToken());
                     // Edit also returns a fresh idToken, which is kept in the session just as on

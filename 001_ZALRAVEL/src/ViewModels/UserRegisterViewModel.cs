@@ -67,11 +67,11 @@ namespace ZALRAVEL.ViewModels
 
                     // The consent checkboxes reflect what the server already holds for this
                     // account.
-                    UserPrivacy1 = _Account.AcceptanceIsActive(e_Acceptance.PRIVACY_JALNETRO);
-                    UserPrivacy2 = _Account.AcceptanceIsActive(e_Acceptance.PRIVACY_VALBEVEX);
-                    UserPrivacy3 = _Account.AcceptanceIsActive(e_Acceptance.PRIVACY_DEALER);
+                    UserPrivacy1 = _Account.AcceptanceIsActive(e_Acceptance.Privacy);
+                    UserPrivacy2 = _Account.AcceptanceIsActive(e_Acceptance.ThermoTermsAndConditions);
+                    UserPrivacy3 = _Account.AcceptanceIsActive(e_Acceptance.Thermo4568911);
 
-                    UserCommercial = _Account.AcceptanceIsActive(e_Acceptance.COMMUNICATION);
+                    UserCommercial = _Account.AcceptanceIsActive(e_Acceptance.Marketing);
                 }
 
                 // Runs whether or not the user is logged in, so the public address is available
@@ -295,7 +295,7 @@ namespace ZALRAVEL.ViewModels
 
                     password = UserPassword,
 
-                    type = ((int)e_AccountType.NUVOLA_USER),
+                    type = ((int)e_UserType.IOT),
 
                     ip_address = _PhoneIP,
 
@@ -311,15 +311,15 @@ namespace ZALRAVEL.ViewModels
                 // fill acceptances
                 if (UserPrivacy1 && UserPrivacy2 && UserPrivacy3)
                 {
-                    _Account.AcceptanceUp(e_Acceptance.PRIVACY_JALNETRO);
+                    _Account.AcceptanceUp(e_Acceptance.Privacy);
 
-                    _Account.AcceptanceUp(e_Acceptance.PRIVACY_VALBEVEX);
+                    _Account.AcceptanceUp(e_Acceptance.ThermoTermsAndConditions);
 
-                    _Account.AcceptanceUp(e_Acceptance.PRIVACY_DEALER);
+                    _Account.AcceptanceUp(e_Acceptance.Thermo4568911);
                 }
 
                 // Marketing consent is optional and only recorded when chosen.
-                if (UserCommercial) _Account.AcceptanceUp(e_Acceptance.COMMUNICATION);
+                if (UserCommercial) _Account.AcceptanceUp(e_Acceptance.Marketing);
 
                 // get authentication key
                 string _Key = _Account.keygen(CoreApp.Audience);

@@ -136,7 +136,7 @@ namespace ZALRAVEL.ViewModels {
         ProgressIsRunning = true;
         // ProgressIsRunning is cleared on the line after the await and again in each catch block.
         // This is because an exception thrown by the call skips the line after it.
-        var ret = await Manager.Instance.GetImotionDeviceList(_SessionService.ImotionToken);
+        var ret = await Manager.Instance.GetImotionDeviceList(_SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage("Warning!",
@@ -198,12 +198,12 @@ namespace ZALRAVEL.ViewModels {
           group = DeviceGroup, name = DeviceName,
           timezone = TimezoneSelected
         };
-        var ret = await Manager.Instance.CreateGatewayAsync(gw, _SessionService.ImotionToken);
+        var ret = await Manager.Instance.CreateGatewayAsync(gw, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         // A null ret or null result is passed on as null through ?. and is judged by
-        // ApiUtility.GetCallResult. Only e_Result.CREATED counts as success. Every other case,
+        // ApiUtility.GetCallResult. Only e_Result.Ok counts as success. Every other case,
         // including other success codes, shows the generic failure alert.
-        if (ApiUtility.GetCallResult(ret?.result) != e_Result.CREATED) {
+        if (ApiUtility.GetCallResult(ret?.result) != e_Result.Ok) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
               LanguageManager.Instance[4004], LanguageManager.Instance[4217]));
         } else {
@@ -232,7 +232,7 @@ namespace ZALRAVEL.ViewModels {
         // The info type and table version are cast to byte for the call. GetRealTimeStatus and
         // GetHistoryStatus pass the same GATEWAY/TV1 pair.
         var ret = await Manager.Instance.GetGatewayAsync(DeviceMAC,
-            (byte)e_InfoType.GATEWAY, (byte)e_TableVersion.TV1, _SessionService.ImotionToken);
+            (byte)e_DevId.GG0315_CONTROLLER, 1, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
@@ -275,7 +275,7 @@ namespace ZALRAVEL.ViewModels {
           group = DeviceGroup, name = DeviceName,
           timezone = TimezoneSelected
         };
-        var ret = await Manager.Instance.EditGatewayAsync(pl, _SessionService.ImotionToken);
+        var ret = await Manager.Instance.EditGatewayAsync(pl, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         // Unlike CreateThermostat, success here only means a non-null ret. The result code inside
         // ret is not checked.
@@ -310,7 +310,7 @@ namespace ZALRAVEL.ViewModels {
         var pl = new ApiGateway() {
           mac_address = DeviceMAC
         };
-        var ret = await Manager.Instance.DeleteGatewayAsync(pl, _SessionService.ImotionToken);
+        var ret = await Manager.Instance.DeleteGatewayAsync(pl, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
@@ -339,7 +339,7 @@ namespace ZALRAVEL.ViewModels {
       try {
         ProgressIsRunning = true;
         var ret = await Manager.Instance.GetRealTimeStatus(DeviceMAC,
-            (byte)e_InfoType.GATEWAY, (byte)e_TableVersion.TV1, _SessionService.ImotionToken);
+            (byte)e_DevId.GG0315_CONTROLLER, 1, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
@@ -368,7 +368,7 @@ namespace ZALRAVEL.ViewModels {
       try {
         ProgressIsRunning = true;
         var ret = await Manager.Instance.GetHistoricalStatus(DeviceMAC,
-            (byte)e_InfoType.GATEWAY, (byte)e_TableVersion.TV1, _SessionService.ImotionToken);
+            (byte)e_DevId.GG0315_CONTROLLER, 1, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
@@ -404,7 +404,7 @@ namespace ZALRAVEL.ViewModels {
           type = "3",
           number = "1"
         };
-        var ret = await Manager.Instance.RequestIotDeviceGuestAsync(pl,  _SessionService.ImotionToken);
+        var ret = await Manager.Instance.RequestIotDeviceGuestAsync(pl,  _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
@@ -432,7 +432,7 @@ namespace ZALRAVEL.ViewModels {
     private async Task GetInviteList() {
       try {
         ProgressIsRunning = true;
-        var ret = await Manager.Instance.GetGuestDeviceListAsync(_SessionService.ImotionToken);
+        var ret = await Manager.Instance.GetGuestDeviceListAsync(_SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
@@ -467,7 +467,7 @@ namespace ZALRAVEL.ViewModels {
         var pl = new ApiGuestInvite() {
           id = InviteId, accept = InviteAccepted
         };
-        var ret = await Manager.Instance.RespondIotDeviceGuestAsync(pl, _SessionService.ImotionToken);
+        var ret = await Manager.Instance.RespondIotDeviceGuestAsync(pl, _SessionService.MelnonexToken);
         ProgressIsRunning = false;
         if (ret == null) {
           await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],

@@ -6,6 +6,8 @@ using ZALRAVEL.Droid.Effects;
 using Android.Graphics;
 using Android.Widget;
 
+[assembly: ResolutionGroupName("ZALRAVEL")]
+[assembly: ExportEffect(typeof(DroidBackgroundEffect), "BackgroundEffect")]
 namespace ZALRAVEL.Droid.Effects
 {
     /// <summary>

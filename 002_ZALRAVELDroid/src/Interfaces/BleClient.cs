@@ -27,8 +27,8 @@ namespace ZALRAVEL.Droid.Interfaces
     {
         public BleClient()
         {
-            Status = e_BLEStatus.Uninitialized;
-            Errors = e_BLEErrors.NONE;
+            Status = e_BLEStatus.Idle;
+            Errors = e_BLEErrors.None;
         }
 
         #region Interface of IBleClient
@@ -60,8 +60,8 @@ namespace ZALRAVEL.Droid.Interfaces
                 // Setting any error other than NONE forces StatusError, which fires StatusChanged;
                 // errors are combined with |=, and only Init clears them back to NONE.
                 _Errors = value;
-                if (Errors != e_BLEErrors.NONE)
-                    Status = e_BLEStatus.StatusError;
+                if (Errors != e_BLEErrors.None)
+                    Status = e_BLEStatus.Error;
             }
         }
 
@@ -77,7 +77,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 if (!CommIsEnable())
                 {
                     BLE_ERR("can't start scan, cm=" + _CentralManager?.Adapter?.State, null, "StartScan");
-                    Status = e_BLEStatus.Unauthorized;
+                    Status = e_BLEStatus.PowerOff;
                     return 2;
                 }
 
@@ -104,7 +104,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("scan error", ex, "StartScan");
-                Errors |= e_BLEErrors.StartScanning;
+                Errors |= e_BLEErrors.Scan;
             }
             return 2;
         }
@@ -120,7 +120,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("stop scan error", ex, "StopScan");
-                Errors |= e_BLEErrors.StartScanning;
+                Errors |= e_BLEErrors.Scan;
             }
             return 2;
         }
@@ -136,13 +136,13 @@ namespace ZALRAVEL.Droid.Interfaces
                 if (!CommIsEnable())
                 {
                     BLE_ERR("can't start connection, cm=" + _CentralManager?.Adapter?.State, null, "ConnectDevice");
-                    Status = e_BLEStatus.Unauthorized;
+                    Status = e_BLEStatus.PowerOff;
                     return null;
                 }
                 if (string.IsNullOrEmpty(name))
                 {
                     BLE_ERR("can't start connection, ble device not valid", null, "ConnectDevice");
-                    Errors |= e_BLEErrors.Connecting;
+                    Errors |= e_BLEErrors.Connect;
                     return null;
                 }
                 int res = Init();
@@ -175,7 +175,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("connection error", ex, "ConnectDevice");
-                Errors |= e_BLEErrors.Connecting;
+                Errors |= e_BLEErrors.Connect;
             }
             return null;
         }
@@ -200,7 +200,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("peripheral status error", ex, "ConnectedToDevice");
-                Errors |= e_BLEErrors.PeriperalOperations;
+                Errors |= e_BLEErrors.Setup;
             }
             return false;
         }
@@ -212,7 +212,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 if (!CommIsEnable())
                 {
                     BLE_ERR("can't start scan, cm=" + _CentralManager?.Adapter?.State, null, "SetupDeviceNetwork");
-                    Status = e_BLEStatus.Unauthorized;
+                    Status = e_BLEStatus.PowerOff;
                     return false;
                 }
 
@@ -220,7 +220,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 if (string.IsNullOrEmpty(wifiNetwork.Ssid) || wifiNetwork.Pw == null)
                 {
                     BLE_ERR("can't start sign in, wifi network not valid", null, "SetupDeviceNetwork");
-                    Errors |= e_BLEErrors.Connecting;
+                    Errors |= e_BLEErrors.Connect;
                     return false;
                 }
                 
@@ -250,7 +250,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("sign in device error", ex, "SetupDeviceNetwork");
-                Errors |= e_BLEErrors.PeriperalOperations;
+                Errors |= e_BLEErrors.Setup;
             }
             return false;
         }
@@ -274,7 +274,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("stop connection error", ex, "ResetConnection");
-                Errors |= e_BLEErrors.Connecting;
+                Errors |= e_BLEErrors.Connect;
             }
             return 4;
         }
@@ -309,7 +309,7 @@ namespace ZALRAVEL.Droid.Interfaces
 
                 LeStopScan();
                 LeDisconnect();
-                Errors = e_BLEErrors.NONE;
+                Errors = e_BLEErrors.None;
                 BLE(nameof(Init) + " OK");
             }
             catch (Exception ex)
@@ -365,7 +365,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("start ble scan", ex);
-                Errors |= e_BLEErrors.StartScanning;
+                Errors |= e_BLEErrors.Scan;
                 return 2;
             }
         }
@@ -378,13 +378,13 @@ namespace ZALRAVEL.Droid.Interfaces
                 _CentralManager.Adapter.BluetoothLeScanner.StopScan(this);
                 // Any stop, including a timeout stop, resets the status to Uninitialized rather
                 // than a separate stopped state.
-                Status = e_BLEStatus.Uninitialized;
+                Status = e_BLEStatus.Idle;
                 return 0;
             }
             catch (Exception ex)
             {
                 BLE_ERR("stop ble scan", ex);
-                Errors |= e_BLEErrors.StartScanning;
+                Errors |= e_BLEErrors.Scan;
                 return 2;
             }
         }
@@ -408,7 +408,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 _Device = new PairDevice();
                 // A new PairDevice is created for each attempt, so flags from a previous device
                 // never carry over.
-                _Device.SetName(name, e_BleDealer.Ignore);
+                _Device.SetName(name, e_BleDealer.None);
                 // autoConnect is false, so the connection is attempted directly and the result
                 // comes back through ConnectionCompleted.
                 device.ConnectGatt(Application.Context, false, _ConnectCallback, BluetoothTransports.Le);
@@ -419,7 +419,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("start connection", ex, "LeConnect");
-                Errors |= e_BLEErrors.Connecting;
+                Errors |= e_BLEErrors.Connect;
                 return 4;
             }
         }
@@ -429,7 +429,7 @@ namespace ZALRAVEL.Droid.Interfaces
             try
             {
                 BLE("stop connection", "LeDisconnect");
-                Status = e_BLEStatus.Uninitialized;
+                Status = e_BLEStatus.Idle;
 
                 if ((_CentralManager != null) && (_ConnectCallback != null) )
                     return _ConnectCallback.ResetConnection();
@@ -438,7 +438,7 @@ namespace ZALRAVEL.Droid.Interfaces
             catch (Exception ex)
             {
                 BLE_ERR("stop connection", ex, "LeDisconnect");
-                Errors |= e_BLEErrors.Connecting;
+                Errors |= e_BLEErrors.Connect;
                 return 4;
             }
         }
@@ -457,7 +457,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 // semaphore has a maximum of 1, so a second Release on the same instance would
                 // throw.
                 _EndSemaphore.Release();
-                Status = e_BLEStatus.Connected;
+                Status = e_BLEStatus.Completed;
             }
         }
 
@@ -467,12 +467,12 @@ namespace ZALRAVEL.Droid.Interfaces
 
             if (completed)
             { 
-                if ((Status == e_BLEStatus.Connected) || (Status == e_BLEStatus.Signin))
+                if ((Status == e_BLEStatus.Completed) || (Status == e_BLEStatus.Signing))
                     if (_EndSemaphore != null)
                     {
                         _Device.SignedIn = true;
                         _EndSemaphore.Release();
-                        Status = e_BLEStatus.Signin;
+                        Status = e_BLEStatus.Signing;
                     }
             }
         }

@@ -37,7 +37,7 @@ namespace ZALRAVEL.Droid.Interfaces
 
         public BleClientCallback()
         {
-            _Signin = e_PairDeviceStep.InitConnection;
+            _Signin = e_PairDeviceStep.Free;
         }
 
         public override void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState)
@@ -46,10 +46,10 @@ namespace ZALRAVEL.Droid.Interfaces
             {
                 // A connection reported in any later step is treated as an error and closed, so a
                 // reconnect needs ResetConnection first.
-                if (newState == ProfileState.Connected && _Signin == e_PairDeviceStep.InitConnection)
+                if (newState == ProfileState.Connected && _Signin == e_PairDeviceStep.Free)
                 {
                     BLEC($"connected to {gatt.Device.Address}, status={status.ToString()}, bond={gatt.Device.BondState.ToString()}, discovering service...");
-                    _Signin = e_PairDeviceStep.InitServices;
+                    _Signin = e_PairDeviceStep.BleDiscovering;
 
                     _ServerDevice = gatt;
                     if (!_ServerDevice.DiscoverServices())
@@ -79,10 +79,10 @@ namespace ZALRAVEL.Droid.Interfaces
 
                 // Reading begins only if the MAC characteristic exists, so a device without it
                 // never reaches ConnectionCompleted.
-                if (status == GattStatus.Success && _Signin == e_PairDeviceStep.InitServices
+                if (status == GattStatus.Success && _Signin == e_PairDeviceStep.BleDiscovering
                         && GetCharacteristic(Constants.BLE_UUID_CH_READ_MAC) != null)
                 {
-                    SigninInit(e_PairDeviceStep.ReadMAC);
+                    SigninInit(e_PairDeviceStep.BleReadMac);
                 }
             }
             catch (Exception ex)
@@ -100,7 +100,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 else
                     BLEC_ERR("characteristic read=" + status.ToString());
 
-                if (status == GattStatus.Success && _Signin == e_PairDeviceStep.ReadMAC
+                if (status == GattStatus.Success && _Signin == e_PairDeviceStep.BleReadMac
                     && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_READ_MAC.ToUpperInvariant())
                 {
                     // The hardware address must be exactly 6 bytes; any other length leaves the
@@ -112,18 +112,18 @@ namespace ZALRAVEL.Droid.Interfaces
 
                         // Reset the sub-step before the list is read, so the first read is taken
                         // as the count.
-                        _ApsPhase = e_PairReadApsStep.Number;
-                        SigninInit(e_PairDeviceStep.ReadAccessPoints);
+                        _ApsPhase = e_PairReadApsStep.ApsNumber;
+                        SigninInit(e_PairDeviceStep.BleReadAps);
                     }
                     else
                     {
                         BLEC_ERR("characteristic value not valid");
                     }
                 }
-                else if (status == GattStatus.Success && _Signin == e_PairDeviceStep.ReadAccessPoints
+                else if (status == GattStatus.Success && _Signin == e_PairDeviceStep.BleReadAps
                     && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_READ_APS.ToUpperInvariant())
                 {
-                    if (_ApsPhase == e_PairReadApsStep.Number)
+                    if (_ApsPhase == e_PairReadApsStep.ApsNumber)
                     {
                         // A count that is not a single byte is read again, with no retry limit.
                         if (characteristic.GetValue().Length == 1)
@@ -132,20 +132,20 @@ namespace ZALRAVEL.Droid.Interfaces
                             // A count of 0 finishes at once with an empty list.
                             if (_Data.ApsCount > 0)
                             {
-                                _ApsPhase = e_PairReadApsStep.Ssid;
-                                SigninInit(e_PairDeviceStep.ReadAccessPoints);
+                                _ApsPhase = e_PairReadApsStep.ApsData1;
+                                SigninInit(e_PairDeviceStep.BleReadAps);
                             }
                             else
                             {
-                                SigninInit(e_PairDeviceStep.Finish);
+                                SigninInit(e_PairDeviceStep.ApiSignin);
                             }
                         }
                         else
                         {
-                            SigninInit(e_PairDeviceStep.ReadAccessPoints);
+                            SigninInit(e_PairDeviceStep.BleReadAps);
                         }
                     }
-                    else if (_ApsPhase == e_PairReadApsStep.Ssid)
+                    else if (_ApsPhase == e_PairReadApsStep.ApsData1)
                     {
                         var count = characteristic.GetValue().Length;
                         // The first read carries the first 16 bytes of the SSID; a shorter value
@@ -155,15 +155,15 @@ namespace ZALRAVEL.Droid.Interfaces
                             BLEC($"characteristic read ssid={ssid}");
 
                             _Data.AccessPoints.Add(new AccessPoint() { Ssid = ssid });
-                            _ApsPhase = e_PairReadApsStep.Strength;
-                            SigninInit(e_PairDeviceStep.ReadAccessPoints);
+                            _ApsPhase = e_PairReadApsStep.ApsData2;
+                            SigninInit(e_PairDeviceStep.BleReadAps);
                         }
                         else
                         {
-                            SigninInit(e_PairDeviceStep.Finish);
+                            SigninInit(e_PairDeviceStep.ApiSignin);
                         }
                     }
-                    else if (_ApsPhase == e_PairReadApsStep.Strength)
+                    else if (_ApsPhase == e_PairReadApsStep.ApsData2)
                     {
                         var count = characteristic.GetValue().Length;
                         // The second read repeats 16 SSID bytes and adds a signed RSSI byte at
@@ -191,17 +191,17 @@ namespace ZALRAVEL.Droid.Interfaces
 
                             if (_Data.ApsCount > 0)
                             {
-                                _ApsPhase = e_PairReadApsStep.Ssid;
-                                SigninInit(e_PairDeviceStep.ReadAccessPoints);
+                                _ApsPhase = e_PairReadApsStep.ApsData1;
+                                SigninInit(e_PairDeviceStep.BleReadAps);
                             }
                             else
                             {
-                                SigninInit(e_PairDeviceStep.Finish);
+                                SigninInit(e_PairDeviceStep.ApiSignin);
                             }
                         }
                         else
                         {
-                            SigninInit(e_PairDeviceStep.Finish);
+                            SigninInit(e_PairDeviceStep.ApiSignin);
                         }
                     }
                     BLEC($"characteristic read ({characteristic.Uuid.ToString()}), read data=" + characteristic.GetValue().Stringify()
@@ -213,11 +213,11 @@ namespace ZALRAVEL.Droid.Interfaces
 
                     // When the AP read fails, finish with the MAC alone rather than stalling, and
                     // flag that no list is present.
-                    if (_Signin == e_PairDeviceStep.ReadAccessPoints && _Data != null)
+                    if (_Signin == e_PairDeviceStep.BleReadAps && _Data != null)
                     {
                         BLEC_ERR("skip reading APs");
                         _Data.AccessPointsEnabled = false;
-                        SigninInit(e_PairDeviceStep.Finish);
+                        SigninInit(e_PairDeviceStep.ApiSignin);
                     }
                 }
             }
@@ -243,40 +243,40 @@ namespace ZALRAVEL.Droid.Interfaces
                     // Each write confirmation moves to the next step, in the order privilege, SSID
                     // in 2 packets, password in 4 packets. All four password packets go to the
                     // same characteristic, so only the step tells them apart.
-                    if (_Signin == e_PairDeviceStep.PrivilegeWrite
+                    if (_Signin == e_PairDeviceStep.BleSendTrigger
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_READ_MAC.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.WriteSsidBegin);
+                        SigninInit(e_PairDeviceStep.BleSendSsid1);
                     }
-                    else if (_Signin == e_PairDeviceStep.WriteSsidBegin
+                    else if (_Signin == e_PairDeviceStep.BleSendSsid1
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_WRITE_SSID.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.WriteSsidEnd);
+                        SigninInit(e_PairDeviceStep.BleSendSsid2);
                     }
-                    else if (_Signin == e_PairDeviceStep.WriteSsidEnd
+                    else if (_Signin == e_PairDeviceStep.BleSendSsid2
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_WRITE_SSID.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.WritePwPhase0);
+                        SigninInit(e_PairDeviceStep.BleSendPw1);
                     }
-                    else if (_Signin == e_PairDeviceStep.WritePwPhase0
+                    else if (_Signin == e_PairDeviceStep.BleSendPw1
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_WRITE_PW.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.WritePwPhase1);
+                        SigninInit(e_PairDeviceStep.BleSendPw2);
                     }
-                    else if (_Signin == e_PairDeviceStep.WritePwPhase1
+                    else if (_Signin == e_PairDeviceStep.BleSendPw2
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_WRITE_PW.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.WritePwPhase2);
+                        SigninInit(e_PairDeviceStep.BleSendPw3);
                     }
-                    else if (_Signin == e_PairDeviceStep.WritePwPhase2
+                    else if (_Signin == e_PairDeviceStep.BleSendPw3
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_WRITE_PW.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.WritePwPhase3);
+                        SigninInit(e_PairDeviceStep.BleSendPw4);
                     }
-                    else if (_Signin == e_PairDeviceStep.WritePwPhase3
+                    else if (_Signin == e_PairDeviceStep.BleSendPw4
                         && characteristic.Uuid.ToString().ToUpperInvariant() == Constants.BLE_UUID_CH_WRITE_PW.ToUpperInvariant())
                     {
-                        SigninInit(e_PairDeviceStep.NetworkChange);
+                        SigninInit(e_PairDeviceStep.Completed);
                     }
                     else
                     {
@@ -304,23 +304,23 @@ namespace ZALRAVEL.Droid.Interfaces
 
             switch (trigger)
             {
-                case e_BleTrigger.ConfigNew:
-                case e_BleTrigger.ConfigNewRelease:
+                case e_BleTrigger.WifiStart:
+                case e_BleTrigger.FwUpdate:
                     // The trigger value is sent as one byte, so enum values must fit in 0..255.
                     _Trigger = new byte[] { (Byte)trigger };
                     break;
-                case e_BleTrigger.ServiceCenter:
+                case e_BleTrigger.Dealer:
                     // ServiceCenter with an unknown dealer leaves _Trigger empty, and the
                     // privilege write is skipped.
-                    if (dealer != e_BleDealer.Unknow)
+                    if (dealer != e_BleDealer.None)
                         _Trigger = new byte[] { (Byte)trigger, (Byte)dealer };
                     break;
             }
 
             // If the privilege write cannot start, go straight to the SSID write instead of
             // aborting.
-            if (_Trigger.Length == 0 || !SigninInit(e_PairDeviceStep.PrivilegeWrite))
-                SigninInit(e_PairDeviceStep.WriteSsidBegin);
+            if (_Trigger.Length == 0 || !SigninInit(e_PairDeviceStep.BleSendTrigger))
+                SigninInit(e_PairDeviceStep.BleSendSsid1);
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace ZALRAVEL.Droid.Interfaces
 
                 _Network = null;
                 _Data = null;
-                _Signin = e_PairDeviceStep.InitConnection;
+                _Signin = e_PairDeviceStep.Free;
                 return (int)e_PairDeviceError.Success;
             }
             catch (Exception ex)
@@ -391,7 +391,7 @@ namespace ZALRAVEL.Droid.Interfaces
             {
                 BLEC("starting phase " + phase.ToString());
 
-                if (phase == e_PairDeviceStep.ReadMAC)
+                if (phase == e_PairDeviceStep.BleReadMac)
                 {
                     _Signin = phase;
                     // A false result or a missing device throws, so the MAC read failure is only
@@ -399,14 +399,14 @@ namespace ZALRAVEL.Droid.Interfaces
                     if (_ServerDevice?.ReadCharacteristic(GetCharacteristic(Constants.BLE_UUID_CH_READ_MAC)) != true)
                         throw new Exception("readMAC=false");
                 }
-                else if (phase == e_PairDeviceStep.ReadAccessPoints)
+                else if (phase == e_PairDeviceStep.BleReadAps)
                 {
                     _Signin = phase;
                     if (_ServerDevice?.ReadCharacteristic(GetCharacteristic(Constants.BLE_UUID_CH_READ_APS)) != true)
                     {
                         BLEC_ERR("skip reading APs");
                         _Data.AccessPointsEnabled = false;
-                        _Signin = e_PairDeviceStep.Finish;
+                        _Signin = e_PairDeviceStep.ApiSignin;
                         ConnectionCompleted?.Invoke(_Data);
                     }
                     else 
@@ -414,12 +414,12 @@ namespace ZALRAVEL.Droid.Interfaces
                         _Data.AccessPointsEnabled = true;
                     }
                 }
-                else if (phase == e_PairDeviceStep.Finish)
+                else if (phase == e_PairDeviceStep.ApiSignin)
                 {
                     _Signin = phase;
                     ConnectionCompleted?.Invoke(_Data);
                 }
-                else if (phase == e_PairDeviceStep.PrivilegeWrite)
+                else if (phase == e_PairDeviceStep.BleSendTrigger)
                 {
                     var ssid = GetCharacteristic(Constants.BLE_UUID_CH_READ_MAC);
                     if (ssid == null)
@@ -456,7 +456,7 @@ namespace ZALRAVEL.Droid.Interfaces
                     if (setOut != true)
                         throw new Exception($"[{_Signin.ToString()}]write=false");
                 }
-                else if (phase == e_PairDeviceStep.WriteSsidBegin || phase == e_PairDeviceStep.WriteSsidEnd)
+                else if (phase == e_PairDeviceStep.BleSendSsid1 || phase == e_PairDeviceStep.BleSendSsid2)
                 {
                     var ssid = GetCharacteristic(Constants.BLE_UUID_CH_WRITE_SSID);
                     if (ssid == null)
@@ -466,7 +466,7 @@ namespace ZALRAVEL.Droid.Interfaces
 
                     // The SSID is split into 2 packets of 32 bytes; Begin sends index 0 and End
                     // sends index 1.
-                    var write = BleUtility.Packetize(_Network.Ssid, 32, 2)[(phase == e_PairDeviceStep.WriteSsidBegin ? 0 : 1)];
+                    var write = BleUtility.Packetize(_Network.Ssid, 32, 2)[(phase == e_PairDeviceStep.BleSendSsid1 ? 0 : 1)];
                     Boolean setVal = false, setOut = false;
                     for (int attempt = 0; attempt++ <= 3; )
                     {
@@ -491,7 +491,7 @@ namespace ZALRAVEL.Droid.Interfaces
                     if (setOut != true)
                         throw new Exception($"[{_Signin.ToString()}]write=false");
                 }
-                else if (phase >= e_PairDeviceStep.WritePwPhase0 && phase <= e_PairDeviceStep.WritePwPhase3)
+                else if (phase >= e_PairDeviceStep.BleSendPw1 && phase <= e_PairDeviceStep.BleSendPw4)
                 {
                     var pw = GetCharacteristic(Constants.BLE_UUID_CH_WRITE_PW);
                     if (pw == null)
@@ -502,7 +502,7 @@ namespace ZALRAVEL.Droid.Interfaces
                     // The password is split into 4 packets of 32 bytes; the step chooses the index
                     // from 0 to 3.
                     var packets = BleUtility.Packetize(_Network.Pw, 32, 4);
-                    var write = packets[phase == e_PairDeviceStep.WritePwPhase0 ? 0 : (phase == e_PairDeviceStep.WritePwPhase1 ? 1 : (phase == e_PairDeviceStep.WritePwPhase2 ? 2 : 3))];
+                    var write = packets[phase == e_PairDeviceStep.BleSendPw1 ? 0 : (phase == e_PairDeviceStep.BleSendPw2 ? 1 : (phase == e_PairDeviceStep.BleSendPw3 ? 2 : 3))];
 
                     Boolean setVal = false, setOut = false;
                     for (int attempt = 0; attempt++ <= 3; )
@@ -528,7 +528,7 @@ namespace ZALRAVEL.Droid.Interfaces
                     if (setOut != true)
                         throw new Exception($"[{_Signin.ToString()}]write=false");
                 }
-                else if (phase == e_PairDeviceStep.NetworkChange)
+                else if (phase == e_PairDeviceStep.Completed)
                 {
                     _Signin = phase;
                     BLEC("[" + _Signin.ToString() + "] complete");

@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace ZALRAVEL.Controls.Dictionaries
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PopupDictionary : ResourceDictionary
     {
         /// <summary>

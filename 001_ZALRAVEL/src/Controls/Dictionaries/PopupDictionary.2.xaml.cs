@@ -8,7 +8,7 @@ namespace ZALRAVEL.Controls.Dictionaries {
         /// <summary>
         /// Tutorial entries are DataTemplates keyed by step index.
         /// </summary>
-        private void InitializeComponent() {
+        private void InitializePopups() {
             this.Add("SetSetpointPopup", CreateRoundedPopup(this.SetTargetAndSourceSetpoint_EntryContent));
             this.Add("AddSlotPopupTemplate", CreateRoundedPopup(this.AddSlot_EntryContent));
             this.Add("EditSlotPopupTemplate", CreateRoundedPopup(this.EditSlotTemplate_EntryContent));

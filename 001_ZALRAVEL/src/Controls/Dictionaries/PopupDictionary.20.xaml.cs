@@ -9,7 +9,6 @@ using Syncfusion.XForms.PopupLayout;
 using Syncfusion.XForms.Border;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Syncfusion.SfPicker.XForms;
 using Syncfusion.SfRotator.XForms;
 using ZALRAVEL.Functions.TemplateSelector;
 using ZALRAVEL.Functions.Behaviors;

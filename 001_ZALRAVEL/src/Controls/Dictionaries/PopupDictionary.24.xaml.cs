@@ -4,14 +4,8 @@ using Xamarin.Forms.Xaml;
 
 namespace ZALRAVEL.Controls.Dictionaries
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class PopupDictionary : ResourceDictionary
     {
-        public PopupDictionary()
-        {
-            InitializeComponent();
-        }
-
         private sealed partial class gq
         {
             internal object LoadDataTemplate()

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -49,7 +50,7 @@ namespace ZALRAVEL.Controls.Dictionaries
                             return parent.Height * 0.7 - 104;
                     })
                 );
-                PopupLayout.Children.Add(PopupRelativeView);
+                ((ICollection<View>)PopupLayout.Children).Add(PopupRelativeView);
 
 
                 var TutorialDescription = new Grid();
@@ -92,7 +93,7 @@ namespace ZALRAVEL.Controls.Dictionaries
                 ArrowLeft.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
                 ArrowLeft.SetValue(View.HorizontalOptionsProperty, LayoutOptions.End);
                 TutorialDescription.Children.Add(ArrowLeft);
-                PopupLayout.Children.Add(TutorialDescription);
+                ((ICollection<View>)PopupLayout.Children).Add(TutorialDescription);
 
                 var TutorialDailyReport = new Grid();
                 TutorialDailyReport.SetValue(RelativeLayout.XConstraintProperty, 
@@ -133,7 +134,7 @@ namespace ZALRAVEL.Controls.Dictionaries
                 ArrowRight.SetValue(View.VerticalOptionsProperty, LayoutOptions.End);
                 ArrowRight.SetValue(View.HorizontalOptionsProperty, LayoutOptions.End);
                 TutorialDailyReport.Children.Add(ArrowRight);
-                PopupLayout.Children.Add(TutorialDailyReport);
+                ((ICollection<View>)PopupLayout.Children).Add(TutorialDailyReport);
 
                 var NoteGrid = new Grid();
                 NoteGrid.SetValue(RelativeLayout.XConstraintProperty, 
@@ -171,7 +172,7 @@ namespace ZALRAVEL.Controls.Dictionaries
                 Note.SetValue(Label.VerticalTextAlignmentProperty, TextAlignment.Center);
                 Note.SetValue(Label.HorizontalTextAlignmentProperty, TextAlignment.End);
                 NoteGrid.Children.Add(Note);
-                PopupLayout.Children.Add(NoteGrid);
+                ((ICollection<View>)PopupLayout.Children).Add(NoteGrid);
 
                 // The RelativeLayout sits inside a Grid root so the template returns one element
                 // that fills the available space.

@@ -2,7 +2,6 @@ using ZALRAVEL.Functions.Behaviors;
 using ZALRAVEL.Functions.Effects;
 using ZALRAVEL.Functions.TemplateSelector;
 using ZALRAVEL.Resources;
-using Syncfusion.SfPicker.XForms;
 using Syncfusion.SfRotator.XForms;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

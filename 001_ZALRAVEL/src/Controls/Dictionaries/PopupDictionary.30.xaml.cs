@@ -9,6 +9,9 @@ namespace ZALRAVEL.Controls.Dictionaries
     {
         public PopupDictionary()
         {
+            InitializeComponent();
+            InitializePopups();
+
             #region TutorialTemplate
 
             // A fresh layout, rotator and behavior are built every time the template is inflated.

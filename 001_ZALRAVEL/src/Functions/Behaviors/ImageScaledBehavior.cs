@@ -1,5 +1,4 @@
 using System;
-using ZALRAVEL.Functions.DI;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using MITEVEX.Utility.Core;

@@ -1,0 +1,250 @@
+// Stand-in for Xamarin.Forms.Platform.Android: the Forms activity, platform effects, and a headless Forms platform (no screen).
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms.Internals;
+
+namespace Xamarin.Forms
+{
+    /// <summary>
+    /// Initialises Forms for Android with nothing drawn: Device.PlatformServices runs main-thread
+    /// work on the main Looper, and Application finds its system resources.
+    /// </summary>
+    public static class Forms
+    {
+        public static bool IsInitialized { get; private set; }
+
+        public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
+        {
+            Device.PlatformServices = new Platform.Android.AndroidPlatformServices();
+            Device.Info = new Platform.Android.AndroidDeviceInfo(activity.Resources.DisplayMetrics);
+            Device.SetIdiom(TargetIdiom.Phone);
+            Device.SetFlowDirection(FlowDirection.LeftToRight);
+            DependencyService.Register<ISystemResourcesProvider, Platform.Android.ResourcesProvider>();
+            // Registers the effects the app's assemblies export (there are no renderers here).
+            Registrar.RegisterAll(new Type[0]);
+            IsInitialized = true;
+        }
+    }
+}
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public abstract class PlatformEffect : PlatformEffect<global::Android.Views.ViewGroup, global::Android.Views.View>
+    {
+    }
+
+    /// <summary>
+    /// The Forms activity: it hosts one Forms Application and tells it of the activity's
+    /// lifecycle (start, sleep, resume). No native views are made.
+    /// </summary>
+    public class FormsAppCompatActivity : global::Android.App.Activity
+    {
+        private Application _Application;
+        private bool _Started;
+        private bool _Paused;
+
+        public static int TabLayoutResource { get; set; }
+
+        public static int ToolbarResource { get; set; }
+
+        protected void LoadApplication(Application application)
+        {
+            if (!Forms.IsInitialized)
+                throw new InvalidOperationException("Call Forms.Init (Activity, Bundle) before LoadApplication");
+            _Application = application ?? throw new ArgumentNullException(nameof(application));
+            Application.SetCurrentApplication(application);
+        }
+
+        protected override void OnStart()
+        {
+            base.OnStart();
+            if (!_Started && _Application != null)
+            {
+                _Started = true;
+                _Application.SendStart();
+            }
+        }
+
+        protected override void OnPause()
+        {
+            base.OnPause();
+            _Paused = true;
+            _Application?.SendSleep();
+        }
+
+        protected override void OnResume()
+        {
+            base.OnResume();
+            if (_Paused)
+                _Application?.SendResume();
+            _Paused = false;
+        }
+    }
+
+    internal sealed class AndroidPlatformServices : IPlatformServices
+    {
+        private static readonly HttpClient Http = new HttpClient();
+
+        /// <summary>With no main thread running (Forms used outside an app), work runs on the calling thread.</summary>
+        public bool IsInvokeRequired => global::Android.OS.Looper.MainLooper?.IsCurrentThread == false;
+
+        public OSAppTheme RequestedTheme => OSAppTheme.Light;
+
+        public string RuntimePlatform => Device.Android;
+
+        public void BeginInvokeOnMainThread(Action action)
+        {
+            var looper = global::Android.OS.Looper.MainLooper;
+            if (looper == null)
+                action();
+            else
+                new global::Android.OS.Handler(looper).Post(action);
+        }
+
+        public Ticker CreateTicker() => new HeadlessTicker();
+
+        public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
+
+        public string GetHash(string input) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(input))).ToLowerInvariant();
+
+        public string GetMD5Hash(string input) => GetHash(input);
+
+        /// <summary>Android's text sizes in dp.</summary>
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10,
+            NamedSize.Small => 14,
+            NamedSize.Medium => 17,
+            NamedSize.Large => 22,
+            NamedSize.Body => 16,
+            NamedSize.Caption => 12,
+            NamedSize.Header => 96,
+            NamedSize.Subtitle => 16,
+            NamedSize.Title => 24,
+            _ => 14,
+        };
+
+        public Color GetNamedColor(string name) => Color.Default;
+
+        public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
+        {
+            var response = await Http.GetAsync(uri, cancellationToken).ConfigureAwait(false);
+            return response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false) : null;
+        }
+
+        public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorage();
+
+        /// <summary>There is no browser: the request is logged.</summary>
+        public void OpenUriAction(Uri uri) => global::Android.Util.Log.WriteLine(global::Android.Util.LogPriority.Info, "ActivityManager", "START u0 {act=android.intent.action.VIEW dat=" + uri + "}");
+
+        public void StartTimer(TimeSpan interval, Func<bool> callback)
+        {
+            var looper = global::Android.OS.Looper.MainLooper;
+            void Tick()
+            {
+                if (callback())
+                    Schedule();
+            }
+            void Schedule()
+            {
+                if (looper != null)
+                    new global::Android.OS.Handler(looper).PostDelayed(Tick, (long) interval.TotalMilliseconds);
+                else
+                    Task.Delay(interval).ContinueWith(_ => Tick());
+            }
+            Schedule();
+        }
+
+        public void QuitApplication() => global::Android.OS.Looper.MainLooper?.Quit();
+
+        public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(new Size(0, 0));
+
+        /// <summary>Ticks at 60 Hz on the main thread while animations run.</summary>
+        private sealed class HeadlessTicker : Ticker
+        {
+            private Timer _Timer;
+
+            protected override void EnableTimer()
+            {
+                var handler = new global::Android.OS.Handler(global::Android.OS.Looper.MainLooper);
+                _Timer = new Timer(_ => handler.Post(SendSignals), null, 16, 16);
+            }
+
+            protected override void DisableTimer()
+            {
+                _Timer?.Dispose();
+                _Timer = null;
+            }
+
+            private void SendSignals() => SendSignals(-1);
+        }
+
+        /// <summary>The app's isolated storage, under its files folder.</summary>
+        private sealed class IsolatedStorage : IIsolatedStorageFile
+        {
+            private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".config", ".isolated-storage");
+
+            private static string Full(string path) => Path.Combine(Root, path);
+
+            public Task CreateDirectoryAsync(string path)
+            {
+                Directory.CreateDirectory(Full(path));
+                return Task.CompletedTask;
+            }
+
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+            public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Full(path)));
+                return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+            }
+        }
+    }
+
+    internal sealed class AndroidDeviceInfo : DeviceInfo
+    {
+        private readonly global::Android.Util.DisplayMetrics _Metrics;
+
+        public AndroidDeviceInfo(global::Android.Util.DisplayMetrics metrics)
+        {
+            _Metrics = metrics;
+            CurrentOrientation = DeviceOrientation.Portrait;
+        }
+
+        public override Size PixelScreenSize => new Size(_Metrics.WidthPixels, _Metrics.HeightPixels);
+
+        public override Size ScaledScreenSize => new Size(_Metrics.WidthPixels / _Metrics.Density, _Metrics.HeightPixels / _Metrics.Density);
+
+        public override double ScalingFactor => _Metrics.Density;
+    }
+
+    /// <summary>The styles Device.Styles names, with Android's text sizes.</summary>
+    internal sealed class ResourcesProvider : ISystemResourcesProvider
+    {
+        public IResourceDictionary GetSystemResources()
+        {
+            var resources = new ResourceDictionary();
+            void Add(string key, double size) => resources[key] = new Style(typeof(Label)) { Setters = { new Setter { Property = Label.FontSizeProperty, Value = size } } };
+            Add(Device.Styles.TitleStyleKey, 24);
+            Add(Device.Styles.SubtitleStyleKey, 16);
+            Add(Device.Styles.BodyStyleKey, 16);
+            Add(Device.Styles.CaptionStyleKey, 12);
+            Add(Device.Styles.ListItemTextStyleKey, 16);
+            Add(Device.Styles.ListItemDetailTextStyleKey, 14);
+            return resources;
+        }
+    }
+}
