@@ -28,6 +28,8 @@ namespace Xamarin.Forms
             DependencyService.Register<ISystemResourcesProvider, Platform.Android.ResourcesProvider>();
             // Registers the effects the app's assemblies export (there are no renderers here).
             Registrar.RegisterAll(new Type[0]);
+            if (!IsInitialized)
+                Platform.Android.Dialogs.Listen();
             IsInitialized = true;
         }
     }
@@ -35,6 +37,60 @@ namespace Xamarin.Forms
 
 namespace Xamarin.Forms.Platform.Android
 {
+    /// <summary>
+    /// The dialogs that pages put on screen (alerts and action sheets): each is logged and waits
+    /// for the user's tap, as on a phone. Nobody taps in the launcher; tests answer with Next().Tap(…).
+    /// </summary>
+    public static class Dialogs
+    {
+        private static readonly System.Collections.Concurrent.BlockingCollection<ShownDialog> _Shown = new System.Collections.Concurrent.BlockingCollection<ShownDialog>();
+
+        internal static void Listen()
+        {
+            MessagingCenter.Subscribe<Page, AlertArguments>(typeof(Dialogs), Page.AlertSignalName, (page, a) =>
+                Show(a.Title, a.Message, new[] { a.Accept, a.Cancel }, b => a.SetResult(b != null && b == a.Accept)));
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Dialogs), Page.ActionSheetSignalName, (page, a) =>
+                Show(a.Title, null, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(a.Buttons ?? new string[0], new[] { a.Destruction, a.Cancel })), b => a.SetResult(b)));
+        }
+
+        private static void Show(string title, string message, string[] buttons, Action<string> answer)
+        {
+            global::Android.Util.Log.WriteLine(global::Android.Util.LogPriority.Info, "Dialog", $"{title}: {message} [{string.Join(" | ", buttons)}]");
+            _Shown.Add(new ShownDialog(title, message, buttons, answer));
+        }
+
+        /// <summary>The next dialog not yet taken, waiting up to the timeout (null when none came).</summary>
+        public static ShownDialog Next(TimeSpan timeout) => _Shown.TryTake(out var dialog, timeout) ? dialog : null;
+
+        /// <summary>Forgets the dialogs nobody answered (a new app start).</summary>
+        public static void Clear()
+        {
+            while (_Shown.TryTake(out _)) { }
+        }
+    }
+
+    public sealed class ShownDialog
+    {
+        private readonly Action<string> _Answer;
+
+        internal ShownDialog(string title, string message, string[] buttons, Action<string> answer)
+        {
+            Title = title;
+            Message = message;
+            Buttons = buttons;
+            _Answer = answer;
+        }
+
+        public string Title { get; }
+
+        public string Message { get; }
+
+        public string[] Buttons { get; }
+
+        /// <summary>Taps a button (an alert's accept gives true, anything else false).</summary>
+        public void Tap(string button) => _Answer(button);
+    }
+
     public abstract class PlatformEffect : PlatformEffect<global::Android.Views.ViewGroup, global::Android.Views.View>
     {
     }
