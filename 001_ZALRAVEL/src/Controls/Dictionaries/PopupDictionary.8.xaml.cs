@@ -1,9 +1,0 @@
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
-namespace ZALRAVEL.Controls.Dictionaries
-{
-    [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class PopupDictionary : ResourceDictionary
-    {
-    }
-}
