@@ -21,9 +21,9 @@ namespace ZALRAVEL.DataModels
 {
     public class Gateway
     {
-        private static readonly IMvxMessenger _Messenger = Mvx.IoCProvider.Resolve<IMvxMessenger>();
-        private static readonly IPrefService _Prefs = Mvx.IoCProvider.Resolve<IPrefService>();
-        private static readonly ISessionService _SessionService = Mvx.IoCProvider.Resolve<ISessionService>();
+        private static IMvxMessenger _Messenger => Mvx.IoCProvider.Resolve<IMvxMessenger>();
+        private static IPrefService _Prefs => Mvx.IoCProvider.Resolve<IPrefService>();
+        private static ISessionService _SessionService => Mvx.IoCProvider.Resolve<ISessionService>();
 
         /// <summary>
         /// _Stop starts true, so the command loop does not run until RefreshDevices sees at least

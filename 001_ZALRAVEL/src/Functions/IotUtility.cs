@@ -20,8 +20,8 @@ namespace ZALRAVEL.Functions
 {
     public static class IotUtility
     {
-        private static readonly IUIDialog _UIDialog = MvvmCross.Mvx.IoCProvider.Resolve<IUIDialog>();
-        private static readonly Services.IPrefService _Prefs = MvvmCross.Mvx.IoCProvider.Resolve<Services.IPrefService>();
+        private static IUIDialog _UIDialog => MvvmCross.Mvx.IoCProvider.Resolve<IUIDialog>();
+        private static Services.IPrefService _Prefs => MvvmCross.Mvx.IoCProvider.Resolve<Services.IPrefService>();
 
         public static string ApiExceptionMessage(ApiException ex)
         {

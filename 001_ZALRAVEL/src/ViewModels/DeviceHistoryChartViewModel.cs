@@ -90,8 +90,8 @@ namespace ZALRAVEL.ViewModels
                     if (minTimestamps.Count == 0 || maxTimestamps.Count == 0) throw new Exception("empty data");
                     DateTime minDate = MITEVEX.Utility.Core.Utility.DateTimeFromSNTP(minTimestamps.Values.Min(), _Device.GatewayTimezoneOffset);
                     DateTime maxDate = MITEVEX.Utility.Core.Utility.DateTimeFromSNTP(maxTimestamps.Values.Max(), _Device.GatewayTimezoneOffset);
-                    FromMinDate = minDate.ToDateString(LanguageManager.Instance.Culture.Name);
-                    FromMaxDate = maxDate.ToDateString(LanguageManager.Instance.Culture.Name);
+                    FromMinDate = minDate.ToDateString(LanguageManager.Instance.Culture.Name, forceMMDD: true);
+                    FromMaxDate = maxDate.ToDateString(LanguageManager.Instance.Culture.Name, forceMMDD: true);
                     ToMinDate = FromMinDate;
                     ToMaxDate = FromMaxDate;
                     // Both ends start on the newest day that has data, so the first view shows a
@@ -358,7 +358,7 @@ namespace ZALRAVEL.ViewModels
             {
                 // Both pickers are set to today, in the same string form the date setters and
                 // DrawChart parse back.
-                _FromDate = _ToDate = DateTime.Today.ToDateString(LanguageManager.Instance.Culture.Name);
+                _FromDate = _ToDate = DateTime.Today.ToDateString(LanguageManager.Instance.Culture.Name, forceMMDD: true);
                 // Raised after writing the fields directly so the pickers update without running
                 // the setters' redraw.
                 await RaisePropertyChanged(() => FromDate);

@@ -132,8 +132,7 @@ namespace ZALRAVEL.ViewModels
       try
       {
         GWSETTINGS_W("device count=" + _Device.GatewayActiveDevicesNumber);
-        // A new collection replaces the bound one without a property change, so the view keeps
-        // showing the collection it last bound to.
+        // A new collection replaces the bound one; the change is raised once it is filled.
         _ActiveDevices = new ObservableCollection<GatewayDevice>();
         // Numbers are listed in ascending order, except that this device's own number is moved to
         // the top when it is paired.
@@ -158,6 +157,7 @@ namespace ZALRAVEL.ViewModels
               _ActiveDevices.Add(new GatewayDevice(_Device, _Device.DevId, deviceNum, false));
             }
           }
+        RaisePropertyChanged(() => GatewayDevices);
       }
       catch (Exception excep)
       {

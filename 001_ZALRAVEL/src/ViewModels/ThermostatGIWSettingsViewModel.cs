@@ -488,9 +488,9 @@ namespace ZALRAVEL.ViewModels {
 				}
 
 				if (ThermostatProgItem.SummerWinterMode != StrToSummerWinterMode (FunctioningSelected)) {
-					// The command takes a bool: true means Winter, and any other mode is sent as
+					// The command takes a bool: true means Summer, and any other mode is sent as
 					// false.
-					bool wintersolarMode = StrToSummerWinterMode (FunctioningSelected) == e_SummerWinterMode.Winter;
+					bool wintersolarMode = StrToSummerWinterMode (FunctioningSelected) == e_SummerWinterMode.Summer;
 					_Device.Enqueue (new GatewayCommand (e_CommandType.ChangeSummerWinterMode, _Device, wintersolarMode));
 				}
 				if (ThermostatProgItem.ManualMode != StrToManualMode (ManualModeSelected)) {

@@ -115,10 +115,12 @@ namespace ZALRAVEL.Droid.Interfaces
         }
 
         /// <summary>
-        /// Valid only after StartScanNetworks has returned true; before that _Receiver is null.
+        /// The live list of the phone's scan; the scan is started here when no one started it yet.
         /// </summary>
         public ObservableCollection<AccessPointDetail> GetScanNetworks()
         {
+            if (_Receiver == null)
+                StartScanNetworks();
             return _Receiver.AccessPoints;
         }
 

@@ -114,6 +114,11 @@ namespace Xamarin.Forms.Platform.Android
             if (!Forms.IsInitialized)
                 throw new InvalidOperationException("Call Forms.Init (Activity, Bundle) before LoadApplication");
             _Application = application ?? throw new ArgumentNullException(nameof(application));
+            // Each page shown counts as on screen (a renderer would mark it), so its alerts are sent.
+            void Shown(Element element) { if (element is Page page) page.IsPlatformEnabled = true; }
+            Shown(application.MainPage);
+            application.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(Application.MainPage)) Shown(application.MainPage); };
+            application.DescendantAdded += (s, e) => Shown(e.Element);
             Application.SetCurrentApplication(application);
         }
 
@@ -228,8 +233,8 @@ namespace Xamarin.Forms.Platform.Android
 
             protected override void EnableTimer()
             {
-                var handler = new global::Android.OS.Handler(global::Android.OS.Looper.MainLooper);
-                _Timer = new Timer(_ => handler.Post(SendSignals), null, 16, 16);
+                // The main looper of the running app at each tick (none between two app starts).
+                _Timer = new Timer(_ => global::Android.OS.Looper.MainLooper?.Enqueue(SendSignals), null, 16, 16);
             }
 
             protected override void DisableTimer()

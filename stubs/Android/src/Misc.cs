@@ -178,7 +178,14 @@ namespace Android.Widget
 
         public static Toast MakeText(Android.Content.Context context, string text, ToastLength duration) => new Toast(text);
 
-        public void Show() => Android.Util.Log.WriteLine(Android.Util.LogPriority.Info, "Toast", _Text);
+        /// <summary>Raised with the text of each toast shown (what the user reads on screen).</summary>
+        public static event Action<string> Shown;
+
+        public void Show()
+        {
+            Android.Util.Log.WriteLine(Android.Util.LogPriority.Info, "Toast", _Text);
+            Shown?.Invoke(_Text);
+        }
     }
 }
 

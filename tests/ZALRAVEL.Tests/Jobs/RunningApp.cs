@@ -56,6 +56,8 @@ namespace ZALRAVEL.Tests.Jobs
         public static Task<RunningApp> StartLoggedInAsync(Func<RunningApp, Task> prepare = null) => StartAsync(async app =>
         {
             await app.CreateAccountAsync(Email, Password);
+            if (!Forms.IsInitialized)
+                Forms.Init(Android.App.Application.Context, null); // PrefService names its store after Device.RuntimePlatform
             var prefs = new PrefService();
             prefs.Set<API_LOGIN_TOKEN_ID>(app.Account.idToken);
             prefs.Set<API_LOGIN_TOKEN_REF>(app.Account.refreshToken);

@@ -14,12 +14,15 @@ namespace ZALRAVEL.Tests.Lib
     public class LanguageManagerCollection { }
 
     [Collection("LanguageManager")]
-    public class LanguageTests
+    public class LanguageTests : IDisposable
     {
         private static void Init(string isoCode)
         {
             LanguageManager.Instance.Init(isoCode, new List<Language> { new Language(e_Languages.English), new Language(e_Languages.Italiano) });
         }
+
+        /// <summary>Leaves English, as a new process has, for the tests that start the app after these.</summary>
+        public void Dispose() => Init("en-US");
 
         [Fact]
         public void Translation_IsTakenFromTheCurrentLanguage()
