@@ -880,7 +880,7 @@ namespace ZALRAVEL.DataModels
                 if (DevId == e_DevId.GS001M_RELE)
                 {
                     // For this type only the first other DevNum is updated. For
-                    // th1WifiCronotermostato every other DevNum is updated.
+                    // DTD_THERMO every other DevNum is updated.
                     var fd = GatewayDevices?.FirstOrDefault(d => d.DevId == DevId && d.DevNum != DevNum);
                     fd?.GatewayTimezoneSet(tz, true);//AddForceTrigger Pill
                 } else if (DevId == e_DevId.DTD_THERMO)

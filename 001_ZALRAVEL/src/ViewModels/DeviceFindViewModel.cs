@@ -89,7 +89,7 @@ namespace ZALRAVEL.ViewModels
             }
         }
         /// <summary>
-        /// Only the camera shows an icon on step one, and only the Beagle on step two; the switches
+        /// Only the GG0315 controller shows an icon on step one, and only the GIW01MR chrono on step two; the switches
         /// below must match these flags.
         /// </summary>
         public bool DeviceOp1IconVisible => _PairDeviceDetail.Device.DevId == e_DevId.GG0315_CONTROLLER;

@@ -105,7 +105,7 @@ namespace ZALRAVEL.ViewModels
             try
             {
                 // Firmware update passes no home or device and fixes the Bluetooth trigger to the
-                // Apple value.
+                // FwUpdate value.
                 _NavigationService.Navigate<DeviceSelectTypeViewModel, PairDeviceDetail>(
                     new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.FwUpdate));
             }

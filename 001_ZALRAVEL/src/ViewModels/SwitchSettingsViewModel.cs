@@ -382,7 +382,7 @@ namespace ZALRAVEL.ViewModels
         {
             try
             {
-                // Firmware update goes through device search over the Subgiga trigger with no MAC,
+                // Firmware update goes through device search over the FwUpdate trigger with no MAC,
                 // while Wi-Fi reconfiguration passes the gateway MAC and no trigger.
                 PairDeviceDetail detail = new PairDeviceDetail(e_PairOperation.UpdateFw, null, null, e_BleTrigger.FwUpdate);
                 detail.Device = new PairDevice(_Device.GatewayDevId);

@@ -308,7 +308,7 @@ namespace ZALRAVEL.ViewModels
                     _Device.Enqueue(new GatewayCommand(e_CommandType.ChangeSummerWinterMode, _Device, value));
                 }
                 if (ThermostatProgItem.ManualMode != IotUtility.StrToManualMode(ManualModeSelected)) {
-                    // The manual-mode command also takes a bool: true means PROG_MODE, and every
+                    // The manual-mode command also takes a bool: true means ManualPermanent, and every
                     // other mode is sent as false.
                     bool value = IotUtility.StrToManualMode(ManualModeSelected) == e_ThermostatManualMode.ManualPermanent;
                     _Device.Enqueue(new GatewayCommand(e_CommandType.ChangeManualMode, _Device, value));

@@ -229,8 +229,8 @@ namespace ZALRAVEL.ViewModels {
     private async Task GetThermostat() {
       try {
         ProgressIsRunning = true;
-        // The info type and table version are cast to byte for the call. GetRealTimeStatus and
-        // GetHistoryStatus pass the same GATEWAY/TV1 pair.
+        // The controller type is cast to byte and number 1 is passed. GetRealTimeStatus and
+        // GetHistoryStatus pass the same type and number.
         var ret = await Manager.Instance.GetGatewayAsync(DeviceMAC,
             (byte)e_DevId.GG0315_CONTROLLER, 1, _SessionService.MelnonexToken);
         ProgressIsRunning = false;

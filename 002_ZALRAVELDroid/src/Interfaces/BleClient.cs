@@ -57,8 +57,8 @@ namespace ZALRAVEL.Droid.Interfaces
             get => _Errors;
             private set
             {
-                // Setting any error other than NONE forces StatusError, which fires StatusChanged;
-                // errors are combined with |=, and only Init clears them back to NONE.
+                // Setting any error other than None forces Error, which fires StatusChanged;
+                // errors are combined with |=, and only Init clears them back to None.
                 _Errors = value;
                 if (Errors != e_BLEErrors.None)
                     Status = e_BLEStatus.Error;
@@ -376,7 +376,7 @@ namespace ZALRAVEL.Droid.Interfaces
             {
                 BLE("stop ble scan", "LeStopScan");
                 _CentralManager.Adapter.BluetoothLeScanner.StopScan(this);
-                // Any stop, including a timeout stop, resets the status to Uninitialized rather
+                // Any stop, including a timeout stop, resets the status to Idle rather
                 // than a separate stopped state.
                 Status = e_BLEStatus.Idle;
                 return 0;

@@ -310,7 +310,7 @@ namespace ZALRAVEL.Droid.Interfaces
                     _Trigger = new byte[] { (Byte)trigger };
                     break;
                 case e_BleTrigger.Dealer:
-                    // ServiceCenter with an unknown dealer leaves _Trigger empty, and the
+                    // Dealer with no dealer (None) leaves _Trigger empty, and the
                     // privilege write is skipped.
                     if (dealer != e_BleDealer.None)
                         _Trigger = new byte[] { (Byte)trigger, (Byte)dealer };
@@ -464,7 +464,7 @@ namespace ZALRAVEL.Droid.Interfaces
 
                     _Signin = phase;
 
-                    // The SSID is split into 2 packets of 32 bytes; Begin sends index 0 and End
+                    // The SSID is split into 2 packets of 32 bytes; Ssid1 sends index 0 and Ssid2
                     // sends index 1.
                     var write = BleUtility.Packetize(_Network.Ssid, 32, 2)[(phase == e_PairDeviceStep.BleSendSsid1 ? 0 : 1)];
                     Boolean setVal = false, setOut = false;

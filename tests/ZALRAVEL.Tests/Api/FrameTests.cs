@@ -1,17 +1,11 @@
-using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
-using ApiService.estensions;
-using ApiService.Models;
 using ApiService.Models.DataStructs;
-using ApiService.Services;
 using ApiService.Utility;
 using Xunit;
 
 namespace ZALRAVEL.Tests.Api
 {
-    /// <summary>Control frames and the binary parameter structs.</summary>
+    /// <summary>The binary parameter structs and the server's result text.</summary>
     public class FrameTests
     {
         [Fact]
@@ -22,41 +16,6 @@ namespace ZALRAVEL.Tests.Api
                 Marshal.SizeOf<ThermoMeasures>(), Marshal.SizeOf<GGDTDMeasures>(), Marshal.SizeOf<ThermoParameters>(), Marshal.SizeOf<SwitchMainParameters>(),
                 Marshal.SizeOf<SwitchReleParameters>(), Marshal.SizeOf<GGGatewayParameters>(), Marshal.SizeOf<GGDTDParameters>(), Marshal.SizeOf<BeagleParameters>()
             });
-        }
-
-        [Fact]
-        public void ToControl_WritesHeaderControlsAndTerminator()
-        {
-            byte id = e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointManual));
-            string base64 = null;
-
-            byte[] frame = ApiUtility.ToControl(3, 1, new Dictionary<byte, byte[]> { { id, BitConverter.GetBytes((short)215) } }, ref base64);
-
-            Assert.NotEqual(0, id);
-            Assert.Equal(new byte[] { 3, 1 }, frame[..2]);
-            Assert.Equal(new byte[] { id, 215, 0, 0 }, frame[6..]);
-            Assert.Equal(Convert.ToBase64String(frame), base64);
-        }
-
-        [Fact]
-        public async Task ControlFrame_AppliedToTheStatus_IsReadBackByTheStructReader()
-        {
-            var provider = new RequestProviderRandom();
-            e_DevId giw = e_DevId.GIW01MR_CHRONO;
-            string unused;
-            byte[] frame = ApiUtility.ToControl(3, 1, new Dictionary<byte, byte[]>
-            {
-                { giw.GetControlsId(nameof(ThermoParameters.SetpointManual)), BitConverter.GetBytes((short)215) },
-                { giw.GetControlsId(nameof(ThermoParameters.LastCommandIdParam)), BitConverter.GetBytes((short)7) },
-            }, out unused, 1000u);
-
-            var published = await provider.PostAsync(ApiConstants.API_THERMO_PARAMS,
-                new ApiGatewayParameters { mac_address = "aabbccddeeff", data = Convert.ToBase64String(frame) });
-            var status = await provider.GetAsync<ApiGatewayRealTimeStatus>(ApiConstants.API_THERMO_RT_STATUS + "aabbccddeeff/3/1");
-            ThermoParameters parameters = status.ToGIWParameters()[1];
-
-            Assert.Equal(e_Result.Ok, ApiUtility.GetCallResult(published.result));
-            Assert.Equal((215, 7), (parameters.SetpointManual, parameters.LastCommandIdParam));
         }
 
         [Fact]

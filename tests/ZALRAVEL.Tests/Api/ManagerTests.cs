@@ -58,20 +58,6 @@ namespace ZALRAVEL.Tests.Api
         }
 
         [Fact]
-        public async Task GetDeviceList_SendsTheIdToken_AndHandsItBackOnTheList()
-        {
-            string idToken = Jwt(DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds());
-            _Answers.Enqueue((200, "{\"list\":[{\"mac_address\":\"aabbccddeeff\",\"type\":3,\"number\":1,\"name\":\"Salotto\"}]}"));
-
-            ApiGatewayList res = await Manager.Instance.GetIotDeviceListGalrelia(idToken, "refresh");
-
-            Assert.Equal(("GET", "/galrelia/gateways", "Bearer " + idToken), (_Requests[0].method, _Requests[0].path, _Requests[0].auth));
-            ApiGateway gw = Assert.Single(res.list);
-            Assert.Equal(("aabbccddeeff:3:1", e_DevId.GIW01MR_CHRONO, true), (gw.GMAC, gw.DevId, gw.galrelia));
-            Assert.Equal(idToken, res.IdToken);
-        }
-
-        [Fact]
         public async Task CreateGateway_WithAnExpiredIdToken_RefreshesItFirst()
         {
             string expired = Jwt(DateTimeOffset.UtcNow.AddHours(-1).ToUnixTimeSeconds());

@@ -34,7 +34,7 @@ namespace ZALRAVEL.Tests.Core
             chrono.UserRaiseManualSetpoint(false);
 
             byte[] frame = IotUtility.ToFreshedApiGatewayParameters(new List<DeviceIot> { chrono });
-            var controls = Controls(Convert.FromBase64String(Convert.ToBase64String(frame)), out uint ts);
+            var controls = Controls(frame, out uint ts);
 
             Assert.Equal(3, controls.Count);
             Assert.Equal(216, controls[e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointManual))]);

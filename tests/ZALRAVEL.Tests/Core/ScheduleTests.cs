@@ -13,9 +13,9 @@ using ZALRAVEL.ViewModels;
 namespace ZALRAVEL.Tests.Core
 {
     /// <summary>
-    /// The daily schedule page: slots added, edited and deleted through its commands land in the device's edited
+    /// The daily schedule page: slots added and edited through its commands land in the device's edited
     /// week, which is sent as 24 bytes a day (2 bits a quarter: 0 off, 1 economy, 3 comfort); a day is copied to
-    /// other days and to another device of the same type.
+    /// other days of the same device (DeviceJobTests cover deleting a slot and copying to another device).
     /// </summary>
     public class ScheduleTests
     {
@@ -43,7 +43,7 @@ namespace ZALRAVEL.Tests.Core
             chrono.WeeklyProgVolatile.ScheduleToArray(chrono.DevId).Skip(24 * (int)day).Take(24).ToArray();
 
         [Fact]
-        public void AddEditAndDeleteSlots()
+        public void AddAndEditSlots()
         {
             var chrono = CoreSetup.Chrono("d00000000001", "Home");
             var vm = OpenDay(chrono, e_DayOfWeek.Tuesday);
@@ -68,18 +68,13 @@ namespace ZALRAVEL.Tests.Core
             Pick(vm, chrono, 24, 28);
             vm.ConfirmEditTimeSlotCommand.Execute(null);
             Assert.Equal(new byte[] { 0x55, 0, 0 }, Day(chrono, e_DayOfWeek.Tuesday).Skip(6).Take(3).ToArray());
-
-            // Deleting the comfort slot from its context menu writes "off" over it.
-            vm.DeleteSlotCommand.Execute(chrono.WeeklyProgVolatile.GetDay(e_DayOfWeek.Tuesday).DayScheduleAbstract.Single(s => s.StartSlotIndex == 88));
-            Assert.Equal(new byte[] { 0, 0 }, Day(chrono, e_DayOfWeek.Tuesday).Skip(22).ToArray());
         }
 
         [Fact]
-        public void CopyADayToOtherDaysAndToAnotherDevice()
+        public void CopyADayToOtherDaysOfTheSameDevice()
         {
-            var session = CoreSetup.Fresh();
+            CoreSetup.Fresh();
             var chrono = CoreSetup.Chrono("d00000000002", "Home");
-            var other = CoreSetup.Chrono("d00000000003", "Home");
             var vm = OpenDay(chrono, e_DayOfWeek.Monday);
             vm.AddTimeSlotCommand.Execute(null);
             Pick(vm, chrono, 28, 36);
@@ -89,22 +84,10 @@ namespace ZALRAVEL.Tests.Core
 
             // Copy icon, tick Friday, confirm: the edited week gets it.
             vm.NavigationBarPrimaryCommand.Execute(null);
-            Assert.Equal(2, vm.DevicesList.Count);
             vm.SelectDayCommand.Execute(ApiTimeUtility.DayTranslation(e_DayOfWeek.Friday));
             vm.ConfirmCopyCommand.Execute(null);
             Assert.Equal(monday, Day(chrono, e_DayOfWeek.Friday));
             Assert.Equal(new byte[24], Day(chrono, e_DayOfWeek.Thursday));
-
-            // Copy to the other chrono: its gateway gets the whole week to send.
-            vm.NavigationBarPrimaryCommand.Execute(null);
-            vm.DeviceSelected = other;
-            vm.SelectDayCommand.Execute(ApiTimeUtility.DayTranslation(e_DayOfWeek.Sunday));
-            vm.ConfirmCopyCommand.Execute(null);
-            Assert.True(session.Gateways.Single(g => g.Devices.Contains(other)).Commands.TryDequeue(out GatewayCommand cmd));
-            Assert.Equal(e_CommandType.UpdateWeeklyAndSetpoint, cmd.CommandType);
-            byte[] sent = ((ZALRAVEL.Models.ProgWeek)cmd.UserData).ScheduleToArray(other.DevId);
-            Assert.Equal(monday, sent.Skip(24 * (int)e_DayOfWeek.Sunday).Take(24).ToArray());
-            Assert.Equal(monday, sent.Take(24).ToArray());
         }
     }
 }

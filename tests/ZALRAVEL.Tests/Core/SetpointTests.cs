@@ -11,25 +11,15 @@ namespace ZALRAVEL.Tests.Core
     public class SetpointTests
     {
         [Fact]
-        public void RaiseStepsByATenthAndByOneDegreeInFastMode()
+        public void RaiseStepsByOneDegreeInFastMode_FallsBackToATenthNearFortyAndStopsThere()
         {
-            var chrono = CoreSetup.Chrono("a00000000001", "Home");
+            var chrono = CoreSetup.Chrono("a00000000001", "Home", manualSetpoint: 388);
 
+            Assert.True(chrono.UserRaiseManualSetpoint(true));
+            Assert.Equal(398, chrono.SetPointParam(e_SetpointLevel.WarmManual));
+            Assert.True(chrono.UserRaiseManualSetpoint(true));
+            Assert.Equal(399, chrono.SetPointParam(e_SetpointLevel.WarmManual));
             Assert.True(chrono.UserRaiseManualSetpoint(false));
-            Assert.Equal(201, chrono.SetPointParam(e_SetpointLevel.WarmManual));
-            Assert.True(chrono.UserRaiseManualSetpoint(true));
-            Assert.Equal(211, chrono.SetPointParam(e_SetpointLevel.WarmManual));
-            Assert.True((chrono.IsChangedForAPIDetails & e_CommandType.RaiseTemp) != 0);
-        }
-
-        [Fact]
-        public void RaiseStopsAtFortyDegreesAndFastModeFallsBackToOneStep()
-        {
-            var chrono = CoreSetup.Chrono("a00000000002", "Home", manualSetpoint: 395);
-
-            Assert.True(chrono.UserRaiseManualSetpoint(true));
-            Assert.Equal(396, chrono.SetPointParam(e_SetpointLevel.WarmManual));
-            for (int i = 0; i < 4; i++) chrono.UserRaiseManualSetpoint(false);
             Assert.Equal(400, chrono.SetPointParam(e_SetpointLevel.WarmManual));
             Assert.False(chrono.UserRaiseManualSetpoint(false));
             Assert.Equal(400, chrono.SetPointParam(e_SetpointLevel.WarmManual));

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using ApiService;
@@ -37,18 +35,6 @@ namespace ZALRAVEL.Tests.Jobs
 
         static MainMasterViewModel Menu(RunningApp app)
             => app.OnMain(() => (MainMasterViewModel)((FlyoutPage)Application.Current.MainPage).Flyout.BindingContext);
-
-        /// <summary>Collects the pages the browser stand-in is asked to open.</summary>
-        sealed class BrowserLog : TraceListener
-        {
-            public readonly ConcurrentQueue<string> Opened = new ConcurrentQueue<string>();
-            public override void Write(string message) { }
-            public override void WriteLine(string message)
-            {
-                int at = message.IndexOf("Browser stand-in: open ");
-                if (at >= 0) Opened.Enqueue(message.Substring(at + 23));
-            }
-        }
 
         [Fact]
         public async Task Login_WithTheAccountsCredentials_OpensTheDashboardAndSavesTheTokens()
@@ -157,8 +143,7 @@ namespace ZALRAVEL.Tests.Jobs
             app.OnMain(() => { vm.UserEmail = "new@example.com"; vm.UserPassword = vm.UserPasswordAgain = "Pass-9"; });
             Assert.Equal(Text(4003), TapForAlert(app, vm.RegisterUserCommand));
 
-            app.OnMain(() => vm.UserPasswordAgain = "Password-8");
-            app.OnMain(() => vm.UserPassword = "Password-9");
+            app.OnMain(() => { vm.UserPassword = "Password-9"; vm.UserPasswordAgain = "Password-8"; });
             Assert.Equal(Text(4006), TapForAlert(app, vm.RegisterUserCommand));
 
             app.OnMain(() => { vm.UserEmail = RunningApp.Email; vm.UserPasswordAgain = "Password-9"; });
@@ -171,34 +156,26 @@ namespace ZALRAVEL.Tests.Jobs
         [Fact]
         public async Task PrivacyAndMarketingNotices_OpenFromRegistrationAndTheirLinksOpenTheBrowser()
         {
-            var browser = new BrowserLog();
-            Trace.Listeners.Add(browser);
-            try
-            {
-                await using var app = await RunningApp.StartAsync();
-                var login = await app.WaitForViewModel<UserLoginPage, UserLoginViewModel>();
-                app.Tap(login.RegisterUserCommand);
-                var register = await app.WaitForViewModel<UserRegisterPage, UserRegisterViewModel>();
+            await using var app = await RunningApp.StartAsync();
+            using var launched = new Launched();
+            var login = await app.WaitForViewModel<UserLoginPage, UserLoginViewModel>();
+            app.Tap(login.RegisterUserCommand);
+            var register = await app.WaitForViewModel<UserRegisterPage, UserRegisterViewModel>();
 
-                app.Tap(register.Privacy1UrlClickCommand);
-                var privacy = await app.WaitForViewModel<UserPrivacyPage, UserPrivacyViewModel>();
-                Assert.Contains("privacy@vendor.example", app.OnMain(() => privacy.TextAfter));
-                app.Tap(privacy.UrlClickCommand, privacy.TextUrl);
-                await app.WaitUntil(() => browser.Opened.Contains("https://www.vendor.example/privacy-policy"), "the privacy link");
+            app.Tap(register.Privacy1UrlClickCommand);
+            var privacy = await app.WaitForViewModel<UserPrivacyPage, UserPrivacyViewModel>();
+            Assert.Contains("privacy@vendor.example", app.OnMain(() => privacy.TextAfter));
+            app.Tap(privacy.UrlClickCommand, privacy.TextUrl);
+            Assert.EndsWith("open https://www.vendor.example/privacy-policy", await launched.Next("Browser stand-in"));
 
-                app.OnMain(() => ((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).PopAsync());
-                await app.WaitForPage<UserRegisterPage>();
-                app.Tap(register.MarketingUrlClickCommand);
-                var marketing = await app.WaitForViewModel<UserMarketingPage, UserMarketingViewModel>();
-                Assert.Contains("privacy@vendor.example", app.OnMain(() => marketing.TextAfter));
+            app.OnMain(() => ((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).PopAsync());
+            await app.WaitForPage<UserRegisterPage>();
+            app.Tap(register.MarketingUrlClickCommand);
+            var marketing = await app.WaitForViewModel<UserMarketingPage, UserMarketingViewModel>();
+            Assert.Contains("privacy@vendor.example", app.OnMain(() => marketing.TextAfter));
 
-                app.Tap(register.Privacy2UrlClickCommand);
-                await app.WaitUntil(() => browser.Opened.Contains("https://www.homeconnect.example/privacy-policy"), "the second privacy link");
-            }
-            finally
-            {
-                Trace.Listeners.Remove(browser);
-            }
+            app.Tap(register.Privacy2UrlClickCommand);
+            Assert.EndsWith("open https://www.homeconnect.example/privacy-policy", await launched.Next("Browser stand-in"));
         }
 
         [Fact]

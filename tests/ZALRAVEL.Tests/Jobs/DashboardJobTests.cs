@@ -60,19 +60,13 @@ namespace ZALRAVEL.Tests.Jobs
         }
 
         [Fact]
-        public async Task Dashboard_WithNoDevice_ShowsThePlaceholderHome_AndAddNewDevicePairsIntoIt()
+        public async Task Dashboard_WithNoDevice_ShowsThePlaceholderHome()
         {
             await using var app = await RunningApp.StartLoggedInAsync();
             var vm = await Dashboard(app);
             await app.WaitUntil(() => vm.HomeCount == 1 && !vm.ProgressIsRunning, "the placeholder home");
-            string placeholder = ApiUtility.GetHomeFakeName(CoreApp.Customer);
-            Assert.Equal(placeholder, app.OnMain(() => vm.HomeName));
+            Assert.Equal(ApiUtility.GetHomeFakeName(CoreApp.Customer), app.OnMain(() => vm.HomeName));
             Assert.False(app.OnMain(() => vm.HomeDevicesVisible));
-
-            app.Tap(vm.AddNewDeviceCommand);
-            var pairing = await app.WaitForViewModel<DeviceSelectTypePage, DeviceSelectTypeViewModel>();
-            Assert.Equal(e_PairOperation.AddDevice, Pairing(pairing).Operation);
-            Assert.Equal(placeholder, Pairing(pairing).Home);
         }
 
         [Fact]
@@ -88,7 +82,7 @@ namespace ZALRAVEL.Tests.Jobs
         }
 
         [Fact]
-        public async Task Dashboard_TappingAThermostatOpensItsProgram_AndThePlusTilePairsIntoTheShownHome()
+        public async Task Dashboard_ThePlusTile_PairsIntoTheShownHome()
         {
             await using var app = await RunningApp.StartLoggedInAsync(a => a.AddDeviceAsync(e_DevId.GIW01MR_CHRONO, "aabbccddee01", 1, "Living", "Home"));
             var vm = await Dashboard(app);
@@ -96,13 +90,7 @@ namespace ZALRAVEL.Tests.Jobs
 
             app.Tap(vm.DeviceSelected, app.OnMain(() => vm.HomeDevices.Last()));
             var pairing = await app.WaitForViewModel<DeviceSelectTypePage, DeviceSelectTypeViewModel>();
-            Assert.Equal("Home", Pairing(pairing).Home);
-            await app.OnMain(() => app.CurrentPage.Navigation.PopAsync());
-
-            vm = await Dashboard(app);
-            app.Tap(vm.DeviceSelected, app.OnMain(() => vm.HomeDevices.First()));
-            var program = await app.WaitForPage<DeviceProgramPage>();
-            Assert.Equal("Living", app.OnMain(() => ((DeviceProgramViewModel)program.BindingContext).NavigationBarSecondaryText));
+            Assert.Equal((e_PairOperation.AddDevice, "Home"), (Pairing(pairing).Operation, Pairing(pairing).Home));
         }
 
         [Fact]
@@ -202,13 +190,17 @@ namespace ZALRAVEL.Tests.Jobs
             var dashboard = await Dashboard(app);
             await app.WaitUntil(() => dashboard.PendingInvitations, "the invitation badge");
 
+            var main = app.OnMain(() => app.Host.Activity);
             new JalnetroFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(
                 new Dictionary<string, string> { { "title", "Invitation" }, { "body", "A device is shared with you" }, { "fcmId", ((byte)e_NotificationId.SentInvite).ToString() } }));
             var notifications = (NotificationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService);
-            notifications.ActiveNotifications[JalnetroFirebaseMessagingService.NOTIFICATION_ID].ContentIntent.Send();
+            var shown = notifications.ActiveNotifications[JalnetroFirebaseMessagingService.NOTIFICATION_ID];
+            Assert.Equal("A device is shared with you", shown.Text);
+            shown.ContentIntent.Send();
 
             var vm = await app.WaitForViewModel<DeviceInvitationsPage, DeviceInvitationsViewModel>();
             Assert.Equal(Owner, app.OnMain(() => vm.InvitationItemSource.Single().FromTo));
+            Assert.Same(main, app.OnMain(() => app.Host.Activity)); // the running activity took the tap, no second one
         }
 
         [Fact]
@@ -292,32 +284,6 @@ namespace ZALRAVEL.Tests.Jobs
             var menu = app.OnMain(() => (MainMasterViewModel)((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Flyout.BindingContext);
             app.Tap(item(menu));
             return await app.WaitForViewModel<TPage, TVm>();
-        }
-
-        /// <summary>What the browser and mail stand-ins were asked to open (they trace each request).</summary>
-        private sealed class Launched : System.Diagnostics.TraceListener
-        {
-            private readonly System.Collections.Concurrent.BlockingCollection<string> _Lines = new System.Collections.Concurrent.BlockingCollection<string>();
-
-            public Launched() => System.Diagnostics.Trace.Listeners.Add(this);
-
-            public override void Write(string message) { }
-
-            public override void WriteLine(string message) => _Lines.Add(message);
-
-            public Task<string> Next(string from) => Task.Run(() =>
-            {
-                while (_Lines.TryTake(out var line, TimeSpan.FromSeconds(15)))
-                    if (line.StartsWith(from))
-                        return line;
-                throw new TimeoutException("Nothing from " + from);
-            });
-
-            protected override void Dispose(bool disposing)
-            {
-                System.Diagnostics.Trace.Listeners.Remove(this);
-                base.Dispose(disposing);
-            }
         }
 
         private const string Owner = "owner@example.com";

@@ -316,6 +316,7 @@ namespace ZALRAVEL.Tests.Jobs
         {
             await using var app = await StartAsync(language: "it-IT");
             var program = await OpenProgramAsync(app);
+            Assert.Equal("it-IT", MITEVEX.Lang.Core.LanguageManager.Instance.Culture.Name); // the saved language override, read at start
             app.Tap(program.CenterButtonCommand);
             await WaitForCloud(app, e_DevId.GIW01MR_CHRONO, e_ControlId.OnOff, "0");
             var history = await CloudHistoryAsync(app, e_ControlId.Temperature);

@@ -134,4 +134,30 @@ namespace ZALRAVEL.Tests.Jobs
             Assert.Null(crash);
         }
     }
+
+    /// <summary>What the browser and mail stand-ins were asked to open (they trace each request).</summary>
+    internal sealed class Launched : System.Diagnostics.TraceListener
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<string> _Lines = new System.Collections.Concurrent.BlockingCollection<string>();
+
+        public Launched() => System.Diagnostics.Trace.Listeners.Add(this);
+
+        public override void Write(string message) { }
+
+        public override void WriteLine(string message) => _Lines.Add(message);
+
+        public Task<string> Next(string from) => Task.Run(() =>
+        {
+            while (_Lines.TryTake(out var line, TimeSpan.FromSeconds(15)))
+                if (line.StartsWith(from))
+                    return line;
+            throw new TimeoutException("Nothing from " + from);
+        });
+
+        protected override void Dispose(bool disposing)
+        {
+            System.Diagnostics.Trace.Listeners.Remove(this);
+            base.Dispose(disposing);
+        }
+    }
 }

@@ -18,8 +18,8 @@ namespace ZALRAVEL.Tests.Jobs
 {
     /// <summary>
     /// Device settings, reached from the device program page's settings button: name, home and
-    /// device parameters saved on leaving, share, dissociate/delete, the gateway's device numbers,
-    /// and the way into the pairing flow for Wi-Fi and firmware.
+    /// device parameters saved on leaving, share, dissociate/delete and the gateway's device numbers
+    /// (PairingJobTests follow its Wi-Fi and firmware buttons into the pairing flow).
     /// </summary>
     [Collection("App")]
     public class SettingsJobTests
@@ -238,7 +238,8 @@ namespace ZALRAVEL.Tests.Jobs
             Share(app, settings, "nobody@example.com");
             Assert.Equal(string.Format(lm.gen_userNotRegistered, "nobody@example.com"), Alert(app));
 
-            await Task.Delay(500); // the account (for the own e-mail check) loads in the background when the page appears
+            await app.WaitUntil(() => typeof(ThermostatGIWSettingsViewModel).GetField("_Account", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(settings) != null, "the account (for the own e-mail check), loaded in the background when the page appears");
             Share(app, settings, RunningApp.Email, confirmed: false);
             Assert.Equal(lm.gen_errShareDevWithYou, Alert(app));
 
@@ -321,7 +322,6 @@ namespace ZALRAVEL.Tests.Jobs
             var settings = await OpenSettingsAsync<ThermostatDTDSettingsPage, ThermostatDTDSettingsViewModel>(app, "Bedroom");
             app.Tap(settings.GatewaySettingsCommand);
             var page = await app.WaitForPage<GatewaySettingsPage>(p => p.BindingContext is GatewaySettingsViewModel);
-            var gateway = (GatewaySettingsViewModel)page.BindingContext;
             var list = app.OnMain(() => Find<ListView>(page));
             Assert.Single(app.OnMain(() => list.ItemsSource.Cast<GatewayDevice>().ToArray()));
 
@@ -335,23 +335,5 @@ namespace ZALRAVEL.Tests.Jobs
 
         static T Find<T>(Element element) where T : Element
             => element as T ?? element.LogicalChildren.Select(Find<T>).FirstOrDefault(e => e != null);
-
-        [Fact]
-        public async Task ReconfigureWifiAndFirmwareUpdate_OpenThePairingFlowForThatOperation()
-        {
-            await using var app = await RunningApp.StartLoggedInAsync(a => a.AddDeviceAsync(e_DevId.GIW01MR_CHRONO, MAC, 1, "Living", "Home"));
-            var settings = await OpenSettingsAsync<ThermostatGIWSettingsPage, ThermostatGIWSettingsViewModel>(app, "Living");
-            var lm = LanguageManager.Instance;
-
-            app.Tap(settings.ReconfigureDeviceConnectionCommand);
-            var find = await app.WaitForViewModel<DeviceFindPage, DeviceFindViewModel>();
-            Assert.StartsWith(lm[IDs.ID_4091_SHARED], app.OnMain(() => find.PageTitle));
-            await LeaveAsync(app);
-
-            await app.WaitForPage<ThermostatGIWSettingsPage>();
-            app.Tap(settings.FwUpdateCommand);
-            find = await app.WaitForViewModel<DeviceFindPage, DeviceFindViewModel>();
-            Assert.StartsWith(lm[IDs.ID_4024_SHARED], app.OnMain(() => find.PageTitle));
-        }
     }
 }
