@@ -39,13 +39,10 @@ namespace ApiService.Utility
     /// </summary>
     public class SessionException : Exception
     {
-        public e_SessionExceptionType SessionExceptionType { get; }
-
         /// <summary>The message is the app's text for the type (ApiUtility.SessionExceptionMessageToZALRAVEL).</summary>
         public SessionException(e_SessionExceptionType type, Exception inner = null)
             : base(LanguageManager.Instance[ApiUtility.SessionExceptionMessageToZALRAVEL(type)], inner)
         {
-            SessionExceptionType = type;
         }
     }
 }

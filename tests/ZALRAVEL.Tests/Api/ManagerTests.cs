@@ -96,7 +96,7 @@ namespace ZALRAVEL.Tests.Api
 
             var ex = await Assert.ThrowsAsync<SessionException>(() => Manager.Instance.LoadAccountAsyncGalrelia(false, "not-a-jwt", "old"));
 
-            Assert.Equal(e_SessionExceptionType.FireTokenExpired, ex.SessionExceptionType);
+            Assert.Equal(MITEVEX.Lang.Core.LanguageManager.Instance[4178], ex.Message);
             Assert.Single(_Requests);
         }
     }
