@@ -1,5 +1,7 @@
 using System.IO;
 using ZALRAVEL.Droid.Interfaces;
+using ZALRAVEL.Functions.Prefs;
+using ZALRAVEL.Services;
 using ZALRAVEL.Interfaces;
 using MITEVEX.Log.Droid;
 using MITEVEX.Utility.Core;
@@ -17,6 +19,8 @@ namespace ZALRAVEL.Droid {
             var folder = Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "logs");
             Directory.CreateDirectory(folder);
             Logger.Init("ZALRAVEL", folder, "ZALRAVEL.log", "ZALRAVEL_com.log", new SeriloggerDroid(), SerilogConfig.e_LogEventLevel.Debug, SerilogConfig.e_LogEventLevel.Debug, null);
+            // full logging, when the settings page saved it so
+            Logger.BugReportLogLevel(new PrefService().Get<APP_LOGGING_MODE>(false));
 
             Mvx.IoCProvider.RegisterSingleton<IDevicePh>(new DevicePh());
             Mvx.IoCProvider.RegisterSingleton<IBleClient>(new BleClient());

@@ -12,12 +12,10 @@ namespace Microsoft.AppCenter.Crashes
 
     public class ErrorAttachmentLog
     {
-        public byte[] Data { get; private set; }
         public string FileName { get; private set; }
-        public string ContentType { get; private set; }
 
         public static ErrorAttachmentLog AttachmentWithBinary(byte[] data, string filename, string contentType)
-            => new ErrorAttachmentLog { Data = data, FileName = filename, ContentType = contentType };
+            => new ErrorAttachmentLog { FileName = filename };
     }
 
     public delegate IEnumerable<ErrorAttachmentLog> GetErrorAttachmentsCallback(ErrorReport report);

@@ -25,14 +25,9 @@ namespace MvvmCross.Forms.Core
             var application = new TApplication();
             application.Initialize();
             ioc.RegisterSingleton<IMvxApplication>(application);
-            InitializeLastChance();
         }
 
         protected virtual void InitializeFirstChance()
-        {
-        }
-
-        protected virtual void InitializeLastChance()
         {
         }
 

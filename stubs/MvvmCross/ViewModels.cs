@@ -33,7 +33,6 @@ namespace MvvmCross.ViewModels
 
     public interface IMvxAppStart
     {
-        void Start(object hint = null);
         Task StartAsync(object hint = null);
     }
 
@@ -47,8 +46,6 @@ namespace MvvmCross.ViewModels
             Application = application;
             NavigationService = navigationService;
         }
-
-        public void Start(object hint = null) => _ = StartAsync(hint);
 
         public Task StartAsync(object hint = null) => NavigateToFirstViewModel(hint);
 

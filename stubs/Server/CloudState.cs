@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Stubs.Cloud
 {
-    public class CloudState
+    public class CloudState : IDisposable
     {
         /// <summary>A device record: the gateway or accessory, who associated it and who it is shared with.</summary>
         class Device
@@ -36,16 +36,22 @@ namespace Stubs.Cloud
         readonly Dictionary<string, (string Email, string Aud)> _RefreshTokens = new Dictionary<string, (string, string)>();
         readonly Dictionary<string, string> _MelnonexTokens = new Dictionary<string, string>();
         readonly Dictionary<string, FireCMToken> _PushTokens = new Dictionary<string, FireCMToken>();
+        readonly Dictionary<string, List<JObject>> _Pushes = new Dictionary<string, List<JObject>>();
         readonly List<Device> _Devices = new List<Device>();
         readonly Dictionary<string, DeviceBox> _Boxes = new Dictionary<string, DeviceBox>();
         readonly List<ApiGuestInvite> _Invites = new List<ApiGuestInvite>();
+        readonly System.Threading.Timer _Sampler;
         int _NextId;
 
         public CloudState(IHubContext<IotHub> hub)
         {
             _Hub = hub;
             _TokenSeconds = int.TryParse(Environment.GetEnvironmentVariable("ZALRAVEL_STANDIN_TOKEN_SECONDS"), out int s) && s > 0 ? s : 3600;
+            // the devices take their samples on their own
+            _Sampler = new System.Threading.Timer(_ => { lock (_Lock) foreach (var kv in _Boxes) Report(kv.Key, kv.Value, false); }, null, 1000, 1000);
         }
+
+        public void Dispose() => _Sampler.Dispose();
 
         //--- routes ---------------------------------------------------------------------------
 
@@ -76,6 +82,14 @@ namespace Stubs.Cloud
             Post<ApiGuestInvite>(app, root + ApiConstants.API_GUEST_RESPOND, galrelia, (c, me, inv) => RespondGuest(me, galrelia, inv));
             Get(app, root + ApiConstants.API_GUEST_LIST, galrelia, (c, me) => Json(new ApiGuestInviteList { invites = _Invites.Where(i => i.isGalrelia == galrelia && Key(i.email) == me).Select(Clone).ToList() }));
         }
+
+        /// <summary>The push service: a phone takes the pushes held for its push token (and they are gone).</summary>
+        public void MapPushes(WebApplication app, string path)
+            => app.MapGet(path + "{token}", (string token) =>
+            {
+                lock (_Lock)
+                    return Json(_Pushes.Remove(token, out var pushes) ? pushes : new List<JObject>());
+            });
 
         /// <summary>auth: null = open, true = id token (Galrelia), false = opaque token (Melnonex).</summary>
         void Get(WebApplication app, string path, bool? auth, Func<HttpContext, string, IResult> handler)
@@ -336,7 +350,7 @@ namespace Stubs.Cloud
             string mac = (string)c.Request.RouteValues["mac"];
             if (Find(me, galrelia, mac, null, null) == null || !_Boxes.TryGetValue(BoxKey(galrelia, mac), out var box))
                 return Error(404, e_ApiExceptionType.ThermostatNotExistsForThisUSer, "Device not found");
-            box.Tick();
+            Report(BoxKey(galrelia, mac), box, false);
             return answer(box);
         }
 
@@ -356,7 +370,25 @@ namespace Stubs.Cloud
         public bool Control(bool galrelia, string me, string mac, byte[] frame)
         {
             lock (_Lock)
-                return Find(me, galrelia, mac, null, null) != null && _Boxes.TryGetValue(BoxKey(galrelia, mac), out var box) && box.ApplyControl(frame);
+            {
+                if (Find(me, galrelia, mac, null, null) == null || !_Boxes.TryGetValue(BoxKey(galrelia, mac), out var box) || !box.ApplyControl(frame))
+                    return false;
+                Report(BoxKey(galrelia, mac), box, true);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The devices behind a Galrelia MAC report their parameters and measures over the hub to the owners
+        /// and guests of that MAC, when they have taken a new sample or a control frame changed them.
+        /// </summary>
+        void Report(string key, DeviceBox box, bool changed)
+        {
+            var devices = _Devices.Where(d => d.Galrelia && BoxKey(true, d.Gw.mac_address) == key).ToList();
+            if (!(box.Tick() | changed) || devices.Count == 0)
+                return;
+            foreach (var (type, frame) in box.Frames())
+                Push(devices.SelectMany(d => d.Guests.Append(d.Owner)), type, devices[0].Gw.mac_address, frame);
         }
 
         //--- guests ---------------------------------------------------------------------------
@@ -390,6 +422,12 @@ namespace Stubs.Cloud
             };
             _Invites.Add(invite);
             Push(new[] { guest }, e_IotMessageType.ApiGuestInviteSent, invite.mac_address, invite);
+            if (_PushTokens.TryGetValue(guest, out var phone) && !string.IsNullOrEmpty(phone.fcmToken))
+                (_Pushes.TryGetValue(phone.fcmToken, out var pushes) ? pushes : _Pushes[phone.fcmToken] = new List<JObject>()).Add(JObject.FromObject(new
+                {
+                    notification = new { title = "New invitation", body = $"{invite.from} shares {invite.name} with you" },
+                    data = new Dictionary<string, string> { { "fcmId", ((byte)e_NotificationId.SentInvite).ToString() } }
+                }));
             return GuestAnswer(invite, null);
         }
 
@@ -418,10 +456,10 @@ namespace Stubs.Cloud
 
         //--- hub pushes -----------------------------------------------------------------------
 
-        /// <summary>Tells the accounts' connected apps (PushToClient), the payload in BSON as SignalRService reads it.</summary>
+        /// <summary>Tells the accounts' connected apps (PushToClient), the payload in BSON (raw frames as they are) as SignalRService reads it.</summary>
         void Push(IEnumerable<string> accounts, e_IotMessageType type, string mac, object payload)
         {
-            var data = new IotMessageData { Type = type, Mac = mac, Message = Bson(payload) };
+            var data = new IotMessageData { Type = type, Mac = mac, Message = payload as byte[] ?? Bson(payload) };
             foreach (string a in accounts.Distinct())
                 _ = _Hub.Clients.User(a).SendAsync("PushToClient", data);
         }

@@ -144,13 +144,15 @@ namespace Stubs.Cloud
         /// <summary>
         /// The devices report: every SAMPLE_SECONDS (or at once after a change) the thermostats' room
         /// temperature moves toward their current set point, the boiler flag follows, timestamps are
-        /// renewed and the measures go into the history.
+        /// renewed (each report newer than the last, as the app takes only newer ones) and the measures
+        /// go into the history. True when they took a sample.
         /// </summary>
-        public void Tick(bool force = false)
+        public bool Tick(bool force = false)
         {
             uint now = Now;
-            if (!force && now - _LastSample < SAMPLE_SECONDS)
-                return;
+            if (!force && now < _LastSample + SAMPLE_SECONDS)
+                return false;
+            now = Math.Max(now, _LastSample + 1);
             _LastSample = now;
             string ts = now.ToString();
             foreach (var byNum in Status.parameters.Values)
@@ -180,6 +182,33 @@ namespace Stubs.Cloud
                 Measure(e_DevId.DTD_THERMO, kv.Key, kv.Value.TempEnv, sp, !par.DeviceIsOff, par.SummerWinterMode == e_SummerWinterMode.Summer,
                     e_ControlId.GG_Temperature, e_ControlId.GG_SetPointCurrent, e_ControlId.GG_Flags, ts);
             }
+            return true;
+        }
+
+        /// <summary>
+        /// What the devices report over the hub: the raw structs of the status (as the app reads them
+        /// from the status route), one parameters frame a chrono, GG gateway, thermostat, switch (main
+        /// block and its relays) or Beagle, one measures frame a chrono and one for all thermostats.
+        /// </summary>
+        public IEnumerable<(e_IotMessageType Type, byte[] Frame)> Frames()
+        {
+            var parameters = Status.ToGIWParameters().Values.Select(Raw)
+                .Concat(Status.ToGGParameters().Values.Select(Raw))
+                .Concat(Status.ToDTDParameters().Values.Select(Raw))
+                .Concat(Status.ToGSMainParameters().Values.Select(m => Raw(m).Concat(Status.ToGSReleParameters().OrderBy(r => r.Key).SelectMany(r => Raw(r.Value))).ToArray()))
+                .Concat(Status.ToBeagleParameters().Values.Select(Raw));
+            var measures = Status.ToGIWMeasures().Values.Select(Raw).Append(Status.ToDTDMeasures().Values.SelectMany(Raw).ToArray());
+            return parameters.Select(f => (e_IotMessageType.DeviceParameters, f))
+                .Concat(measures.Where(f => f.Length > 0).Select(f => (e_IotMessageType.DeviceMeasures, f)));
+        }
+
+        static byte[] Raw<T>(T value) where T : struct
+        {
+            byte[] raw = new byte[Marshal.SizeOf<T>()];
+            GCHandle handle = GCHandle.Alloc(raw, GCHandleType.Pinned);
+            try { Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false); }
+            finally { handle.Free(); }
+            return raw;
         }
 
         /// <summary>The history keeps each measure under its own control id (the chart's temperature, set point and output).</summary>

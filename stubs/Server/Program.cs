@@ -15,6 +15,7 @@ namespace Stubs.Cloud
     {
         public const string GALRELIA_ROOT = "/galrelia/";
         public const string MELNONEX_ROOT = "/melnonex/";
+        public const string PUSH_ROOT = "/fcm/";
 
         /// <summary>
         /// Starts the stand-in on url (e.g. http://127.0.0.1:5080, or port 0 for a free one: read
@@ -34,6 +35,7 @@ namespace Stubs.Cloud
             app.Use((ctx, next) => IotHub.Authorize(ctx, next, cloud, hubPath));
             cloud.Map(app, GALRELIA_ROOT, true);
             cloud.Map(app, MELNONEX_ROOT, false);
+            cloud.MapPushes(app, PUSH_ROOT);
             app.MapHub<IotHub>(hubPath);
             await app.StartAsync();
             return app;

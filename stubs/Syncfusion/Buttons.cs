@@ -5,8 +5,6 @@ namespace Syncfusion.XForms.Buttons
 {
     public enum VisualType
     {
-        Default,
-        Material,
         Cupertino
     }
 

@@ -44,16 +44,8 @@ namespace Syncfusion.XForms.PopupLayout
             set => SetValue(PopupViewProperty, value);
         }
 
-        /// <summary>Whether the last Show asked for the whole screen.</summary>
-        public bool IsFullScreen { get; private set; }
-
-        public void Show(bool isFullScreen = false)
-        {
-            IsFullScreen = isFullScreen;
-            IsOpen = true;
-        }
-
-        public void Dismiss() => IsOpen = false;
+        /// <summary>Opens the popup (there is no screen to fill).</summary>
+        public void Show(bool isFullScreen = false) => IsOpen = true;
 
         protected override void OnBindingContextChanged()
         {

@@ -10,7 +10,6 @@ namespace Syncfusion.SfRotator.XForms
     public enum DotPlacement
     {
         Default,
-        OutSide,
         None
     }
 

@@ -1,4 +1,5 @@
 // Stand-in for Xamarin.Essentials app, device, display, connectivity and permission information: plain values.
+// UnitConverters repeats the served package's two formulas: that assembly can't load beside this one (same name).
 using System;
 using System.Threading.Tasks;
 
@@ -14,8 +15,6 @@ namespace Xamarin.Essentials
 
     public enum DeviceType
     {
-        Unknown,
-        Physical,
         Virtual
     }
 
@@ -71,8 +70,6 @@ namespace Xamarin.Essentials
         public double Width { get; }
         public double Height { get; }
         public double Density { get; }
-
-        public override string ToString() => $"Width: {Width}, Height: {Height}, Density: {Density}";
     }
 
     public static class DeviceDisplay
@@ -82,10 +79,7 @@ namespace Xamarin.Essentials
 
     public enum NetworkAccess
     {
-        Unknown,
         None,
-        Local,
-        ConstrainedInternet,
         Internet
     }
 
@@ -96,11 +90,7 @@ namespace Xamarin.Essentials
 
     public enum PermissionStatus
     {
-        Unknown,
-        Denied,
-        Disabled,
         Granted,
-        Restricted
     }
 
     /// <summary>Every permission is granted here.</summary>

@@ -11,7 +11,7 @@ namespace ZALRAVEL.Pages
     {
         public DeviceHistoryChartPage()
         {
-            // Builds the XAML layout; x:Name fields like PickerSource stay null until this runs.
+            // Builds the XAML layout; x:Name fields like PickerDateFrom stay null until this runs.
             InitializeComponent();
             BindableLayout.SetItemTemplate(BoilerUseList, CreateValueItemTemplate());
         }

@@ -756,7 +756,7 @@ namespace ZALRAVEL.Services
                                         //
                                         // GS001M main+reles parameters
                                         //
-                                        case e_DevId.GS001M_RELE:
+                                        case e_DevId.GS001M_SWITCH:
                                             // The frame is an 18-byte main block followed by two
                                             // 94-byte relay blocks, so 18 + 94 + 94 = 206. Each
                                             // relay block starts with its own DevId and DevNum.

@@ -50,11 +50,11 @@ namespace ZALRAVEL.ViewModels
     public override void Prepare(DeviceIot device)
     {
       _Device = device;
-      // Only these two device ids get a subtitle; for any other the previous text is left in
-      // place.
-      if (device.DevId == e_DevId.GG0315_CONTROLLER)
+      // Only a thermostat of a GG gateway and a relay of a switch get a subtitle; for any other
+      // the previous text is left in place.
+      if (device.DevId == e_DevId.DTD_THERMO)
         NavigationBarSecondaryText = string.Format(LanguageManager.Instance[Lang_enUS.Gateway_Number_Of_Connected_Products], ApiUtility.GetIotProductName(CoreApp.Customer, _Device.DevId));
-      else if (device.DevId == e_DevId.GS001M_SWITCH)
+      else if (device.DevId == e_DevId.GS001M_RELE)
         NavigationBarSecondaryText = string.Format(LanguageManager.Instance[Lang_enUS.Gateway_Number_Of_Connected_Products], LanguageManager.Instance[Lang_enUS.Heater_Product]);
       // The list is built once during Prepare and again only through the refresh command.
       GatewayDevicesRefresh();

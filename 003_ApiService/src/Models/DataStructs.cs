@@ -32,8 +32,7 @@ namespace ApiService.Models.DataStructs
             { nameof(SwitchMainParameters.TimeZoneOffset), e_ControlId.SW_Timezone }, { nameof(SwitchReleParameters.Status), e_ControlId.SW_Status },
             { nameof(SwitchReleParameters.Schedule), e_ControlId.SW_Schedule }, { nameof(SwitchReleParameters.Parameters), e_ControlId.SW_DeviceParams },
             { nameof(SwitchMainParameters.DeviceParams), e_ControlId.SW_DeviceParams }, { nameof(SwitchMainParameters.FwEsp32Version), e_ControlId.SW_Esp32FwVer },
-            { nameof(SwitchMainParameters.LastCommandIdParam), e_ControlId.SW_LastCommandId },
-            { "ScheduleRaw", e_ControlId.SW_Schedule } // the app's relay model names the schedule so (IotUtility)
+            { nameof(SwitchMainParameters.LastCommandIdParam), e_ControlId.SW_LastCommandId }
         };
 
         /// <summary>Parameters after the header (DeviceID, DeviceNumber, Timestamp) take the API ids from baseId + 1 on.</summary>

@@ -8,16 +8,13 @@ namespace Android.App
 {
     public enum Result
     {
-        Canceled = 0,
         Ok = -1,
-        FirstUser = 1,
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActivityAttribute : Attribute
     {
         public string Label { get; set; }
-        public bool MainLauncher { get; set; }
         public bool NoHistory { get; set; }
         public string Theme { get; set; }
         public Android.Content.PM.LaunchMode LaunchMode { get; set; }
@@ -97,6 +94,10 @@ namespace Android.App
         {
         }
 
+        protected virtual void OnRestart()
+        {
+        }
+
         protected virtual void OnResume()
         {
         }
@@ -140,6 +141,8 @@ namespace Android.App
 
         internal void PerformStart() => OnStart();
 
+        internal void PerformRestart() => OnRestart();
+
         internal void PerformResume()
         {
             OnResume();
@@ -164,8 +167,6 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
-        Immutable = 0x04000000,
-        UpdateCurrent = 0x08000000,
         OneShot = 0x40000000,
     }
 
@@ -201,27 +202,17 @@ namespace Android.App
     public enum NotificationImportance
     {
         None = 0,
-        Min = 1,
-        Low = 2,
         Default = 3,
-        High = 4,
-        Max = 5,
     }
 
     public enum NotificationVisibility
     {
-        Secret = -1,
-        Private = 0,
         Public = 1,
     }
 
     public enum NotificationPriority
     {
-        Min = -2,
-        Low = -1,
         Default = 0,
-        High = 1,
-        Max = 2,
     }
 
     [Flags]
@@ -229,7 +220,6 @@ namespace Android.App
     {
         Sound = 1,
         Vibrate = 2,
-        Lights = 4,
     }
 
     public class NotificationChannel : Java.Lang.Object

@@ -11,30 +11,23 @@ namespace Android.Bluetooth
     public enum State
     {
         Off = 10,
-        TurningOn = 11,
         On = 12,
-        TurningOff = 13,
     }
 
     public enum Bond
     {
         None = 10,
-        Bonding = 11,
-        Bonded = 12,
     }
 
     public enum ProfileType
     {
         Gatt = 7,
-        GattServer = 8,
     }
 
     public enum ProfileState
     {
         Disconnected = 0,
-        Connecting = 1,
         Connected = 2,
-        Disconnecting = 3,
     }
 
     public enum GattStatus
@@ -42,13 +35,11 @@ namespace Android.Bluetooth
         Success = 0,
         ReadNotPermitted = 2,
         WriteNotPermitted = 3,
-        Failure = 257,
     }
 
     public enum BluetoothTransports
     {
         Auto = 0,
-        Bredr = 1,
         Le = 2,
     }
 
@@ -479,34 +470,16 @@ namespace Android.Bluetooth.LE
     public enum ScanCallbackType
     {
         AllMatches = 1,
-        FirstMatch = 2,
-        MatchLost = 4,
     }
 
     public enum ScanMode
     {
-        Opportunistic = -1,
-        LowPower = 0,
-        Balanced = 1,
         LowLatency = 2,
-    }
-
-    public enum ScanFailure
-    {
-        AlreadyStarted = 1,
     }
 
     public abstract class ScanCallback : Java.Lang.Object
     {
         public virtual void OnScanResult([Android.Runtime.GeneratedEnum] ScanCallbackType callbackType, ScanResult result)
-        {
-        }
-
-        public virtual void OnBatchScanResults(IList<ScanResult> results)
-        {
-        }
-
-        public virtual void OnScanFailed([Android.Runtime.GeneratedEnum] ScanFailure errorCode)
         {
         }
     }
@@ -585,10 +558,7 @@ namespace Android.Bluetooth.LE
             lock (_Scans)
             {
                 if (_Scans.ContainsKey(callback))
-                {
-                    Android.Content.Phone.RunOnMainThread(() => callback.OnScanFailed(ScanFailure.AlreadyStarted));
                     return;
-                }
                 _Scans[callback] = stop;
             }
             Task.Run(async () =>

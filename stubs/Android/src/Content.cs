@@ -107,7 +107,6 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
-        ClearTop = 0x04000000,
         NewTask = 0x10000000,
     }
 
@@ -180,22 +179,16 @@ namespace Android.Content.PM
 {
     public enum LaunchMode
     {
-        Multiple = 0,
-        SingleTop = 1,
         SingleTask = 2,
-        SingleInstance = 3,
     }
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
         Portrait = 1,
     }
 
     public enum Permission
     {
-        Denied = -1,
         Granted = 0,
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android: the Forms activity, platform effects, and a headless Forms platform (no screen).
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -97,13 +96,15 @@ namespace Xamarin.Forms.Platform.Android
 
     /// <summary>
     /// The Forms activity: it hosts one Forms Application and tells it of the activity's
-    /// lifecycle (start, sleep, resume). No native views are made.
+    /// lifecycle as Forms on Android does: start at the first start, sleep when a paused activity
+    /// stops, resume when a stopped one restarts. No native views are made.
     /// </summary>
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
         private Application _Application;
         private bool _Started;
         private bool _Paused;
+        private bool _Restarted;
 
         public static int TabLayoutResource { get; set; }
 
@@ -130,28 +131,40 @@ namespace Xamarin.Forms.Platform.Android
                 _Started = true;
                 _Application.SendStart();
             }
+            else if (_Restarted)
+                _Application?.SendResume();
+            _Restarted = false;
+        }
+
+        protected override void OnRestart()
+        {
+            base.OnRestart();
+            _Restarted = true;
         }
 
         protected override void OnPause()
         {
             base.OnPause();
             _Paused = true;
-            _Application?.SendSleep();
         }
 
         protected override void OnResume()
         {
             base.OnResume();
+            _Paused = false;
+        }
+
+        protected override void OnStop()
+        {
+            base.OnStop();
             if (_Paused)
-                _Application?.SendResume();
+                _Application?.SendSleep();
             _Paused = false;
         }
     }
 
     internal sealed class AndroidPlatformServices : IPlatformServices
     {
-        private static readonly HttpClient Http = new HttpClient();
-
         /// <summary>With no main thread running (Forms used outside an app), work runs on the calling thread.</summary>
         public bool IsInvokeRequired => global::Android.OS.Looper.MainLooper?.IsCurrentThread == false;
 
@@ -193,11 +206,8 @@ namespace Xamarin.Forms.Platform.Android
 
         public Color GetNamedColor(string name) => Color.Default;
 
-        public async Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
-        {
-            var response = await Http.GetAsync(uri, cancellationToken).ConfigureAwait(false);
-            return response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false) : null;
-        }
+        /// <summary>Nothing in the app loads images from a URI: no stream.</summary>
+        public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => Task.FromResult<Stream>(null);
 
         public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorage();
 

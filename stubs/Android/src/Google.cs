@@ -1,7 +1,10 @@
-// Stand-in for Google Play services (Android.Gms.*), Firebase Messaging and AndroidX NotificationCompat.
+// Stand-in for Google Play services (Android.Gms.*), Firebase Messaging (with the delivery of pushes) and AndroidX NotificationCompat.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 
 namespace Android.Gms.Common
 {
@@ -54,8 +57,8 @@ namespace Android.Gms.Extensions
 namespace Firebase.Messaging
 {
     /// <summary>
-    /// The app's registration for push messages. No messaging server is reachable here: the
-    /// token is made on this phone, once per app install (per run of the app).
+    /// The app's registration for push messages: the token is made on this phone, once per app
+    /// install (per run of the app), and the cloud stand-in holds the pushes sent to it.
     /// </summary>
     public class FirebaseMessaging : Java.Lang.Object
     {
@@ -64,6 +67,52 @@ namespace Firebase.Messaging
         public static FirebaseMessaging Instance { get; } = new FirebaseMessaging();
 
         public Android.Gms.Tasks.Task GetToken() => new Android.Gms.Tasks.Task(System.Threading.Tasks.Task.Run(() => (Java.Lang.Object) new Java.Lang.String(_Token.Value)));
+
+        /// <summary>
+        /// Play services' part while the app's process runs: every half second the pushes that the
+        /// cloud stand-in (ZALRAVEL_CLOUD_URL, as for the app) holds for this phone's token are
+        /// taken, and each is handed to the app's messaging service on this worker thread. When
+        /// several services declare MESSAGING_EVENT, Android takes the first the manifest lists;
+        /// here that is the first by name.
+        /// </summary>
+        internal static async System.Threading.Tasks.Task DeliverAsync(Assembly app, System.Threading.CancellationToken stop)
+        {
+            Type type = app.GetTypes()
+                .Where(t => t.IsSubclassOf(typeof(FirebaseMessagingService)) && t.GetCustomAttributes<Android.App.IntentFilterAttribute>().Any(f => f.Actions.Contains("com.google.firebase.MESSAGING_EVENT")))
+                .OrderBy(t => t.GetCustomAttribute<Android.App.ServiceAttribute>()?.Name, StringComparer.Ordinal).FirstOrDefault();
+            FirebaseMessagingService service = null;
+            using var http = new System.Net.Http.HttpClient();
+            while (type != null && !stop.IsCancellationRequested)
+            {
+                string cloud = Environment.GetEnvironmentVariable("ZALRAVEL_CLOUD_URL");
+                try
+                {
+                    await System.Threading.Tasks.Task.Delay(500, stop);
+                    if (string.IsNullOrWhiteSpace(cloud))
+                        continue;
+                    using var pushes = JsonDocument.Parse(await http.GetStringAsync(cloud.TrimEnd('/') + "/fcm/" + Instance._Token.Value, stop));
+                    foreach (JsonElement push in pushes.RootElement.EnumerateArray())
+                    {
+                        if (service == null)
+                        {
+                            service = (FirebaseMessagingService) Activator.CreateInstance(type);
+                            service.OnCreate();
+                        }
+                        push.TryGetProperty("notification", out JsonElement n);
+                        string Text(string name) => n.ValueKind == JsonValueKind.Object && n.TryGetProperty(name, out JsonElement v) ? v.GetString() : null;
+                        var data = push.TryGetProperty("data", out JsonElement d) ? d.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetString()) : null;
+                        service.OnMessageReceived(new RemoteMessage(data, Text("title"), Text("body")));
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (System.Net.Http.HttpRequestException)
+                {
+                    // no connection to the cloud: the pushes wait there
+                }
+            }
+        }
     }
 
     /// <summary>A push message: its optional notification part and its data.</summary>

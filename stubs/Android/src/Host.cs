@@ -18,6 +18,7 @@ namespace Android.App
         private readonly List<Activity> _Stack = new List<Activity>();
         private readonly ManualResetEventSlim _Started = new ManualResetEventSlim();
         private readonly ManualResetEventSlim _Exited = new ManualResetEventSlim();
+        private readonly CancellationTokenSource _Exiting = new CancellationTokenSource();
         private Looper _Looper;
 
         private ActivityHost()
@@ -76,6 +77,23 @@ namespace Android.App
             return result;
         }
 
+        /// <summary>The user leaves the app (Home): the activity on top goes through OnPause and OnStop.</summary>
+        public void Background() => Invoke(() =>
+        {
+            Activity.PerformPause();
+            Activity.PerformStop();
+            return 0;
+        });
+
+        /// <summary>The user comes back to the app: the activity on top goes through OnRestart, OnStart and OnResume.</summary>
+        public void Foreground() => Invoke(() =>
+        {
+            Activity.PerformRestart();
+            Activity.PerformStart();
+            Activity.PerformResume();
+            return 0;
+        });
+
         /// <summary>Takes every activity through OnPause, OnStop and OnDestroy and ends the main thread.</summary>
         public void Stop()
         {
@@ -115,6 +133,7 @@ namespace Android.App
                 _Looper.Enqueue(() =>
                 {
                     Application.OnCreate();
+                    _ = Firebase.Messaging.FirebaseMessaging.DeliverAsync(launch.ComponentType.Assembly, _Exiting.Token);
                     Launch(launch, null, -1);
                     _Started.Set();
                 });
@@ -122,6 +141,7 @@ namespace Android.App
             }
             finally
             {
+                _Exiting.Cancel();
                 _Started.Set();
                 _Exited.Set();
             }
@@ -150,6 +170,7 @@ namespace Android.App
                     if (top && _Stack.Count > 0)
                     {
                         var below = _Stack[_Stack.Count - 1];
+                        below.PerformRestart();
                         below.PerformStart();
                         below.PerformResume();
                     }
@@ -188,7 +209,10 @@ namespace Android.App
                         _Stack.RemoveAt(i);
                     }
                     if (existing != top)
+                    {
+                        existing.PerformRestart();
                         existing.PerformStart();
+                    }
                     existing.PerformNewIntent(intent);
                     existing.PerformResume();
                     return;

@@ -163,7 +163,6 @@ namespace Android.Widget
     public enum ToastLength
     {
         Short = 0,
-        Long = 1,
     }
 
     /// <summary>A short message on screen; here it goes to the log.</summary>

@@ -5,11 +5,14 @@ using System.Threading.Tasks;
 using Android.App;
 using ApiService;
 using ApiService.Models;
+using ApiService.Models.DataStructs;
 using ApiService.Utility;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using MITEVEX.Lang.Core;
 using MITEVEX.Utility.Core;
 using MvvmCross;
+using Stubs.Cloud;
 using Xamarin.Forms;
 using Xunit;
 using ZALRAVEL.DataModels;
@@ -122,6 +125,50 @@ namespace ZALRAVEL.Tests.Jobs
         }
 
         [Fact]
+        public async Task Dashboard_ShowsAChronoAndARelayChangedFromTheCloudSide_ThroughTheHub()
+        {
+            await using var app = await RunningApp.StartLoggedInAsync(async a =>
+            {
+                await a.AddDeviceAsync(e_DevId.GIW01MR_CHRONO, "aabbccddee01", 1, "Living", "Home");
+                await a.AddDeviceAsync(e_DevId.GS001M_SWITCH, "ffeeddccbb01", 1, "Switch", "Home");
+                await a.AddDeviceAsync(e_DevId.GS001M_RELE, "ffeeddccbb01", 1, "Lamp", "Home");
+                await a.AddDeviceAsync(e_DevId.GS001M_RELE, "ffeeddccbb01", 2, "Fan", "Home");
+            });
+            var vm = await Dashboard(app);
+            var hub = Mvx.IoCProvider.Resolve<ISignalRService>();
+            await app.WaitUntil(() => hub.State == HubConnectionState.Connected && Names(app, vm).Length == 3, "the devices and the hub");
+            var chrono = app.OnMain(() => vm.HomeDevices.OfType<ThermostatProgGIW01MR>().Single());
+            var lamp = app.OnMain(() => vm.HomeDevices.OfType<SwitchProgGS001M>().Single(d => d.Name == "Lamp"));
+            Assert.False(lamp.IsOn);
+
+            // as another phone or the device itself does; the app's next status reload is a minute away
+            var cloud = app.Cloud.Services.GetRequiredService<CloudState>();
+            Assert.True(cloud.Control(true, RunningApp.Email, "aabbccddee01", ApiUtility.ToControl((byte)e_DevId.GIW01MR_CHRONO, 1,
+                new Dictionary<byte, byte[]> { { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointManual)), BitConverter.GetBytes((short)235) } }, out _)));
+            Assert.True(cloud.Control(true, RunningApp.Email, "ffeeddccbb01", ApiUtility.ToControl((byte)e_DevId.GS001M_RELE, 1,
+                new Dictionary<byte, byte[]> { { e_DevId.GS001M_RELE.GetControlsId(nameof(SwitchReleParameters.Status)), BitConverter.GetBytes(ApiUtility.FactorySwitchStatusToOn(0)) } }, out _)));
+            await app.WaitUntil(() => chrono.SetPointParam(e_SetpointLevel.WarmManual) == 235 && lamp.IsOn, "the changes on the dashboard", 5);
+        }
+
+        [Fact]
+        public async Task SleepAndResume_HomeClosesTheSession_AndComingBackReloadsTheDashboard()
+        {
+            await using var app = await RunningApp.StartLoggedInAsync(a => a.AddDeviceAsync(e_DevId.GIW01MR_CHRONO, "aabbccddee01", 1, "Living", "Home"));
+            var vm = await Dashboard(app);
+            var hub = Mvx.IoCProvider.Resolve<ISignalRService>();
+            await app.WaitUntil(() => hub.State == HubConnectionState.Connected && Names(app, vm).Length == 1, "the device and the hub");
+
+            app.Host.Background();
+            Assert.Null(hub.State);
+            await app.AddDeviceAsync(e_DevId.GIW01MR_CHRONO, "aabbccddee02", 1, "Kitchen", "Home");
+            await Task.Delay(1000);
+            Assert.Equal(new[] { "Living" }, Names(app, vm));
+
+            app.Host.Foreground();
+            await app.WaitUntil(() => hub.State == HubConnectionState.Connected && Names(app, vm).SequenceEqual(new[] { "Kitchen", "Living" }), "the session back", 30);
+        }
+
+        [Fact]
         public async Task Invitation_SharedWhileRunning_ShowsUp_AndAcceptedBringsTheDeviceToTheDashboard()
         {
             await using var app = await RunningApp.StartLoggedInAsync();
@@ -184,19 +231,21 @@ namespace ZALRAVEL.Tests.Jobs
         }
 
         [Fact]
-        public async Task InvitationPushNotification_Tapped_OpensTheInvitations()
+        public async Task InvitationPush_ReachesTheGuestsPhone_AndItsTapOpensTheInvitations()
         {
-            await using var app = await RunningApp.StartLoggedInAsync(a => ShareAsync(a, "Garage", "Villa"));
+            await using var app = await RunningApp.StartLoggedInAsync();
             var dashboard = await Dashboard(app);
-            await app.WaitUntil(() => dashboard.PendingInvitations, "the invitation badge");
-
+            var pushTokens = (System.Collections.IDictionary)typeof(CloudState).GetField("_PushTokens", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(app.Cloud.Services.GetRequiredService<CloudState>());
+            await app.WaitUntil(() => pushTokens.Contains(RunningApp.Email), "the phone's push token in the cloud");
             var main = app.OnMain(() => app.Host.Activity);
-            new JalnetroFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(
-                new Dictionary<string, string> { { "title", "Invitation" }, { "body", "A device is shared with you" }, { "fcmId", ((byte)e_NotificationId.SentInvite).ToString() } }));
+
+            await ShareAsync(app, "Garage", "Villa");
             var notifications = (NotificationManager)Android.App.Application.Context.GetSystemService(Android.Content.Context.NotificationService);
-            var shown = notifications.ActiveNotifications[JalnetroFirebaseMessagingService.NOTIFICATION_ID];
-            Assert.Equal("A device is shared with you", shown.Text);
-            shown.ContentIntent.Send();
+            await app.WaitUntil(() => notifications.ActiveNotifications.ContainsKey(GalreliaFirebaseMessagingService.NOTIFICATION_ID), "the notification");
+            Assert.Equal(Owner + " shares Garage with you", notifications.ActiveNotifications[GalreliaFirebaseMessagingService.NOTIFICATION_ID].Text);
+            await app.WaitUntil(() => dashboard.PendingInvitations, "the invitation badge");
+            notifications.ActiveNotifications[GalreliaFirebaseMessagingService.NOTIFICATION_ID].ContentIntent.Send();
 
             var vm = await app.WaitForViewModel<DeviceInvitationsPage, DeviceInvitationsViewModel>();
             Assert.Equal(Owner, app.OnMain(() => vm.InvitationItemSource.Single().FromTo));
@@ -204,22 +253,23 @@ namespace ZALRAVEL.Tests.Jobs
         }
 
         [Fact]
-        public async Task Settings_TurnOffTutorials_AndTurnOnFullLogging()
+        public async Task Settings_TurnOffTutorials_AndFullLogging_WhichASavedSettingTurnsOnFromTheStart()
         {
-            await using var app = await RunningApp.StartLoggedInAsync();
+            await using var app = await RunningApp.StartLoggedInAsync(a => Task.Run(() => new PrefService().Set<APP_LOGGING_MODE>(true)));
+            Assert.True(Logger.FullLog);
             var vm = await OpenFromMenu<MainSettingsPage, MainSettingsViewModel>(app, m => m.GoToSettingsCommand);
-            Assert.True(app.OnMain(() => vm.TutorialActive));
+            Assert.True(app.OnMain(() => vm.TutorialActive && vm.LogActive));
 
             app.OnMain(() => vm.TutorialActive = false);
-            app.OnMain(() => vm.LogActive = true);
+            app.OnMain(() => vm.LogActive = false);
 
             var prefs = new PrefService();
             Assert.False(prefs.Get<APP_TUTORIAL_LOGIN>(true) || prefs.Get<APP_TUTORIAL_DETAIL>(true) || prefs.Get<APP_TUTORIAL_THERMO>(true)
                 || prefs.Get<APP_TUTORIAL_SCHEDULE>(true) || prefs.Get<APP_TUTORIAL_DAILY>(true));
-            Assert.True(prefs.Get<APP_LOGGING_MODE>(false));
-            Assert.True(Logger.FullLog);
-            app.OnMain(() => vm.LogActive = false);
+            Assert.False(prefs.Get<APP_LOGGING_MODE>(true));
             Assert.False(Logger.FullLog);
+            app.OnMain(() => vm.LogActive = true);
+            Assert.True(Logger.FullLog);
         }
 
         [Fact]

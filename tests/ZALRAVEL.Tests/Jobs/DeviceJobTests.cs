@@ -180,6 +180,8 @@ namespace ZALRAVEL.Tests.Jobs
 
             app.Tap(program.StartImpulseCommand);
             await app.WaitUntil(() => program.TemporaryFunctionIsOn, "the impulse on the page");
+            var countdown = app.OnMain(() => Views<Label>(app.CurrentPage).Single(l => l.IsVisible && l.Text?.EndsWith("\"") == true));
+            await app.WaitUntil(() => countdown.Text == "  0\"", "the impulse counted down on the page");
             for (var until = DateTime.UtcNow.AddSeconds(30); ;)
             {
                 var relay = await CloudRelayAsync(app);

@@ -154,6 +154,8 @@ namespace ZALRAVEL.Tests.Jobs
 
             await ListedAsync(app, scan);
             Assert.False(app.OnMain(() => scan.ScanInError));
+            // the system screens only paused the app: the session did not go to sleep
+            Assert.NotEqual(ZALRAVEL.Services.e_SessionStage.Off, MvvmCross.Mvx.IoCProvider.Resolve<ZALRAVEL.Services.ISessionService>().Stage);
         }
 
         [Fact]

@@ -297,6 +297,8 @@ namespace ZALRAVEL.Tests.Jobs
             app.Tap(settings.GatewaySettingsCommand);
             var gateway = await app.WaitForViewModel<GatewaySettingsPage, GatewaySettingsViewModel>();
             await app.WaitUntil(() => gateway.GatewayName == "Hub", "the gateway settings form");
+            Assert.Equal(string.Format(LanguageManager.Instance[Lang_enUS.Gateway_Number_Of_Connected_Products], ApiUtility.GetIotProductName(CoreApp.Customer, e_DevId.DTD_THERMO)),
+                app.OnMain(() => gateway.NavigationBarSecondaryText));
             var rows = app.OnMain(() => gateway.GatewayDevices.ToArray());
             Assert.Equal(new byte[] { 1, 2 }, rows.Select(r => r.Number));
             Assert.All(rows, r => Assert.True(r.Active));
