@@ -350,7 +350,6 @@ namespace Stubs.Cloud
             string mac = (string)c.Request.RouteValues["mac"];
             if (Find(me, galrelia, mac, null, null) == null || !_Boxes.TryGetValue(BoxKey(galrelia, mac), out var box))
                 return Error(404, e_ApiExceptionType.ThermostatNotExistsForThisUSer, "Device not found");
-            Report(BoxKey(galrelia, mac), box, false);
             return answer(box);
         }
 
@@ -384,8 +383,10 @@ namespace Stubs.Cloud
         /// </summary>
         void Report(string key, DeviceBox box, bool changed)
         {
+            if (!(box.Tick() | changed))
+                return;
             var devices = _Devices.Where(d => d.Galrelia && BoxKey(true, d.Gw.mac_address) == key).ToList();
-            if (!(box.Tick() | changed) || devices.Count == 0)
+            if (devices.Count == 0)
                 return;
             foreach (var (type, frame) in box.Frames())
                 Push(devices.SelectMany(d => d.Guests.Append(d.Owner)), type, devices[0].Gw.mac_address, frame);

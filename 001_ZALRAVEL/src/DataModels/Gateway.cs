@@ -615,11 +615,11 @@ namespace ZALRAVEL.DataModels
                                                 // kind.
                                                 var switchdata = cmd.UserData as SwitchProgFunctioningCommandData;
                                                 res = cmd.SwitchProg.UserChangeFunctioning(switchdata.ToOn, switchdata.Scheduled, switchdata.Impulsive, switchdata.ImpulseDuration);
-                                                // The page starts the impulse countdown at once, but it only runs once impulse mode is set here.
-                                                if (res && switchdata.Impulsive && switchdata.ToOn)
-                                                    (cmd.SwitchProg as SwitchProgGS001M)?.StartLocalImpulseCountdown(true);
                                                 if (res)
                                                 {
+                                                    // The page starts the impulse countdown at once, but it only runs once impulse mode is set here.
+                                                    if (switchdata.Impulsive && switchdata.ToOn)
+                                                        (cmd.SwitchProg as SwitchProgGS001M)?.StartLocalImpulseCountdown(true);
                                                     _Messenger.Publish(new MessageDeviceChanged(this, cmd.SwitchProg));
                                                     _ToastIdToShow = null;
 
