@@ -188,14 +188,17 @@ namespace Stubs.Cloud
         /// <summary>
         /// What the devices report over the hub: the raw structs of the status (as the app reads them
         /// from the status route), one parameters frame a chrono, GG gateway, thermostat, switch (main
-        /// block and its relays) or Beagle, one measures frame a chrono and one for all thermostats.
+        /// block, then relays 1 and 2, a relay the account doesn't hold as a fresh one) or Beagle, one
+        /// measures frame a chrono and one for all thermostats.
         /// </summary>
         public IEnumerable<(e_IotMessageType Type, byte[] Frame)> Frames()
         {
+            var reles = Status.ToGSReleParameters();
             var parameters = Status.ToGIWParameters().Values.Select(Raw)
                 .Concat(Status.ToGGParameters().Values.Select(Raw))
                 .Concat(Status.ToDTDParameters().Values.Select(Raw))
-                .Concat(Status.ToGSMainParameters().Values.Select(m => Raw(m).Concat(Status.ToGSReleParameters().OrderBy(r => r.Key).SelectMany(r => Raw(r.Value))).ToArray()))
+                .Concat(Status.ToGSMainParameters().Values.Select(m => Raw(m).Concat(new byte[] { 1, 2 }.SelectMany(n => Raw(reles.TryGetValue(n, out var r) ? r
+                    : new SwitchReleParameters { DeviceID = e_DevId.GS001M_RELE, DeviceNumber = n, Timestamp = m.Timestamp, Schedule = new byte[84] }))).ToArray()))
                 .Concat(Status.ToBeagleParameters().Values.Select(Raw));
             var measures = Status.ToGIWMeasures().Values.Select(Raw).Append(Status.ToDTDMeasures().Values.SelectMany(Raw).ToArray());
             return parameters.Select(f => (e_IotMessageType.DeviceParameters, f))

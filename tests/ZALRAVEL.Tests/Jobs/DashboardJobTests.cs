@@ -131,12 +131,12 @@ namespace ZALRAVEL.Tests.Jobs
             {
                 await a.AddDeviceAsync(e_DevId.GIW01MR_CHRONO, "aabbccddee01", 1, "Living", "Home");
                 await a.AddDeviceAsync(e_DevId.GS001M_SWITCH, "ffeeddccbb01", 1, "Switch", "Home");
+                // relay 1 only, as the pair page allows
                 await a.AddDeviceAsync(e_DevId.GS001M_RELE, "ffeeddccbb01", 1, "Lamp", "Home");
-                await a.AddDeviceAsync(e_DevId.GS001M_RELE, "ffeeddccbb01", 2, "Fan", "Home");
             });
             var vm = await Dashboard(app);
             var hub = Mvx.IoCProvider.Resolve<ISignalRService>();
-            await app.WaitUntil(() => hub.State == HubConnectionState.Connected && Names(app, vm).Length == 3, "the devices and the hub");
+            await app.WaitUntil(() => hub.State == HubConnectionState.Connected && Names(app, vm).Length == 2, "the devices and the hub");
             var chrono = app.OnMain(() => vm.HomeDevices.OfType<ThermostatProgGIW01MR>().Single());
             var lamp = app.OnMain(() => vm.HomeDevices.OfType<SwitchProgGS001M>().Single(d => d.Name == "Lamp"));
             Assert.False(lamp.IsOn);
