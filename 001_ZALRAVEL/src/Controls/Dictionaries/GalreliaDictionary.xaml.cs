@@ -9,6 +9,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 	{
 		public GalreliaDictionary()
 		{
+			InitializeComponent();
 		}
 	}
 }
