@@ -61,7 +61,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 
             path.MoveTo((float)start.X, (float)start.Y);
             // The arc goes from one radius above the centre to one radius below it.
-            path.ArcTo((float)start.X + (float)point, (float)start.Y + (float)point, 0, SKPathArcSize.Large, SKPathDirection.Clockwise, (float)start.X, (float)start.Y + 2 * (float)point);
+            path.ArcTo((float)point, (float)point, 0, SKPathArcSize.Large, SKPathDirection.Clockwise, (float)start.X, (float)start.Y + 2 * (float)point);
             path.Close();
             canvas.DrawPath(path, paint);
         }
