@@ -363,9 +363,9 @@ namespace ZALRAVEL.DataModels
         public ProgWeek WeeklyProgParam(e_SummerWinterMode mode) => _WeeklyProg[(byte)mode];
         bool WeeklyProgSet(ProgWeek[] progWeek)
         {
-            // The || short-circuits: if the summer week is taken as changed, the winter week is
-            // never compared or stored in that call.
-            return (WeeklyProgSet(progWeek[0]) || WeeklyProgSet(progWeek[1]));
+            // The | does not short-circuit: both the summer and the winter week are compared and
+            // stored in every call.
+            return (WeeklyProgSet(progWeek[0]) | WeeklyProgSet(progWeek[1]));
         }
         bool WeeklyProgSet(ProgWeek progWeek)
         {

@@ -143,11 +143,16 @@ namespace ZALRAVEL.Tests.Jobs
 
             // as another phone or the device itself does; the app's next status reload is a minute away
             var cloud = app.Cloud.Services.GetRequiredService<CloudState>();
+            // both weeks in one report: the winter one is stored too
+            byte[] summer = Enumerable.Repeat((byte)0xFF, 168).ToArray(), winter = Enumerable.Repeat((byte)0x55, 168).ToArray();
             Assert.True(cloud.Control(true, RunningApp.Email, "aabbccddee01", ApiUtility.ToControl((byte)e_DevId.GIW01MR_CHRONO, 1,
-                new Dictionary<byte, byte[]> { { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointManual)), BitConverter.GetBytes((short)235) } }, out _)));
+                new Dictionary<byte, byte[]> { { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointManual)), BitConverter.GetBytes((short)235) },
+                    { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.ScheduleWeekSummer)), summer },
+                    { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.ScheduleWeekWinter)), winter } }, out _)));
             Assert.True(cloud.Control(true, RunningApp.Email, "ffeeddccbb01", ApiUtility.ToControl((byte)e_DevId.GS001M_RELE, 1,
                 new Dictionary<byte, byte[]> { { e_DevId.GS001M_RELE.GetControlsId(nameof(SwitchReleParameters.Status)), BitConverter.GetBytes(ApiUtility.FactorySwitchStatusToOn(0)) } }, out _)));
             await app.WaitUntil(() => chrono.SetPointParam(e_SetpointLevel.WarmManual) == 235 && lamp.IsOn, "the changes on the dashboard", 5);
+            Assert.Equal(winter, app.OnMain(() => chrono.WeeklyProgParam(e_SummerWinterMode.Winter).ScheduleToArray(chrono.DevId)));
         }
 
         [Fact]
