@@ -11,23 +11,17 @@ namespace MvvmCross.Forms.Presenters.Attributes
 
     /// <summary>
     /// Repeated on the partial pieces of one page, so AllowMultiple. The pages name the position positionally, as
-    /// position:, masterDetailPosition:, Position = or MasterDetailPosition =; all set the same value.
+    /// position: or Position =.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class MvxMasterDetailPagePresentationAttribute : Attribute
     {
-        public MvxMasterDetailPagePresentationAttribute(MasterDetailPosition position = MasterDetailPosition.Detail, MasterDetailPosition masterDetailPosition = MasterDetailPosition.Detail)
+        public MvxMasterDetailPagePresentationAttribute(MasterDetailPosition position = MasterDetailPosition.Detail)
         {
-            Position = position != MasterDetailPosition.Detail ? position : masterDetailPosition;
+            Position = position;
         }
 
         public MasterDetailPosition Position { get; set; }
-
-        public MasterDetailPosition MasterDetailPosition
-        {
-            get => Position;
-            set => Position = value;
-        }
 
         /// <summary>The page replaces the detail stack instead of going on top of it.</summary>
         public bool NoHistory { get; set; }

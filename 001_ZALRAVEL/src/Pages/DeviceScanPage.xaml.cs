@@ -7,7 +7,7 @@ using ZALRAVEL.Controls.Pages;
 
 namespace ZALRAVEL.Pages
 {
-    [MvxMasterDetailPagePresentation(masterDetailPosition: MasterDetailPosition.Detail)]
+    [MvxMasterDetailPagePresentation(position: MasterDetailPosition.Detail)]
     public partial class DeviceScanPage : BaseContentPage
     {
         public DeviceScanPage()

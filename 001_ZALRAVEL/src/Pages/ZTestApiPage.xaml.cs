@@ -8,7 +8,7 @@ using Xamarin.Forms.Xaml;
 
 namespace ZALRAVEL.Pages
 {
-    [MvxMasterDetailPagePresentation(MasterDetailPosition = MasterDetailPosition.Detail)]
+    [MvxMasterDetailPagePresentation(Position = MasterDetailPosition.Detail)]
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ZTestApiPage : BaseContentPage
     {
