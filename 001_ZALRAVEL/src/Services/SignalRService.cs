@@ -774,6 +774,7 @@ namespace ZALRAVEL.Services
                                                 Array.Copy(data.Message, rawMainParamsList.Length + rawReleParamsList1.Length, rawReleParamsList2, 0, rawReleParamsList2.Length);
                                                 rawReleParamsList.Add(rawReleParamsList2);
                                                 SwitchMainParameters switchMainParams = MITEVEX.Utility.Core.Utility.FromRawByte<SwitchMainParameters>(rawMainParamsList);
+                                                bool mainParamsNewer = switchMainParams.Timestamp > gateway.TimestampLastRefresh;
                                                 foreach (byte[] rawReleParams in rawReleParamsList)
                                                 {
                                                     SwitchReleParameters switchReleParams = MITEVEX.Utility.Core.Utility.FromRawByte<SwitchReleParameters>(rawReleParams);
@@ -782,7 +783,7 @@ namespace ZALRAVEL.Services
                                                     {
                                                         bool parametersRefreshed = false;
                                                         // main parameters
-                                                        if (switchMainParams.Timestamp > gateway.TimestampLastRefresh)
+                                                        if (mainParamsNewer)
                                                         {
                                                             SIGNALR_I("refreshing gateway parameters for device=" + swtch.DMAC + " at " + switchMainParams.Timestamp.ToString(), nameof(HubConnectionOnIotmessageHandler));
                                                             swtch.RefreshDeviceData(null, null, null, switchMainParams.FwEsp32Version, null);
