@@ -322,6 +322,12 @@ namespace ZALRAVEL.ViewModels
 			catch (Exception ex)
 			{
 				PAIR_E("appeared error", ex);
+				ProgressIsRunning = false;
+				await PromptDisplayAlert(new AlertMessage(
+					LanguageManager.Instance[LangConstants.MULTIPLE_TITLE_ERROR],
+					LanguageManager.Instance[LangConstants.SAVE_CHANGES_ERROR],
+					LanguageManager.Instance[LangConstants.COMMON_OK_BUTTON]));
+				await _NavigationService.Close(this);
 			}
 		}
 
