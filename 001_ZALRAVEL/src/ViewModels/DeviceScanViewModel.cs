@@ -220,7 +220,7 @@ namespace ZALRAVEL.ViewModels
             {
                 // The list is emptied before the checks, so a failed check also leaves no stale
                 // devices on screen.
-                _Devices.Clear();
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => _Devices.Clear());
 
                 if (!Mvx.IoCProvider.Resolve<IDevicePh>().BtIsEnable() || !Mvx.IoCProvider.Resolve<IDevicePh>().GpsIsEnable())
                 {
@@ -287,7 +287,7 @@ namespace ZALRAVEL.ViewModels
                     }
                     SCAN_W($"adding device: {name} ({rssi.ToString()}) GalreliaCloud={_svi.ToString()}");
                     // No duplicate check: a name reported twice by DeviceFound is added twice.
-                    _Devices.Add(new BleDevice(name, _svi, rssi));
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(() => _Devices.Add(new BleDevice(name, _svi, rssi)));
                 }
                 else
                     SCAN_E($"wrong device: type={_PairDeviceDetail.Device.DevId.ToString()}, name={name}");
