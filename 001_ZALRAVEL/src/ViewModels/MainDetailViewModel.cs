@@ -381,7 +381,7 @@ namespace ZALRAVEL.ViewModels
                     {
                         DETAIL_W("selected device " + device.GetType());
                         // The flag blocks a second selection while navigation starts; it is reset
-                        // to false only on errors or on the next appearing.
+                        // to false on errors, when no page opens, or on the next appearing.
                         if (!_DeviceSelecting)
                         {
                             _DeviceSelecting = true;
@@ -402,6 +402,7 @@ namespace ZALRAVEL.ViewModels
                                     break;
 
                                 default:
+                                    _DeviceSelecting = false;
                                     PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228],
                                         LanguageManager.Instance[4261], LanguageManager.Instance[4217], false));
                                     break;
