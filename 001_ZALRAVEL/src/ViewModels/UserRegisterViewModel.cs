@@ -83,6 +83,10 @@ namespace ZALRAVEL.ViewModels
             catch (SessionException expx)
             {
                 REG_E("session error", expx, "ViewAppeared");
+
+                ProgressIsRunning = false;
+
+                await PromptDisplayAlert(new AlertMessage(LanguageManager.Instance[4228, false], expx.Message, LanguageManager.Instance[4217, false]));
             }
             catch (ApiException apix)
             {
