@@ -168,6 +168,7 @@ namespace Android.App
     public enum PendingIntentFlags
     {
         OneShot = 0x40000000,
+        UpdateCurrent = 0x08000000,
     }
 
     /// <summary>An intent that the system sends later on the app's behalf, as a notification tap does.</summary>
