@@ -78,7 +78,7 @@ namespace ZALRAVEL.Droid.Interfaces
             {
                 if (!BtIsEnable())
                 {
-                    ActivityResultListener act = new ActivityResultListener();
+                    ActivityResultListener act = new ActivityResultListener(true);
                     ((Activity)MainActivity.Instance).StartActivityForResult(new Intent(BluetoothAdapter.ActionRequestEnable), REQUEST_ENABLE);
                     return act.Task;
                 }
@@ -131,7 +131,7 @@ namespace ZALRAVEL.Droid.Interfaces
 
         /// <summary>
         /// One-shot listener. It unsubscribes on the first activity result of any request code, and
-        /// completes true only for REQUEST_ENABLE.
+        /// completes true only for REQUEST_ENABLE, and, when it requires OK, only for Result.Ok.
         /// </summary>
         class ActivityResultListener
         {
@@ -139,8 +139,11 @@ namespace ZALRAVEL.Droid.Interfaces
 
             private readonly TaskCompletionSource<bool> Complete = new TaskCompletionSource<bool>();
 
-            public ActivityResultListener()
+            private readonly bool RequireOk;
+
+            public ActivityResultListener(bool requireOk = false)
             {
+                RequireOk = requireOk;
                 MainActivity.Instance.ActivityResult += OnActivityResult;
             }
 
@@ -149,7 +152,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 MainActivity.Instance.ActivityResult -= OnActivityResult;
                 if (requestCode == REQUEST_ENABLE) // 2
                 {
-                    Complete.TrySetResult(true);
+                    Complete.TrySetResult(!RequireOk || resultCode == Result.Ok);
                     return;
                 }
 
