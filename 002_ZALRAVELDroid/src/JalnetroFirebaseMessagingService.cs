@@ -80,9 +80,9 @@ namespace ZALRAVEL.Droid {
                 if (message.Data.ContainsKey("fcmId"))
                     uiIntent.PutExtra("fcmId", message.Data["fcmId"]);
 
-                // The fixed request code with OneShot means every notification shares one pending
-                // intent slot, and it can be fired only once.
-                var pendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, NOTIFICATION_ID, uiIntent, PendingIntentFlags.OneShot);
+                // The fixed request code means every notification shares one pending intent slot:
+                // UpdateCurrent gives it the newest extras, and OneShot lets it fire only once.
+                var pendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, NOTIFICATION_ID, uiIntent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
                 var notificationBuilder = new NotificationCompat.Builder(Android.App.Application.Context, CHANNEL_ID)
                     .SetContentTitle(messageTitle)
                     .SetContentText(messageBody)
