@@ -24,8 +24,8 @@ namespace ZALRAVEL.Droid {
     [Activity(Label = "MainActivityCL", LaunchMode = LaunchMode.SingleTask, ScreenOrientation = ScreenOrientation.Portrait)]
     public class MainActivity : MvxFormsAppCompatActivity<Setup, CoreApp, App> {
         /// <summary>
-        /// Set only by the first created activity and never cleared, so later instances do not
-        /// replace it.
+        /// Set by the most recently created activity and cleared when that activity is
+        /// destroyed.
         /// </summary>
         public static MainActivity Instance { get; private set; }
         #region Events
@@ -48,15 +48,13 @@ namespace ZALRAVEL.Droid {
         /// </summary>
         protected override void OnCreate(Android.OS.Bundle bundle) {
             try {
-                base.OnCreate(bundle);
-                if (Instance == null) {
-                    Instance = this;
-                }
-
-                AppCenterUtils.Start("APP_CENTER_APP_SECRET");
                 // Layout resources are assigned before the Forms platform is initialised.
                 TabLayoutResource = Resource.Layout.Tabbar;
                 ToolbarResource = Resource.Layout.Toolbar;
+                base.OnCreate(bundle);
+                Instance = this;
+
+                AppCenterUtils.Start("APP_CENTER_APP_SECRET");
 
                 Platform.Init(this, bundle);
                 SfPopupLayoutRenderer.Init(this);
@@ -105,6 +103,13 @@ namespace ZALRAVEL.Droid {
             }
         }
 
+        protected override void OnDestroy() {
+            if (Instance == this) {
+                Instance = null;
+            }
+            base.OnDestroy();
+        }
+
         /// <summary>
         /// Xamarin.Essentials gets the permission result first so its pending requests complete.
         /// </summary>
@@ -147,6 +152,7 @@ namespace ZALRAVEL.Droid {
         protected override void OnNewIntent(Intent mainIntent) {
             try {
                 base.OnNewIntent(mainIntent);
+                Intent = mainIntent;
                 if (mainIntent?.Extras != null) {
                     var fcmId = mainIntent.Extras.GetString("fcmId");
                     if (!string.IsNullOrEmpty(fcmId)) {
