@@ -132,9 +132,9 @@ namespace MITEVEX.Lang
 
             // With extendedYear false the year has two digits, e.g. 5 March 2024 gives "05/03/24".
             if (forceDDMM) return extendedYear ? date.ToString("dd/MM/yyyy", ic) : date.ToString("dd/MM/yy", ic);
-            else if (forceMMDD) return extendedYear ? date.ToString("MM/dd/yyyy") : date.ToString("MM/dd/yy");
-            else if (lang == e_Languages.English) return extendedYear ? date.ToString("MM/dd/yyyy") : date.ToString("MM/dd/yy");
-            else return extendedYear ? date.ToString("dd/MM/yyyy") : date.ToString("dd/MM/yy");
+            else if (forceMMDD) return extendedYear ? date.ToString("MM/dd/yyyy", ic) : date.ToString("MM/dd/yy", ic);
+            else if (lang == e_Languages.English) return extendedYear ? date.ToString("MM/dd/yyyy", ic) : date.ToString("MM/dd/yy", ic);
+            else return extendedYear ? date.ToString("dd/MM/yyyy", ic) : date.ToString("dd/MM/yy", ic);
         }
 
         public static string ToLongTimeString(this DateTime time, string isoCodeComplete)
