@@ -7,11 +7,11 @@ namespace MITEVEX.Log.Droid
     public class CrossLogger : ILog
     {
         /// <summary>
-        /// Null message is passed on as a null string, not as the text "null".
+        /// Null message is passed on as an empty string, not as the text "null".
         /// </summary>
         public void Write(object message)
         {
-            Android.Util.Log.Debug("SW15", message?.ToString());
+            Android.Util.Log.Debug("SW15", message?.ToString() ?? string.Empty);
         }
     }
 }
