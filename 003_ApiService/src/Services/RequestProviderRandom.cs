@@ -496,9 +496,7 @@ namespace ApiService.Services
                     {
                         foreach (byte dev_num in meaGiw.Keys)
                         {
-                            // SummerWinter 0 is treated as summer here, while the comment in
-                            // GenerateParameters reads 0 as winter.
-                            bool isSummer = (byte)parGiw[dev_num].SummerWinter == 0;
+                            bool isSummer = parGiw[dev_num].SummerWinterMode == e_SummerWinterMode.Summer;
                             uint t = Utility.DateTimeToSNTP(DateTime.UtcNow);
 
                             short env = GenerateTemperature(meaGiw[dev_num].TempEnv);
@@ -778,7 +776,7 @@ namespace ApiService.Services
                 vals.Add(e_ControlId.Timezone, Convert.ToString(3600));
                 vals.Add(e_ControlId.OnOff, Convert.ToString((UInt16)1));                   // 0 off, manuale 1 (default), scheduler 2
                 vals.Add(e_ControlId.Functioning, Convert.ToString((UInt16)1));             // 0 off, manuale 1 (default), scheduler 2
-                vals.Add(e_ControlId.SummerWinter, Convert.ToString((UInt16)1));            // 0 winter, 1 summer
+                vals.Add(e_ControlId.SummerWinter, Convert.ToString((UInt16)1));            // 0 summer, 1 winter
                 vals.Add(e_ControlId.Boost, Convert.ToString((UInt16)0));                   // 0 no boost, 1 boost
                 vals.Add(e_ControlId.SetpointManual, Convert.ToString((Int16)182));
                 vals.Add(e_ControlId.ScheduleSummer, Convert.ToBase64String(su)); //base64

@@ -657,9 +657,7 @@ namespace ApiService.Utility
             {
                 // Only bit 0 of Functioning selects auto mode; other bits are ignored.
                 bool devAuto = (parameters.Functioning & 0x01) == 1;//0000_0001
-                // SummerWinter == 0 is read as winter here, yet the lookup below takes the summer
-                // table when this is true.
-                bool devIsWinter = parameters.SummerWinter == 0;
+                bool devIsSummer = parameters.SummerWinterMode == e_SummerWinterMode.Summer;
                 uint timestampSeconds = MITEVEX.Utility.Core.Utility.DateTimeToSNTP(dateTime);
 
                 if (!devAuto)
@@ -674,12 +672,12 @@ namespace ApiService.Utility
                     int currentWeekDay = (int)ApiTimeUtility.CurrentDay(temperatureDateTime);
                     // The schedule is indexed day * 24 + hour, so each table needs 168 entries (7
                     // days x 24 hours). Example: day 2 at 13:00 reads index 61.
-                    byte currentSchedule = devIsWinter ?
+                    byte currentSchedule = devIsSummer ?
                         parameters.ScheduleWeekSummer[currentWeekDay * 24 + temperatureDateTime.Hour] :
                         parameters.ScheduleWeekWinter[currentWeekDay * 24 + temperatureDateTime.Hour];
                     // Levels other than the four handled below, such as middle or defrost, keep
                     // the measured current setpoint.
-                    e_SetpointLevel currentSetpointLevel = ApiTimeUtility.GetSetpointLevelFromSchedule(currentSchedule, ApiTimeUtility.GetTimeSlotFromMins(temperatureDateTime), devIsWinter);
+                    e_SetpointLevel currentSetpointLevel = ApiTimeUtility.GetSetpointLevelFromSchedule(currentSchedule, ApiTimeUtility.GetTimeSlotFromMins(temperatureDateTime), devIsSummer);
                     if (currentSetpointLevel == e_SetpointLevel.CoolComfort) newSetpoint = parameters.SetpointCoolComfort;
                     else if (currentSetpointLevel == e_SetpointLevel.CoolEconomy) newSetpoint = parameters.SetpointCoolRedux;
 
