@@ -9,7 +9,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 {
     public partial class PopupDictionary : ResourceDictionary
     {
-        private sealed partial class gd
+        private sealed partial class CopyScheduleTemplate
         {
             internal object LoadDataTemplate()
             {
@@ -94,7 +94,7 @@ namespace ZALRAVEL.Controls.Dictionaries
                 comboBox.SetBinding(SfComboBox.SelectedItemProperty, "DeviceSelected", BindingMode.TwoWay);
                 // Each dropdown item is built by a separate template loader that shares the same
                 // root, so it resolves resources the same way.
-                comboBox.ItemTemplate = new DataTemplate(new ge { root = root }.LoadDataTemplate);
+                comboBox.ItemTemplate = new DataTemplate(new DeviceNameItemTemplate { root = root }.LoadDataTemplate);
                 border.Content = comboBox;
                 devices.Children.Add(border);
                 grid.Children.Add(devices);

@@ -7,7 +7,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 {
     public partial class PopupDictionary : ResourceDictionary
     {
-        private sealed partial class gi
+        private sealed partial class DeleteDeviceTemplate
         {
             /// <summary>
             /// Builds a new visual tree on each call, so every popup gets its own controls, with

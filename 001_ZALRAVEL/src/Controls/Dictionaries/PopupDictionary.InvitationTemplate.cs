@@ -7,7 +7,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 {
     public partial class PopupDictionary : ResourceDictionary
     {
-        private sealed partial class gg
+        private sealed partial class InvitationTemplate
         {
             /// <summary>
             /// Builds the invitation popup content: a drawn header with the title, the device and

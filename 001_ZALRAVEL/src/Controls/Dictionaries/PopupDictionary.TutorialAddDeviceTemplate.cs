@@ -7,7 +7,7 @@ namespace ZALRAVEL.Controls.Dictionaries
     public partial class PopupDictionary : ResourceDictionary
 
     {
-        private sealed partial class gs
+        private sealed partial class TutorialAddDeviceTemplate
         {
             /// <summary>
             /// Builds the tutorial overlay tree; every child is positioned by RelativeLayout

@@ -7,7 +7,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 {
     public partial class PopupDictionary : ResourceDictionary
     {
-        private sealed partial class gk
+        private sealed partial class TutorialLoginTemplate
         {
             /// <summary>
             /// All four children share the top 80% offset and 20% height, so arrow and text always

@@ -6,7 +6,7 @@ namespace ZALRAVEL.Controls.Dictionaries
 {
     public partial class PopupDictionary : ResourceDictionary
     {
-        private sealed partial class gq
+        private sealed partial class TutorialScheduleTemplate
         {
             internal object LoadDataTemplate()
             {

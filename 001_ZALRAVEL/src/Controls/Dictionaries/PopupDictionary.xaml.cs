@@ -35,17 +35,17 @@ namespace ZALRAVEL.Controls.Dictionaries
         private object SetTargetAndSourceSetpoint_EntryContent() => new SetpointTemplate { root = this }.LoadDataTemplate();
         private object AddSlot_EntryContent() => SlotPopupContent("ConfirmAddTimeSlotCommand", false);
         private object EditSlotTemplate_EntryContent() => SlotPopupContent("ConfirmEditTimeSlotCommand", true);
-        private object CopySchedulePopup() => new gd { root = this }.LoadDataTemplate();
+        private object CopySchedulePopup() => new CopyScheduleTemplate { root = this }.LoadDataTemplate();
         private object EntryGeneralPopup_EntryContent() => new GenericEntryPopupTemplate { root = this }.LoadDataTemplate();
-        private object InvitationPopup() => new gg { root = this, parentValues = new object[] { this } }.LoadDataTemplate();
+        private object InvitationPopup() => new InvitationTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate();
         private object BugReportPopup() => ((DataTemplate)this["LoadDataTemplate"]).CreateContent();
-        private object DeletePopup() => new gi { root = this }.LoadDataTemplate();
+        private object DeletePopup() => new DeleteDeviceTemplate { root = this }.LoadDataTemplate();
         private object TutorialPopupTemplate() => ((DataTemplate)this["tutorialTemplate"]).CreateContent();
 
-        private object TutorialLoginPopup(int page) => new gk { parentValues = new object[] { this } }.LoadDataTemplate();
+        private object TutorialLoginPopup(int page) => new TutorialLoginTemplate { parentValues = new object[] { this } }.LoadDataTemplate();
         private object TutorialHomePopup(int page) => LoadTutorialTemplate();
-        private object TutorialAddDevicePopup(int page) => page == 0 ? new TutorialTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate() : new gs().LoadDataTemplate();
-        private object TutorialSchedulePopup(int page) => new gq { parentValues = new object[] { this } }.LoadDataTemplate();
+        private object TutorialAddDevicePopup(int page) => page == 0 ? new TutorialTemplateLoader { parentValues = new object[] { this } }.LoadDataTemplate() : new TutorialAddDeviceTemplate().LoadDataTemplate();
+        private object TutorialSchedulePopup(int page) => new TutorialScheduleTemplate { parentValues = new object[] { this } }.LoadDataTemplate();
         private object TutorialDailyPopup(int page) => new TutorialArrowTemplate().LoadDataTemplate();
 
         /// <summary>
@@ -121,18 +121,18 @@ namespace ZALRAVEL.Controls.Dictionaries
         // Template loaders: the dictionary they belong to (root) and the objects their resources
         // are looked up in (parentValues).
         private sealed partial class SetpointTemplate { internal PopupDictionary root; }
-        private sealed partial class gd { internal PopupDictionary root; }
+        private sealed partial class CopyScheduleTemplate { internal PopupDictionary root; }
         private sealed partial class GenericEntryPopupTemplate { internal PopupDictionary root; }
-        private sealed partial class gg { internal PopupDictionary root; internal object[] parentValues; }
-        private sealed partial class gi { internal PopupDictionary root; }
-        private sealed partial class gk { internal object[] parentValues; }
-        private sealed partial class gq { internal object[] parentValues; }
+        private sealed partial class InvitationTemplate { internal PopupDictionary root; internal object[] parentValues; }
+        private sealed partial class DeleteDeviceTemplate { internal PopupDictionary root; }
+        private sealed partial class TutorialLoginTemplate { internal object[] parentValues; }
+        private sealed partial class TutorialScheduleTemplate { internal object[] parentValues; }
         private sealed partial class TutorialTemplateLoader { internal object[] parentValues; }
 
         /// <summary>
         /// Item of the copy-days device combo box: the device name.
         /// </summary>
-        private sealed class ge
+        private sealed class DeviceNameItemTemplate
         {
             internal PopupDictionary root;
 
