@@ -1,4 +1,4 @@
-// Stand-in for the Java runtime types the Android stand-in and 002 use.
+// Stand-in for the Java runtime types the Android stand-in and ZALRAVEL.Droid use.
 namespace Java.Lang
 {
     /// <summary>Base of every Android object.</summary>

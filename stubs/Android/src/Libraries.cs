@@ -1,4 +1,4 @@
-// Stand-in for the Android parts of the libraries 002 and 005 use: Syncfusion's popup renderer, Serilog's AndroidLog sink, Xamarin.Essentials' Platform.
+// Stand-in for the Android parts of the libraries ZALRAVEL.Droid and MITEVEX.Log.Droid use: Syncfusion's popup renderer, Serilog's AndroidLog sink, Xamarin.Essentials' Platform.
 using System;
 using System.IO;
 using Serilog.Configuration;

@@ -1,4 +1,4 @@
-// Stand-in for the smaller Android namespaces 002 and 005 use: Util, Net, Locations, Widget, Graphics, Views, Provider, Resource.
+// Stand-in for the smaller Android namespaces ZALRAVEL.Droid and MITEVEX.Log.Droid use: Util, Net, Locations, Widget, Graphics, Views, Provider, Resource.
 using System;
 
 namespace Android
