@@ -58,7 +58,7 @@ namespace ZALRAVEL.Droid.Interfaces
                     // The listener must subscribe before the activity starts, or a fast result
                     // could be lost.
                     ActivityResultListener act = new ActivityResultListener();
-                    ((Activity) MainActivity.Instance).StartActivityForResult(new Intent(Android.Provider.Settings.ActionLocationSourceSettings), REQUEST_ENABLE);
+                    MainActivity.Instance.StartActivityForResult(new Intent(Android.Provider.Settings.ActionLocationSourceSettings), REQUEST_ENABLE);
                     return act.Task;
                 }
 
@@ -79,7 +79,7 @@ namespace ZALRAVEL.Droid.Interfaces
                 if (!BtIsEnable())
                 {
                     ActivityResultListener act = new ActivityResultListener(true);
-                    ((Activity)MainActivity.Instance).StartActivityForResult(new Intent(BluetoothAdapter.ActionRequestEnable), REQUEST_ENABLE);
+                    MainActivity.Instance.StartActivityForResult(new Intent(BluetoothAdapter.ActionRequestEnable), REQUEST_ENABLE);
                     return act.Task;
                 }
 

@@ -36,8 +36,8 @@ namespace ZALRAVEL.Controls.Dictionaries
             };
             SKPath path = new SKPath();
 
-            path.MoveTo(0, (float)e.Info.Height);
-            path.LineTo(e.Info.Width, (float)e.Info.Height);
+            path.MoveTo(0, e.Info.Height);
+            path.LineTo(e.Info.Width, e.Info.Height);
             path.LineTo(e.Info.Width / 2, 0);
             path.Close();
 
@@ -57,11 +57,11 @@ namespace ZALRAVEL.Controls.Dictionaries
             // The radius is one fifth of the height, e.g. 100 px gives 20. The circle centre sits
             // on the top edge, so the upper half is clipped off.
             var point = Math.Round(e.Info.Height / 5f);
-            var start = new SKPoint((float)(e.Info.Width / 2f), -(float)point);
+            var start = new SKPoint(e.Info.Width / 2f, -(float)point);
 
-            path.MoveTo((float)start.X, (float)start.Y);
+            path.MoveTo(start.X, start.Y);
             // The arc goes from one radius above the centre to one radius below it.
-            path.ArcTo((float)point, (float)point, 0, SKPathArcSize.Large, SKPathDirection.Clockwise, (float)start.X, (float)start.Y + 2 * (float)point);
+            path.ArcTo((float)point, (float)point, 0, SKPathArcSize.Large, SKPathDirection.Clockwise, start.X, start.Y + 2 * (float)point);
             path.Close();
             canvas.DrawPath(path, paint);
         }
