@@ -264,8 +264,9 @@ namespace ZALRAVEL.ViewModels
                 // device unit for display.
                 if (Temperatures != null && Temperatures.Count > 0) _YMinValue = Math.Min(_YMinValue, Temperatures.OrderBy(x => x.Value).First().Value);
                 // Setpoints equal to the off marker are skipped so they do not drag the axis down.
-                // If every setpoint is the off marker, the setpoints do not affect the minimum.
-                if (Setpoints != null && Setpoints.Any(x => x.ValueToMeasure != Constants.THERMO_CHART_OFF_TEMP)) _YMinValue = Math.Min(_YMinValue, Setpoints.Where(x => x.ValueToMeasure != Constants.THERMO_CHART_OFF_TEMP).OrderBy(x => x.ValueToMeasure).First().Value);
+                // If every setpoint is the off marker, the setpoints do not affect the axis.
+                var setpointsOn = Setpoints?.Where(x => x.ValueToMeasure != Constants.THERMO_CHART_OFF_TEMP).OrderBy(x => x.ValueToMeasure).ToList();
+                if (setpointsOn?.Count > 0) _YMinValue = Math.Min(_YMinValue, setpointsOn.First().Value);
                 int minYDelta = _YMinValue <= 100 ? 0 : 1;
                 // Rounds the lower bound down to a multiple of 20 raw units, one extra step below
                 // unless the value is already at or below 100. Example: 215 gives (215/10/2 -
@@ -274,9 +275,7 @@ namespace ZALRAVEL.ViewModels
 
                 _YMaxValue = Constants.CHART_TEMP_MAX;
                 if (Temperatures != null && Temperatures.Count > 0) _YMaxValue = Math.Max(_YMaxValue, Temperatures.OrderBy(x => x.Value).Last().Value);
-                // Same filter as the minimum: if only off markers remain, the setpoints do not
-                // affect the maximum.
-                if (Setpoints != null && Setpoints.Any(x => x.ValueToMeasure != Constants.THERMO_CHART_OFF_TEMP)) _YMaxValue = Math.Max(_YMaxValue, Setpoints.Where(x => x.ValueToMeasure != Constants.THERMO_CHART_OFF_TEMP).OrderBy(x => x.ValueToMeasure).Last().Value);
+                if (setpointsOn?.Count > 0) _YMaxValue = Math.Max(_YMaxValue, setpointsOn.Last().Value);
                 int maxYDelta = _YMaxValue >= 400 ? 0 : 1;
                 // Rounds the upper bound up to a multiple of 20 raw units, one extra step above
                 // unless the value is already at or above 400. Example: 255 gives (255/10/2 +
