@@ -144,9 +144,9 @@ namespace ZALRAVEL.ViewModels
                         // The setpoint limits and the stored schedule to compare are chosen by the
                         // SummerMode of the edited schedule.
                         bool summerMode = progWeekUpdated.SummerMode;
-                        short spWin = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmEconomy) : ThermostatProgItem.SetPointParam(e_SetpointLevel.CoolEconomy);
-                        short spSum = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmComfort) : ThermostatProgItem.SetPointParam(e_SetpointLevel.CoolComfort);
-                        byte[] weeklyFromDict = (summerMode ? ThermostatProgItem.WeeklyProgParam(e_SummerWinterMode.Winter) : ThermostatProgItem.WeeklyProgParam(e_SummerWinterMode.Summer)).
+                        short spWin = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.CoolEconomy) : ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmEconomy);
+                        short spSum = summerMode ? ThermostatProgItem.SetPointParam(e_SetpointLevel.CoolComfort) : ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmComfort);
+                        byte[] weeklyFromDict = (summerMode ? ThermostatProgItem.WeeklyProgParam(e_SummerWinterMode.Summer) : ThermostatProgItem.WeeklyProgParam(e_SummerWinterMode.Winter)).
                                 ScheduleToArray(_Device.DevId);
 
                         // Setpoint limits are part of the comparison, so a change to the limits

@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using ApiService;
 using ApiService.Models.DataStructs;
 using ApiService.Utility;
+using Microsoft.Extensions.DependencyInjection;
+using Stubs.Cloud;
 using Xamarin.Forms;
 using Xunit;
 using ZALRAVEL.DataModels;
@@ -269,9 +271,16 @@ namespace ZALRAVEL.Tests.Jobs
 
             await LeaveAsync(app);
             await app.WaitForPage<DeviceScheduleWeekPage>();
+            // meanwhile the summer week becomes the edited winter week, with the winter set points: the edit is still sent
+            var chrono = program.ThermostatProgItem;
+            byte[] edited = app.OnMain(() => chrono.WeeklyProgVolatile.ScheduleToArray(chrono.DevId));
+            Assert.True(app.Cloud.Services.GetRequiredService<CloudState>().Control(true, RunningApp.Email, MAC, ApiUtility.ToControl((byte)e_DevId.GIW01MR_CHRONO, 1,
+                new Dictionary<byte, byte[]> { { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.ScheduleWeekSummer)), edited },
+                    { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointCoolRedux)), BitConverter.GetBytes((short)160) },
+                    { e_DevId.GIW01MR_CHRONO.GetControlsId(nameof(ThermoParameters.SetpointCoolComfort)), BitConverter.GetBytes((short)200) } }, out _)));
+            await app.WaitUntil(() => chrono.SetPointParam(e_SetpointLevel.CoolComfort) == 200 && chrono.WeeklyProgParam(e_SummerWinterMode.Summer).ScheduleToArray(chrono.DevId).SequenceEqual(edited), "the cloud's summer week");
             await LeaveAsync(app);
             await app.WaitForPage<DeviceProgramPage>();
-            var chrono = program.ThermostatProgItem;
             await app.WaitUntil(() => chrono.WeeklyProgParam(e_SummerWinterMode.Winter).GetDay(e_DayOfWeek.Monday).DayScheduleAbstract.Count == 5, "the new Monday");
             string after = Convert.ToBase64String(app.OnMain(() => chrono.WeeklyProgParam(e_SummerWinterMode.Winter).ScheduleToArray(chrono.DevId)));
             Assert.NotEqual(before, after);
