@@ -34,6 +34,7 @@ namespace ZALRAVEL.ViewModels
         bool _TemporaryIsOnStatus;
         bool _EditingSetpoint;
         bool _IncreasingSetpoint;
+        int _PressId;
         Stopwatch _StartEditing;
         string _FunctionModeCountdown;
         bool _CountdownBlinking;
@@ -960,7 +961,8 @@ namespace ZALRAVEL.ViewModels
                     // Restart resets the elapsed time, so fast mode is measured from this press
                     // and not from an earlier one.
                     _StartEditing.Restart();
-                    Task.Run(PressionLengthCounter).ConfigureAwait(false);
+                    var pressId = ++_PressId;
+                    Task.Run(() => PressionLengthCounter(pressId)).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -989,7 +991,8 @@ namespace ZALRAVEL.ViewModels
                     _EditingSetpoint = true;
                     _IncreasingSetpoint = false;
                     _StartEditing.Restart();
-                    Task.Run(PressionLengthCounter).ConfigureAwait(false);
+                    var pressId = ++_PressId;
+                    Task.Run(() => PressionLengthCounter(pressId)).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -1014,13 +1017,13 @@ namespace ZALRAVEL.ViewModels
         /// arrow is released; after the press has lasted longer than TimeUtility.START_FAST_MODE,
         /// each command is flagged as fast.
         /// </summary>
-        void PressionLengthCounter()
+        void PressionLengthCounter(int pressId)
         { //for a fast change of setpoint, raised in thermostat range value
             try
             {
                 // Releasing an arrow clears _EditingSetpoint, which ends this loop within one 250
-                // ms cycle.
-                while (_EditingSetpoint)
+                // ms cycle; a newer press ends it too, as its own loop takes over.
+                while (_EditingSetpoint && pressId == _PressId)
                 {
                     // A failure in one cycle is logged and the loop goes on, so one bad command
                     // does not end a press that is still held.

@@ -41,6 +41,7 @@ namespace ZALRAVEL.ViewModels
     private short _TempSetpoint;
     private e_TempUnit _TempUnit;
     private bool _EditingEconomySetpoint, _EditingSetpoint, _IncreasingSetpoint;
+    private int _PressId;
     private readonly Stopwatch _StartEditing;
 
     public DeviceScheduleWeekViewModel(IMvxLogProvider logProvider,
@@ -452,7 +453,8 @@ namespace ZALRAVEL.ViewModels
           _EditingSetpoint = true;
           _IncreasingSetpoint = true;
           _StartEditing.Restart();
-          Task.Run(PressionLengthCounter).ConfigureAwait(false);
+          var pressId = ++_PressId;
+          Task.Run(() => PressionLengthCounter(pressId)).ConfigureAwait(false);
         }
       }
       catch (Exception excep)
@@ -483,7 +485,8 @@ namespace ZALRAVEL.ViewModels
           _EditingSetpoint = true;
           _IncreasingSetpoint = false;
           _StartEditing.Restart();
-          Task.Run(PressionLengthCounter).ConfigureAwait(false);
+          var pressId = ++_PressId;
+          Task.Run(() => PressionLengthCounter(pressId)).ConfigureAwait(false);
         }
       }
       catch (Exception excep)
@@ -505,11 +508,11 @@ namespace ZALRAVEL.ViewModels
       }
     }
 
-    private void PressionLengthCounter()
+    private void PressionLengthCounter(int pressId)
     {
       try
       {
-        while (_EditingSetpoint)
+        while (_EditingSetpoint && pressId == _PressId)
         {
           try
           {

@@ -82,6 +82,15 @@ namespace ZALRAVEL.Tests.Jobs
             Assert.Equal((shown / 10).ToString(), app.OnMain(() => program.EditSensorValueInteger));
 
             await WaitForCloud(app, e_DevId.GIW01MR_CHRONO, e_ControlId.SetpointManual, shown.ToString());
+
+            // quick taps before a held press: at most a step for each tap, then one step each 250 ms
+            var held = System.Diagnostics.Stopwatch.StartNew();
+            app.OnMain(() => { for (int i = 0; i < 3; i++) { program.PressedUpArrowCommand.Execute(null); program.ReleasedUpArrowCommand.Execute(null); } program.PressedUpArrowCommand.Execute(null); });
+            await Task.Delay(1000);
+            app.Tap(program.ReleasedUpArrowCommand);
+            long ms = held.ElapsedMilliseconds;
+            await Task.Delay(400);
+            Assert.True(app.OnMain(() => chrono.SetPointParam(e_SetpointLevel.WarmManual)) - shown <= 3 + ms / 250 + 1);
         }
         [Fact]
         public async Task Program_DownArrowThenLeavingThePage_SendsTheSetPointBeforeTheEditTimeout()
@@ -208,13 +217,17 @@ namespace ZALRAVEL.Tests.Jobs
             app.Tap(week.SetComfortSetpointCommand);
             string shown = app.OnMain(() => week.SetpointIntegerValue + week.SetpointDecimalValue);
             Assert.Equal("20", app.OnMain(() => week.SetpointIntegerValue.Trim()));
-            app.Tap(week.PressedUpArrowCommand);
+            // quick taps before a held press: at most a step for each tap, then one step each 250 ms
+            var held = System.Diagnostics.Stopwatch.StartNew();
+            app.OnMain(() => { for (int i = 0; i < 3; i++) { week.PressedUpArrowCommand.Execute(null); week.ReleasedUpArrowCommand.Execute(null); } week.PressedUpArrowCommand.Execute(null); });
             await app.WaitUntil(() => week.SetpointIntegerValue + week.SetpointDecimalValue != shown, "a step up");
+            await Task.Delay(1000);
             app.Tap(week.ReleasedUpArrowCommand);
+            long ms = held.ElapsedMilliseconds;
             await Task.Delay(300);
             app.Tap(week.ConfirmSetpointCommand);
             short comfort = app.OnMain(() => program.ThermostatProgItem.WeeklyProgVolatile.ComfortSetpointVolatile);
-            Assert.True(comfort > 200);
+            Assert.InRange(comfort, 201, 200 + 3 + ms / 250 + 1);
             Assert.Equal(app.OnMain(() => IotUtility.ValuePrefToString(comfort, e_TempUnit.Celsius)), app.OnMain(() => week.RightButtonDetail));
             Assert.Equal(200, app.OnMain(() => program.ThermostatProgItem.SetPointParam(e_SetpointLevel.WarmComfort)));
 
