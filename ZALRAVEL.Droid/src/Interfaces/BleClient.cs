@@ -448,15 +448,16 @@ namespace ZALRAVEL.Droid.Interfaces
             BLE($"Address={MITEVEX.Utility.Core.Utility.Stringify(data.WifiMacAddress, null, false)}. APs={data.AccessPoints.Count}. Semaphore={_EndSemaphore?.CurrentCount}", "ConnectionCompleted");
             // A connection report is accepted only while Connecting and a caller is waiting; one
             // arriving after the wait timed out or after ResetConnection cleared the semaphore is
-            // ignored, so Connected and Data stay unset.
-            if ((Status == e_BLEStatus.Connecting) && (_EndSemaphore != null))
+            // ignored, so Connected and Data stay unset. The semaphore is read once, as the
+            // waiter may clear the field meanwhile.
+            if ((Status == e_BLEStatus.Connecting) && (_EndSemaphore is SemaphoreSlim endSemaphore))
             {
                 _Device.Data = data;
                 _Device.Connected = true;
                 // Release comes before the status change so the waiting ConnectDevice resumes; the
                 // semaphore has a maximum of 1, so a second Release on the same instance would
                 // throw.
-                _EndSemaphore.Release();
+                endSemaphore.Release();
                 Status = e_BLEStatus.Completed;
             }
         }
@@ -468,10 +469,10 @@ namespace ZALRAVEL.Droid.Interfaces
             if (completed)
             { 
                 if ((Status == e_BLEStatus.Completed) || (Status == e_BLEStatus.Signing))
-                    if (_EndSemaphore != null)
+                    if (_EndSemaphore is SemaphoreSlim endSemaphore)
                     {
                         _Device.SignedIn = true;
-                        _EndSemaphore.Release();
+                        endSemaphore.Release();
                         Status = e_BLEStatus.Signing;
                     }
             }
