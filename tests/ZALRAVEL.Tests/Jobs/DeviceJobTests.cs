@@ -48,7 +48,10 @@ namespace ZALRAVEL.Tests.Jobs
         static async Task<DeviceProgramViewModel> OpenProgramAsync(RunningApp app, string name = "Living")
         {
             var dashboard = await app.WaitForViewModel<MainDetailPage, MainDetailViewModel>();
-            await app.WaitUntil(() => dashboard.HomeDevices.Any(d => d.Name == name), "the device on the dashboard", 30);
+            // once the first start's wake-up is written and the device's report has come back over the hub: a report
+            // that comes later would replace an edit just made
+            await app.WaitUntil(() => dashboard.HomeDevices.Any(d => d.Name == name && d.Phase == e_GatewayPhase.Pinging && d.TimestampLastRefreshedParameters > d.TimestampLastParameters),
+                "the device on the dashboard, reporting over the hub", 30);
             app.Tap(dashboard.DeviceSelected, app.OnMain(() => dashboard.HomeDevices.First(d => d.Name == name)));
             return await app.WaitForViewModel<DeviceProgramPage, DeviceProgramViewModel>();
         }
