@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using ApiService;
 using ApiService.Models.DataStructs;
 using ApiService.Utility;
@@ -69,6 +70,17 @@ namespace ZALRAVEL.Tests.Jobs
             }
         }
 
+        /// <summary>Three quick taps on an arrow, all before its first 250 ms step is over, then a press that stays held.</summary>
+        static void TapThriceThenHold(RunningApp app, ICommand pressed, ICommand released) => app.OnMain(() =>
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                pressed.Execute(null);
+                released.Execute(null);
+            }
+            pressed.Execute(null);
+        });
+
         [Fact]
         public async Task Program_HoldUpArrow_RaisesTheSetPointOnThePageAndInTheCloud()
         {
@@ -88,7 +100,7 @@ namespace ZALRAVEL.Tests.Jobs
 
             // quick taps before a held press: at most a step for each tap, then one step each 250 ms
             var held = System.Diagnostics.Stopwatch.StartNew();
-            app.OnMain(() => { for (int i = 0; i < 3; i++) { program.PressedUpArrowCommand.Execute(null); program.ReleasedUpArrowCommand.Execute(null); } program.PressedUpArrowCommand.Execute(null); });
+            TapThriceThenHold(app, program.PressedUpArrowCommand, program.ReleasedUpArrowCommand);
             await Task.Delay(1000);
             app.Tap(program.ReleasedUpArrowCommand);
             long ms = held.ElapsedMilliseconds;
@@ -222,7 +234,7 @@ namespace ZALRAVEL.Tests.Jobs
             Assert.Equal("20", app.OnMain(() => week.SetpointIntegerValue.Trim()));
             // quick taps before a held press: at most a step for each tap, then one step each 250 ms
             var held = System.Diagnostics.Stopwatch.StartNew();
-            app.OnMain(() => { for (int i = 0; i < 3; i++) { week.PressedUpArrowCommand.Execute(null); week.ReleasedUpArrowCommand.Execute(null); } week.PressedUpArrowCommand.Execute(null); });
+            TapThriceThenHold(app, week.PressedUpArrowCommand, week.ReleasedUpArrowCommand);
             await app.WaitUntil(() => week.SetpointIntegerValue + week.SetpointDecimalValue != shown, "a step up");
             await Task.Delay(1000);
             app.Tap(week.ReleasedUpArrowCommand);
